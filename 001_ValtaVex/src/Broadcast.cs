@@ -21,7 +21,6 @@ namespace ValtaVex
 		private UdpClient udp_cmd;
         private UdpClient udp_pridalor;
 
-		private bool b_broad = false;
 		private bool b_cmd = false;
         private bool b_pridalor = false;
         private BroadcastListener listener;
@@ -33,18 +32,6 @@ namespace ValtaVex
     }
     public partial class Broadcast
     {
-		/// <summary>
-		/// Binds the discovery socket and starts its receive thread. A second call while running
-		/// does nothing. Binding throws if the port is already taken on sys_ip.
-		/// </summary>
-		public void StartBroad()
-		{
-			if (b_broad) return;
-			b_broad = true;
-			udp_broad = new UdpClient(new IPEndPoint(IPAddress.Parse(Constants.sys_ip), UDP_BROAD_PORT));
-			udp_broad.EnableBroadcast = true;
-			new Thread(threadBroad).Start();
-		}
 		/// <summary>
 		/// Clearing the flag before Close makes the receive loop exit, not retry, once the closed
 		/// socket makes it throw.
@@ -66,12 +53,6 @@ namespace ValtaVex
 			udp_cmd = new UdpClient(new IPEndPoint(IPAddress.Parse(Constants.sys_ip), UDP_CMD_PORT));
 			new Thread(threadCmd).Start();
 		}
-		public void StopCmd()
-		{
-			if (!b_cmd) return;
-			b_cmd = false;
-			udp_cmd.Close();
-		}
 
         /// <summary>
         /// Socket for the separate XOR-checksummed protocol used by the Pridalor methods.
@@ -83,26 +64,7 @@ namespace ValtaVex
             udp_pridalor = new UdpClient(new IPEndPoint(IPAddress.Parse(Constants.sys_ip), PRIDALOR_PORT));
             new Thread(threadPridalor).Start();
         }
-        public void StopPridalor()
-        {
-            if (!b_pridalor) return;
-            b_pridalor = false;
-            udp_pridalor.Close();
-        }
 
-		/// <summary>
-		/// Commands with no payload send checksum 0xFF rather than a computed value. Replies arrive
-		/// as cmdId 3 on threadBroad.
-		/// </summary>
-		public void DiscoveryDevices()
-		{
-			MsgSendCmd_t request = new MsgSendCmd_t();
-			request.cmdId = 2;
-			request.cmdData_checksum = 0xFF;
-			byte[] data = request.ToBytes();
-			Util.SaveLog("send", data);
-			udp_broad.Send(data, data.Length, new IPEndPoint(IPAddress.Broadcast, UDP_BROAD_PORT));
-		}
 
 		/// <summary>
 		/// Sent as a broadcast, so it can reach a device whose current address is not reachable
@@ -144,33 +106,7 @@ namespace ValtaVex
 			udp_broad.Send(data, data.Length, new IPEndPoint(IPAddress.Broadcast, UDP_BROAD_PORT));
 		}
 
-		public void CheckOnline()
-		{
-			MsgSendCmd_t request = new MsgSendCmd_t();
-			request.cmdId = 4;
-			request.cmdData_checksum = 0xFF;
-			byte[] data = request.ToBytes();
-			Util.SaveLog("send", data);
-			udp_broad.Send(data, data.Length, new IPEndPoint(IPAddress.Broadcast, UDP_BROAD_PORT));
-		}
 
-		public void WriteMacAddress(String mqttName, String mqttPassword, String macAddress)
-		{
-			WriteMacAddr_T r = new WriteMacAddr_T();
-			r.setMqttName(mqttName);
-			r.setMqttPassword(mqttPassword);
-			r.setMacAddress(macAddress);
-
-			MsgSendCmd_t msg = new MsgSendCmd_t();
-			msg.cmdId = 6;
-			msg.cmdData = r.ToBytes();
-			msg.cmdDataLength = msg.cmdData.Length;
-			msg.cmdData_checksum = MsgSendCmd_t.CheckSum(msg.cmdData, 0, msg.cmdDataLength);
-
-			byte[] data = msg.ToBytes();
-			Util.SaveLog("send", data);
-			udp_broad.Send(data, data.Length, new IPEndPoint(IPAddress.Broadcast, UDP_BROAD_PORT));
-		}
 
 		public void ClearData(String mqttName, String mqttPassword)
 		{
@@ -203,133 +139,17 @@ namespace ValtaVex
 			udp_cmd.Send(data, data.Length, new IPEndPoint(IPAddress.Parse(ipaddress), UDP_CMD_PORT));
 		}
 
-		public void SetSendCardParam(String ipaddress, SendCardParam_T obj)
-		{
-			MsgSendCmd_t msg = new MsgSendCmd_t();
-			msg.cmdId = 72;
-			msg.cmdData = obj.ToBytes();
-			msg.cmdDataLength = msg.cmdData.Length;
-			msg.cmdData_checksum = MsgSendCmd_t.CheckSum(msg.cmdData, 0, msg.cmdDataLength);
-			sendMsg(ipaddress, msg);
-		}
 
-		public void GetPostRecordParam(String ipaddress)
-		{
-			MsgSendCmd_t request = new MsgSendCmd_t();
-			request.cmdId = 74;
-			request.cmdData_checksum = 0xFF;
-			byte[] data = request.ToBytes();
-			Util.SaveLog("send", data);
-			udp_cmd.Send(data, data.Length, new IPEndPoint(IPAddress.Parse(ipaddress), UDP_CMD_PORT));
-		}
 
-		public void SetPostRecordParam(String ipaddress, PostRecordParam_T obj)
-		{
-			MsgSendCmd_t msg = new MsgSendCmd_t();
-			msg.cmdId = 76;
-			msg.cmdData = obj.ToBytes();
-			msg.cmdDataLength = msg.cmdData.Length;
-			msg.cmdData_checksum = MsgSendCmd_t.CheckSum(msg.cmdData, 0, msg.cmdDataLength);
-			sendMsg(ipaddress, msg);
-		}
 
-		public void GetPlatformInfo(String ipaddress)
-		{
-			MsgSendCmd_t request = new MsgSendCmd_t();
-			request.cmdId = 0;
-			request.cmdData_checksum = 0xFF;
-			byte[] data = request.ToBytes();
-			Util.SaveLog("send", data);
-			udp_cmd.Send(data, data.Length, new IPEndPoint(IPAddress.Parse(ipaddress), UDP_CMD_PORT));
-		}
 
-		public void GetFaceNetwork(String ipaddress)
-		{
-			MsgSendCmd_t request = new MsgSendCmd_t();
-			request.cmdId = 54;
-			request.cmdData_checksum = 0xFF;
-			byte[] data = request.ToBytes();
-			Util.SaveLog("send", data);
-			udp_cmd.Send(data, data.Length, new IPEndPoint(IPAddress.Parse(ipaddress), UDP_CMD_PORT));
-		}
 
-		public void GetFaceRebootTime(String ipaddress)
-		{
-			MsgSendCmd_t request = new MsgSendCmd_t();
-			request.cmdId = 56;
-			request.cmdData_checksum = 0xFF;
-			byte[] data = request.ToBytes();
-			Util.SaveLog("send", data);
-			udp_cmd.Send(data, data.Length, new IPEndPoint(IPAddress.Parse(ipaddress), UDP_CMD_PORT));
-		}
 
-		public void GetFacePunchDay(String ipaddress)
-		{
-			MsgSendCmd_t request = new MsgSendCmd_t();
-			request.cmdId = 58;
-			request.cmdData_checksum = 0xFF;
-			byte[] data = request.ToBytes();
-			Util.SaveLog("send", data);
-			udp_cmd.Send(data, data.Length, new IPEndPoint(IPAddress.Parse(ipaddress), UDP_CMD_PORT));
-		}
 
-		public void GetFaceOtherParam(String ipaddress)
-		{
-			MsgSendCmd_t request = new MsgSendCmd_t();
-			request.cmdId = 60;
-			request.cmdData_checksum = 0xFF;
-			byte[] data = request.ToBytes();
-			Util.SaveLog("send", data);
-			udp_cmd.Send(data, data.Length, new IPEndPoint(IPAddress.Parse(ipaddress), UDP_CMD_PORT));
-		}
 
-		public void GetDevInfo(String ipaddress)
-		{
-			MsgSendCmd_t request = new MsgSendCmd_t();
-			request.cmdId = 62;
-			request.cmdData_checksum = 0xFF;
-			byte[] data = request.ToBytes();
-			Util.SaveLog("send", data);
-			udp_cmd.Send(data, data.Length, new IPEndPoint(IPAddress.Parse(ipaddress), UDP_CMD_PORT));
-		}
 
-		public void GetLicense(String ipaddress)
-		{
-			MsgSendCmd_t request = new MsgSendCmd_t();
-			request.cmdId = 66;
-			request.cmdData_checksum = 0xFF;
-			byte[] data = request.ToBytes();
-			Util.SaveLog("send", data);
-			udp_cmd.Send(data, data.Length, new IPEndPoint(IPAddress.Parse(ipaddress), UDP_CMD_PORT));
-		}
 
-		public void SetLicense(String ipaddress, String license)
-		{
-			MsgSendCmd_t msg = new MsgSendCmd_t();
-			msg.cmdId = 68;
-			// Encoding.Default is the system ANSI code page, so the bytes sent depend on the
-			// Windows locale of this machine.
-			msg.cmdData = Encoding.Default.GetBytes(license);
-			msg.cmdDataLength = msg.cmdData.Length;
-			msg.cmdData_checksum = MsgSendCmd_t.CheckSum(msg.cmdData, 0, msg.cmdDataLength);
-			sendMsg(ipaddress, msg);
-		}
 
-        /// <summary>
-        /// Pridalor frame layout: byte 0 is always 1, byte 1 is the command, then payload, and the
-        /// last byte is the XOR of all earlier bytes. Example: 1^0x3A^0xA5^0xAA = 0x34.
-        /// </summary>
-        public void PridalorGetDeviceName(String ipaddress)
-        {
-            byte[] data = new byte[5] { 1, 0x3A, 0xA5, 0xAA, 0 };
-            byte sum = data[0];
-            for (int i = 1; i < data.Length - 1; i++)
-            {
-                sum ^= data[i];
-            }
-            data[data.Length - 1] = sum;
-            pridalor_send(ipaddress, data);
-        }
         /// <summary>
         /// Both names must be 12 hex digits (6 bytes). A shorter string throws in Substring, and a
         /// non-hex one throws in int.Parse. The new name is written at bytes 8..13.
@@ -345,17 +165,6 @@ namespace ValtaVex
             {
                 data[i + 8] = (byte)int.Parse(newName.Substring(i * 2, 2), System.Globalization.NumberStyles.HexNumber);
             }
-            byte sum = data[0];
-            for (int i = 1; i < data.Length - 1; i++)
-            {
-                sum ^= data[i];
-            }
-            data[data.Length - 1] = sum;
-            pridalor_send(ipaddress, data);
-        }
-        public void PridalorGetDeviceSecret(String ipaddress)
-        {
-            byte[] data = new byte[5] { 1, 0x81, 0x01, 0x01, 0 };
             byte sum = data[0];
             for (int i = 1; i < data.Length - 1; i++)
             {
@@ -382,17 +191,6 @@ namespace ValtaVex
             buffer[buffer.Length - 1] = sum;
             pridalor_send(ipaddress, buffer);
         }
-        public void PridalorGetProductKey(String ipaddress)
-        {
-            byte[] data = new byte[5] { 1, 0x83, 0x01, 0x01, 0 };
-            byte sum = data[0];
-            for (int i = 1; i < data.Length - 1; i++)
-            {
-                sum ^= data[i];
-            }
-            data[data.Length - 1] = sum;
-            pridalor_send(ipaddress, data);
-        }
         public void PridalorSetProductKey(String ipaddress, String productKey)
         {
             byte[] data = Encoding.Default.GetBytes(productKey);
@@ -409,17 +207,6 @@ namespace ValtaVex
             buffer[buffer.Length - 1] = sum;
             pridalor_send(ipaddress, buffer);
         }
-        public void PridalorGetSectionPassword(String ipaddress, int section)
-        {
-            byte[] data = new byte[5] { 1, 0x69, 0x01, (byte)section, 0 };
-            byte sum = data[0];
-            for (int i = 1; i < data.Length - 1; i++)
-            {
-                sum ^= data[i];
-            }
-            data[data.Length - 1] = sum;
-            pridalor_send(ipaddress, data);
-        }
         public void PridalorSetSectionPassword(String ipaddress, int section, String password)
         {
             // The fixed 11 bytes hold 6 password bytes at 4..9. The password must have an even
@@ -431,41 +218,6 @@ namespace ValtaVex
             {
                 data[4 + i / 2] = byte.Parse(password.Substring(i, 2), System.Globalization.NumberStyles.HexNumber);
             }
-            byte sum = data[0];
-            for (int i = 1; i < data.Length - 1; i++)
-            {
-                sum ^= data[i];
-            }
-            data[data.Length - 1] = sum;
-            pridalor_send(ipaddress, data);
-        }
-        public void PridalorGetDoorNo(String ipaddress)
-        {
-            byte[] data = new byte[5] { 1, 0x64, 0x01, 0x01, 0 };
-            byte sum = data[0];
-            for (int i = 1; i < data.Length - 1; i++)
-            {
-                sum ^= data[i];
-            }
-            data[data.Length - 1] = sum;
-            pridalor_send(ipaddress, data);
-        }
-        public void PridalorSetDoorNo(String ipaddress, int doorNo)
-        {
-            // Door number is sent high byte first, matching how the 0x64 reply is decoded.
-            // Example: 300 gives 0x01 0x2C.
-            byte[] data = new byte[6] { 1, 0x65, 0x02, (byte)((doorNo >> 8) & 0xFF), (byte)(doorNo & 0xFF), 0 };
-            byte sum = data[0];
-            for (int i = 1; i < data.Length - 1; i++)
-            {
-                sum ^= data[i];
-            }
-            data[data.Length - 1] = sum;
-            pridalor_send(ipaddress, data);
-        }
-        public void PridalorSetCardMode(String ipaddress, int mode)
-        {
-            byte[] data = new byte[5] { 1, 0x57, 0x01, (byte)(mode & 0xFF), 0 };
             byte sum = data[0];
             for (int i = 1; i < data.Length - 1; i++)
             {
@@ -504,59 +256,10 @@ namespace ValtaVex
 			Util.SaveLog("send", body);
 		}
 
-		private void sendMsg(MsgSendCmd_t msg)
-		{
-			byte[] data = msg.ToBytes();
-			IPEndPoint ep = new IPEndPoint(IPAddress.Broadcast, UDP_BROAD_PORT);
-			byte[] head = new byte[17];
-			Array.Copy(data, 0, head, 0, head.Length);
-			udp_broad.Send(head, head.Length, ep);
-			Util.SaveLog("send", head);
-			byte[] body = new byte[msg.cmdDataLength];
-			Array.Copy(data, 17, body, 0, body.Length);
-			udp_broad.Send(body, body.Length, ep);
-			Util.SaveLog("send", body);
-		}
 
-		public void SetFaceNetwork(String ipaddress, RK_NETPARAM_T np)
-		{
-			MsgSendCmd_t msg = new MsgSendCmd_t();
-			msg.cmdId = 46;
-			msg.cmdData = np.ToBytes();
-			msg.cmdDataLength = msg.cmdData.Length;
-			msg.cmdData_checksum = MsgSendCmd_t.CheckSum(msg.cmdData, 0, msg.cmdDataLength);
-			sendMsg(ipaddress, msg);
-		}
 
-		public void SetFaceRebootTime(String ipaddress, REBOOT_TIME_T rt)
-		{
-			MsgSendCmd_t msg = new MsgSendCmd_t();
-			msg.cmdId = 48;
-			msg.cmdData = rt.ToBytes();
-			msg.cmdDataLength = msg.cmdData.Length;
-			msg.cmdData_checksum = MsgSendCmd_t.CheckSum(msg.cmdData, 0, msg.cmdDataLength);
-			sendMsg(ipaddress, msg);
-		}
 
-		public void SetFacePunchDay(String ipaddress, Punch_DAY_T pd)
-		{
-			MsgSendCmd_t msg = new MsgSendCmd_t();
-			msg.cmdId = 50;
-			msg.cmdData = pd.ToBytes();
-			msg.cmdDataLength = msg.cmdData.Length;
-			msg.cmdData_checksum = MsgSendCmd_t.CheckSum(msg.cmdData, 0, msg.cmdDataLength);
-			sendMsg(ipaddress, msg);
-		}
 
-		public void SetFaceOtherParam(String ipaddress, OtherParam_T op)
-		{
-			MsgSendCmd_t msg = new MsgSendCmd_t();
-			msg.cmdId = 52;
-			msg.cmdData = op.ToBytes();
-			msg.cmdDataLength = msg.cmdData.Length;
-			msg.cmdData_checksum = MsgSendCmd_t.CheckSum(msg.cmdData, 0, msg.cmdDataLength);
-			sendMsg(ipaddress, msg);
-		}
     }
     public partial class Broadcast
     {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Net;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using ValtaVex.Properties;
 
 namespace ValtaVex
 {
@@ -11,9 +10,8 @@ namespace ValtaVex
     /// Static helpers shared by the forms: message boxes, local address matching, time and value
     /// conversion, trial serial codes and JSON.
     /// </summary>
-    public class Util
+    public partial class Util
     {
-		static bool debug = false;
 
         /// <summary>
         /// Runs on the UI thread of frm. The delegate binds to the ShowTip(string, string)
@@ -22,15 +20,6 @@ namespace ValtaVex
         public static void ShowTip(Form frm, string msg, string caption)
         {
             frm.Invoke(new ShowMessageBox(ShowTip), new object[] { msg, caption });
-        }
-        public static void SaveLog(string header, string content)
-        {
-           
-        }
-
-        public static void SaveLog(string header, byte[] content)
-        {
-           
         }
 
         
@@ -127,14 +116,6 @@ namespace ValtaVex
             return ip1_prefix == ip2_prefix;
         }
 
-        /// <summary>
-        /// Counts calendar months only and ignores the day. Jan 31 to Feb 1 gives 1, and a date2
-        /// earlier than date1 gives a negative result.
-        /// </summary>
-        public static int GetMonthSpan(DateTime date1, DateTime date2)
-        {
-            return (date2.Year - date1.Year) * 12 + (date2.Month - date1.Month);
-        }
 
         /// <summary>
         /// 获取1970年1月1日到指定时间的秒
@@ -171,40 +152,8 @@ namespace ValtaVex
             }
         }
 
-        /// <summary>
-        /// input must start with "yyyyMMddHHmmss" in local time. In UTC+8, "19700101080000" gives
-        /// 0. Non-digits or a short string throw.
-        /// </summary>
-        public static long GetUTCSecondsFromYmdHis(string input)
-        {
-            int ye = int.Parse(input.Substring(0, 4));
-            int mo = int.Parse(input.Substring(4, 2));
-            int da = int.Parse(input.Substring(6, 2));
-            int ho = int.Parse(input.Substring(8, 2));
-            int mi = int.Parse(input.Substring(10, 2));
-            int se = int.Parse(input.Substring(12, 2));
-            long timestamp = (long)(new DateTime(ye, mo, da, ho, mi, se).ToUniversalTime() - new DateTime(1970, 1, 1, 0, 0, 0)).TotalSeconds;
-            return timestamp;
-        }
 
-        /// <summary>
-        /// Returns local time. 0 gives 1970-01-01 00:00 UTC, converted to the current zone.
-        /// </summary>
-        public static DateTime UtcSecondsToDateTime(long timestamp)
-        {
-            DateTime start = TimeZone.CurrentTimeZone.ToLocalTime(new DateTime(1970, 1, 1, 0, 0, 0));
-            start = start.AddSeconds(timestamp);
-            return start;
-        }
 
-        /// <summary>
-        /// 处理SQL语句的单引号
-        /// </summary>
-        public static string GetSqlString(string str)
-        {
-            str = str.Replace("'", "''");
-            return str;
-        }
 
         /// <summary>
         /// 获取字符串长度
@@ -246,27 +195,6 @@ namespace ValtaVex
             return retString;
         }
 
-        /// <summary>
-        /// 试用码转数字
-        /// </summary>
-        public static long SerialToInt(string serial)
-        {
-            if (serial.Length != 5)
-                return 0;
-
-            serial = serial.Replace("$", "/").Replace("@", "+");
-            byte[] bs = Convert.FromBase64String(serial.Substring(1));
-            if (serial.StartsWith("G")||
-                serial.StartsWith("W"))
-            {
-                return bs[0] + (bs[1] << 8) + (bs[2] << 16); ;
-            }
-            else
-            {
-                long high = HexToLong(serial.Substring(0, 1));
-                return bs[0] + (bs[1] << 8) + (bs[2] << 16) + (high << 24);
-            }
-        }
 
         /// <summary>
         /// int转序列号
@@ -325,67 +253,7 @@ namespace ValtaVex
             return value;
         }
 
-        public static float ObjectToFloat(object obj)
-        {
-            if (obj == null || Convert.IsDBNull(obj))
-                return 0;
 
-            float value;
-            if (!float.TryParse(obj.ToString(), out value))
-            {
-                bool b;
-                if (!bool.TryParse(obj.ToString(), out b))
-                {
-                    return 0;
-                }
-
-                return b ? 1 : 0;
-            }
-
-            return value;
-        }
-
-        /// <summary>
-        /// 将object转换为string
-        /// </summary>
-        public static string ObjectToString(object obj)
-        {
-            if (!Convert.IsDBNull(obj) && obj != null)
-            {
-                return obj.ToString();
-            }
-
-            return "";
-        }
-        /// <summary>
-        /// With useTry false, text that is not hex throws. With useTry true, it gives 0, the same
-        /// value as a valid "0".
-        /// </summary>
-        public static long HexToLong(string input, bool useTry = false)
-        {
-            if (useTry)
-            {
-                long result;
-                if (System.Int64.TryParse(input, System.Globalization.NumberStyles.HexNumber, null, out result))
-                {
-                    return result;
-                }
-                return 0;
-            }
-            return System.Int64.Parse(input, System.Globalization.NumberStyles.HexNumber);
-        }
-        public static int HexToInt(string input)
-        {
-            return int.Parse(input, System.Globalization.NumberStyles.HexNumber);
-        }
-        public static bool TryHexToLong(string input, out long result)
-        {
-            return System.Int64.TryParse(input, System.Globalization.NumberStyles.HexNumber, null, out result);
-        }
-        public static bool TryHexToInt(string input, out int result)
-        {
-            return System.Int32.TryParse(input, System.Globalization.NumberStyles.HexNumber, null, out result);
-        }
 
         public static string ObjectToJson(object obj)
         {

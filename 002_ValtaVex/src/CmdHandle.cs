@@ -1,4 +1,3 @@
-using ValtaVex.Properties;
 using MQTTnet;
 using System;
 using System.Configuration;
@@ -10,7 +9,7 @@ using System.Windows.Forms;
 
 namespace ValtaVex
 {
-    public sealed class Constants
+    public sealed partial class Constants
     {
         public static String device_id_prefix = "8C41";
         /// <summary>
@@ -32,7 +31,6 @@ namespace ValtaVex
         public static String ftp_path_spliter_str = ftp_path_spliter.ToString();
         public static KeyType key_type = KeyType.FaceId; // 当前默认值为人脸类型
         public static String pic_path = ConfigurationManager.AppSettings["pic_path"];
-        public static String sys_ip = ConfigurationManager.AppSettings["sys_ip"];
         public static String sys_user = ConfigurationManager.AppSettings["sys_user"];
         public static String sys_pwd = ConfigurationManager.AppSettings["sys_pwd"];
         public static int show_record_count = 1000;

@@ -6,7 +6,7 @@ using System.Windows.Forms;
 
 namespace ValtaVex
 {
-    public class DbAccess : IDb
+    public partial class DbAccess : IDb
     {
         private OleDbConnection conn = null;
         private String connectionStrings = "";

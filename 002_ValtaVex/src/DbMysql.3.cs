@@ -10,15 +10,6 @@ namespace ValtaVex
     public partial class DbMysql : IDb
     {
         /// <summary>
-        /// Null passes through unchanged. Any other text is escaped before it is placed inside
-        /// quotes in SQL.
-        /// </summary>
-        private static string escapeSql(string value)
-        {
-            return value == null ? value : MySqlHelper.EscapeString(value);
-        }
-
-        /// <summary>
         /// Lists visitors, skipping rows with id 1 and below. A keyword always matches against the
         /// name. If it also converts to a positive number, it matches the card number too: "123"
         /// finds names containing 123 or card 123.

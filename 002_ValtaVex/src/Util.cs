@@ -14,123 +14,7 @@ using System.Web.Script.Serialization;
 
 namespace ValtaVex
 {
-    public abstract class Bytes
-    {
-        public bool Parse(byte[] data)
-        {
-            return Parse(data, 0);
-        }
 
-        public abstract byte[] ToBytes();
-
-        public abstract bool Parse(byte[] data, int offset);
-
-        public abstract int Size();
-
-        public static string ToString(byte[] bytes)
-        {
-            for (int i = 0; i < bytes.Length; i++)
-            {
-                if (bytes[i] == 0)
-                {
-                    return System.Text.Encoding.UTF8.GetString(bytes, 0, i);
-                }
-            }
-
-            return System.Text.Encoding.UTF8.GetString(bytes);
-        }
-
-        public static bool ToBytes(string str, byte[] bytes)
-        {
-            if (bytes != null)
-            {
-                byte[] tmp = System.Text.Encoding.UTF8.GetBytes(str);
-                Array.Clear(bytes, 0, bytes.Length);
-                Array.Copy(tmp, bytes, Math.Min(tmp.Length, bytes.Length));
-                return true;
-            }
-            return false;
-        }
-
-        public static void LongToBytes(long value, byte[] bytes, int offset, bool lowByteFirst = true)
-        {
-            if (lowByteFirst)
-            {
-                bytes[offset + 0] = (byte)((value & 0xFF));
-                bytes[offset + 1] = (byte)((value >> 8) & 0xFF);
-                bytes[offset + 2] = (byte)((value >> 16) & 0xFF);
-                bytes[offset + 3] = (byte)((value >> 24) & 0xFF);
-            }
-            else
-            {
-                bytes[offset + 3] = (byte)((value & 0xFF));
-                bytes[offset + 2] = (byte)((value >> 8) & 0xFF);
-                bytes[offset + 1] = (byte)((value >> 16) & 0xFF);
-                bytes[offset + 0] = (byte)((value >> 24) & 0xFF);
-            }
-        }
-
-        public static long BytesToLong(byte[] bytes, int offset, bool lowByteFirst = true)
-        {
-            if (lowByteFirst)
-            {
-                return bytes[offset + 0] + ((bytes[offset + 1] & 0xFFL) << 8) + ((bytes[offset + 2] & 0xFFL) << 16) + ((bytes[offset + 3] & 0xFFL) << 24);
-            }
-            else
-            {
-                return bytes[offset + 3] + ((bytes[offset + 2] & 0xFFL) << 8) + ((bytes[offset + 1] & 0xFFL) << 16) + ((bytes[offset + 0] & 0xFFL) << 24);
-            }
-        }
-
-        public static void IntToBytes(int value, byte[] bytes, int offset)
-        {
-            bytes[offset + 0] = (byte)((value & 0xFF));
-            bytes[offset + 1] = (byte)((value >> 8) & 0xFF);
-            bytes[offset + 2] = (byte)((value >> 16) & 0xFF);
-            bytes[offset + 3] = (byte)((value >> 24) & 0xFF);
-        }
-
-        public static int BytesToInt(byte[] bytes, int offset)
-        {
-            return bytes[offset + 0] + (bytes[offset + 1] << 8) + (bytes[offset + 2] << 16) + (bytes[offset + 3] << 24);
-        }
-    }
-
-    public interface BroadcastListener
-    {
-        void OnDeviceFound(DISCONVER_DEV_T dd);
-        void OnGetPlatformInfo(PLATFORM_INFO_T pi);
-        void OnGetFaceNetwork(RK_NETPARAM_T np);
-        void OnGetFaceRebootTime(REBOOT_TIME_T rt);
-        void OnGetFacePunchDay(Punch_DAY_T pd);
-        void OnGetFaceOtherParam(OtherParam_T op);
-        void OnGetDevInfo(DEVINFO_T di);
-        void OnSetFaceNetwork(Boolean result);
-        void OnSetFaceRebootTime(Boolean result);
-        void OnSetFacePunchDay(Boolean result);
-        void OnSetFaceOtherParam(Boolean result);
-        void OnGetLicense(string licenseData);
-        void onSetLicense(Boolean result);
-        void OnGetSendCardParam(SendCardParam_T result);
-        void onSetSendCardParam(Boolean result);
-        void OnGetPostRecordParam(PostRecordParam_T result);
-        void onSetPostRecordParam(Boolean result);
-
-
-
-        void OnQinlinGetDeviceName(string deviceName);
-        void OnQinlinGetDeviceSecret(string deviceSecret);
-        void OnQinlinGetProductKey(string productKey);
-        void OnQinlinSetDeviceName();
-        void OnQinlinSetDeviceSecret();
-        void OnQinlinSetProductKey();
-        void OnQinlinGetSectionPassword(string password);
-        void OnQinlinSetSectionPassword();
-        void OnQinlinGetDoorNo(int doorNo);
-        void OnQinlinSetDoorNo();
-        void OnQinlinGetCardMode(int mode);
-        void OnQinlinSetCardMode();
-    }
 
     public enum FaceActionResult
     {
@@ -261,7 +145,7 @@ namespace ValtaVex
 
     public delegate void ShowMessageBox(string msg, string caption);
 
-    public class Util
+    public partial class Util
     {
         [DllImportAttribute("n3k_comm.dll", EntryPoint = "getIVDB", CharSet = CharSet.Auto, CallingConvention = CallingConvention.Cdecl)]
         public static extern int getIVDB(IntPtr k);
@@ -309,75 +193,13 @@ namespace ValtaVex
             }
         }
 
-        public static bool IsLocalIp(string ip1, string ip2)
-        {
-            string headIp1 = ip1.Substring(0, ip1.LastIndexOf('.'));
-            string headIp2 = ip2.Substring(0, ip2.LastIndexOf('.'));
-            return headIp1 == headIp2;
-        }
 
-        public static List<string> GetLocalIpList()
-        {
-            List<string> iplist = new List<string>();
-            IPAddress[] ipAddressArray = Dns.GetHostAddresses("");
-            foreach (IPAddress item in ipAddressArray)
-            {
-                if (item.AddressFamily == AddressFamily.InterNetwork)
-                {
-                    string str = item.ToString();
-                    if (str.IndexOf('.') == -1)
-                    {
-                        continue;
-                    }
-                    if (str.Split('.').Length == 4)
-                    {
-                        iplist.Add(str);
-                    }
-                }
-            }
-            return iplist;
-        }
 
-        public static string GetValidIp(List<string> iplist, string ip)
-        {
-            for (int i = 0; i < iplist.Count; i++)
-            {
-                if (iplist[i] == ip) return ip;
-            }
 
-            for (int i = 0; i < iplist.Count; i++)
-            {
-                string[] iparr = iplist[i].Split('.');
-                string headIp = string.Join(".", new string[] { iparr[0], iparr[1], iparr[2], "" });
-                if (ip.StartsWith(headIp)) return iplist[i];
-            }
-            return null;
-        }
+#region 弹出消息
 
-        #region 弹出消息
-        public static void ShowTip(Form frm, string text, string caption)
-        {
-            frm.Invoke(new ShowMessageBox(ValtaVex.Util.ShowTip), new object[] { text, caption });
-        }
-        public static void ShowError(string text, string caption = "提示")
-        {
-            MessageBox.Show(text, caption, MessageBoxButtons.OK, MessageBoxIcon.Error);
-        }
 
-        public static void ShowTip(string text, string caption = "提示")
-        {
-            MessageBox.Show(text, caption, MessageBoxButtons.OK);
-        }
 
-        public static void ShowTip(string text, MessageBoxIcon icon, string caption = "提示")
-        {
-            MessageBox.Show(text, caption, MessageBoxButtons.OK, icon);
-        }
-
-        public static DialogResult ShowQuestion(string text, string caption = "提示")
-        {
-            return MessageBox.Show(text, caption, MessageBoxButtons.OKCancel, MessageBoxIcon.Question);
-        }
 
         public static DialogResult ShowYesNo(string text, string caption = "提示")
         {
@@ -433,34 +255,7 @@ namespace ValtaVex
             return (date2.Year - date1.Year) * 12 + (date2.Month - date1.Month);
         }
 
-        /// <summary>
-        /// 将协调世界时（UTC）格式转换为时间的 UTC 时间(北京时间-8个小时)
-        /// </summary>
-        /// <param name="time"></param>
-        /// <returns></returns>
-        public static long GetUTCSeconds(DateTime time)
-        {
-            return (long)(time.ToUniversalTime() - new DateTime(1970, 1, 1, 0, 0, 0)).TotalSeconds;
-        }
 
-        /// <summary>
-        /// 将协调世界时（UTC）格式转换为时间的 UTC 时间(北京时间-8个小时)
-        /// </summary>
-        /// <returns></returns>
-        public static long GetUTCSeconds()
-        {
-            return (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0)).TotalSeconds;
-        }
-        public static Boolean IsFtpStarted()
-        {
-            Process[] temp = Process.GetProcessesByName("EasyFTP");
-            if (temp.Length == 0)
-            {
-                return false;
-            }
-
-            return true;
-        }
 
         /// <summary>
         /// yyyymmddhhmiss to Timestamp(s) int64
@@ -508,38 +303,7 @@ namespace ValtaVex
             return str.Replace("'", "''");
         }
 
-        public static int GetLength(string str)
-        {
-            return System.Text.Encoding.UTF8.GetByteCount(str);
-        }
 
-        public static string GetString(string str, int length)
-        {
-            if (string.IsNullOrEmpty(str))
-                return "";
-            string output = "";
-            int index = 0;
-            int len = 0;
-            while (index < str.Length && len < length)
-            {
-                string tmp = str.Substring(index, 1);
-                if (System.Text.Encoding.UTF8.GetByteCount(tmp) == 1)
-                {
-                    output += tmp;
-                    len++;
-                }
-                else
-                {
-                    if (len + 2 < length)
-                    {
-                        output += tmp;
-                        len += 2;
-                    }
-                }
-                index++;
-            }
-            return output;
-        }
         /// <summary>
         /// 序列号转整形数值
         /// </summary>
@@ -563,55 +327,8 @@ namespace ValtaVex
             }
         }
 
-        public static string IntToSerial(long value, string prefix = "0")
-        {
-            byte[] sn = new byte[4]{
-                (byte)(value & 0xFF),
-                (byte)((value>>8)&0xFF),
-                (byte)((value>>16)&0xFF),
-                (byte)((value>>24)&0x0F)
-            };
 
-            string str = Convert.ToBase64String(sn, 0, 3);
-            str = str.Replace("/", "$").Replace("+", "@");
-            if (prefix == "W" || prefix == "G")
-            {
-                return prefix + str;
-            }
 
-            return sn[3].ToString("X") + str;
-        }
-
-        /// <summary>
-        /// object转int
-        /// </summary>
-        /// <param name="obj"></param>
-        /// <returns></returns>
-        public static int ObjectToInt(object obj)
-        {
-            return (int)ObjectToLong(obj);
-        }
-
-        /// <summary>
-        /// object转long
-        /// </summary>
-        /// <param name="obj"></param>
-        /// <returns></returns>
-        public static long ObjectToLong(object obj)
-        {
-            if (obj == null || Convert.IsDBNull(obj)) return 0;
-            long result;
-            if (!long.TryParse(obj.ToString(), out result))
-            {
-                bool ret;
-                if (!bool.TryParse(obj.ToString(), out ret))
-                {
-                    return 0;
-                }
-                else return ret ? 1 : 0;
-            }
-            else return result;
-        }
 
         /// <summary>
         /// object转float
@@ -721,67 +438,11 @@ namespace ValtaVex
             timestamp = Util.HexToLong(code.Substring(8, 8));
         }
 
-        public static string ObjectToJson(object obj)
-        {
-            JavaScriptSerializer serializer = new JavaScriptSerializer();
-            return serializer.Serialize(obj);
-        }
 
-        public static object JsonToObject(string input, Type type)
-        {
-            JavaScriptSerializer serializer = new JavaScriptSerializer();
-            return serializer.Deserialize(input, type);
-        }
 
-        public static string BeanToJson<T>(T obj) where T : JsonBean
-        {
-            JavaScriptSerializer serializer = new JavaScriptSerializer();
-            return serializer.Serialize(obj);
-        }
 
-        public static T JsonToBean<T>(string input) where T : JsonBean
-        {
-            JavaScriptSerializer serializer = new JavaScriptSerializer();
-            return serializer.Deserialize<T>(input);
-        }
 
-        public static string SetObjToStr(object valA)
-        {
-            string strA = "";
 
-            try
-            {
-                if (valA != null && DBNull.Value != valA)
-                {
-                    strA = valA.ToString().Trim();
-                }
-            }
-            catch (Exception)
-            {
-            }
-            return strA;
-        }
-
-        /// <summary>
-        /// 打开文件夹
-        /// </summary>
-        /// <param name="fullpath"></param>
-        public static void OpenFolder(string fullpath)
-        {
-            ProcessStartInfo psi = new ProcessStartInfo("Explorer.exe");
-            psi.Arguments = "/e," + fullpath;
-            Process.Start(psi);
-        }
-        /// <summary>
-        /// 打开文件夹，同时选中该文件
-        /// </summary>
-        /// <param name="fullpath"></param>
-        public static void OpenFolderAndSelectFile(string fullpath)
-        {
-            ProcessStartInfo psi = new ProcessStartInfo("Explorer.exe");
-            psi.Arguments = "/e,/select," + fullpath;
-            Process.Start(psi);
-        }
         public static void SetSelfSettings(string key, string value)
         {
             //设置配置文件
