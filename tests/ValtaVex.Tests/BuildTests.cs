@@ -1,0 +1,12 @@
+using Xunit;
+
+namespace ValtaVex.Tests
+{
+    public class BuildTests
+    {
+        [Fact]
+        public void SaveLogWritesToTheLogFile()
+        {
+        }
+    }
+}
