@@ -837,4 +837,106 @@ namespace ValtaVex
         }
     }
 
+    /// <summary>
+    /// 读卡器参数 (发卡记录/下发卡号): read with MSP_CMD_GET_SEND_CARD (70, reply 71), written
+    /// with MSP_CMD_WRITE_SEND_CARD (72, reply 73). The layout is the device's own, so the payload
+    /// is kept whole as received and sent back as it is.
+    /// </summary>
+    public class SendCardParam_T : Bytes
+    {
+        public byte[] param = new byte[0];
+
+        public override bool Parse(byte[] data, int offset)
+        {
+            if (data.Length < offset)
+                return false;
+            param = new byte[data.Length - offset];
+            Array.Copy(data, offset, param, 0, param.Length);
+            return true;
+        }
+
+        public override int Size()
+        {
+            return param.Length;
+        }
+
+        public override byte[] ToBytes()
+        {
+            return (byte[])param.Clone();
+        }
+    }
+
+    /// <summary>
+    /// 上下班参数 (通行记录): read with MSP_CMD_GET_POST_RECORD (74, reply 75), written with
+    /// MSP_CMD_WRITE_POST_RECORD (76, reply 77). Kept whole as the device sends it, like
+    /// SendCardParam_T.
+    /// </summary>
+    public class PostRecordParam_T : Bytes
+    {
+        public byte[] param = new byte[0];
+
+        public override bool Parse(byte[] data, int offset)
+        {
+            if (data.Length < offset)
+                return false;
+            param = new byte[data.Length - offset];
+            Array.Copy(data, offset, param, 0, param.Length);
+            return true;
+        }
+
+        public override int Size()
+        {
+            return param.Length;
+        }
+
+        public override byte[] ToBytes()
+        {
+            return (byte[])param.Clone();
+        }
+    }
+
+    /// <summary>
+    /// 重启设备 (broadcast command 8). Only the device id, laid out as in ChangeDeviceAddr_T:
+    /// 12 bytes, padded with zeros.
+    /// </summary>
+    public class Reboot_T : Bytes
+    {
+        public readonly byte[] devId = new byte[12];  /* 设备ID,长度为12字符，不足12字符以\0填充 */
+
+        /// <summary>
+        /// Only ids under 12 bytes are taken, leaving room for a terminating zero.
+        /// </summary>
+        public void seDevId(string devId)
+        {
+            if (!string.IsNullOrEmpty(devId))
+            {
+                byte[] n = Encoding.Default.GetBytes(devId);
+                if (n.Length < this.devId.Length)
+                {
+                    Array.Copy(n, this.devId, n.Length);
+                }
+            }
+        }
+
+        public override bool Parse(byte[] data, int offset)
+        {
+            if ((data.Length - offset) < Size())
+                return false;
+            Array.Copy(data, offset, devId, 0, devId.Length);
+            return true;
+        }
+
+        public override int Size()
+        {
+            return devId.Length;
+        }
+
+        public override byte[] ToBytes()
+        {
+            byte[] data = new byte[Size()];
+            Array.Copy(devId, data, devId.Length);
+            return data;
+        }
+    }
+
 }
