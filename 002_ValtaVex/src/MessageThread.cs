@@ -176,7 +176,7 @@ namespace ValtaVex
                                                             proc_down_periods(db, deviceSerial, indexData.add, indexData.del);
                                                         }
                                                     }
-                                                    else if (jsonBack.t == 53)
+                                                    else if (jsonBack.t == 54)
                                                     {
                                                         proc_check_members(db, deviceSerial, indexData.add, indexData.del, downCount);
                                                     }
@@ -996,11 +996,11 @@ namespace ValtaVex
                             }
                             string fileBin = "";
                             string fileJpg = "";
-                            if (!String.IsNullOrEmpty(bin) && File.Exists(@"device/" + bin))
+                            if (!String.IsNullOrEmpty(bin) && File.Exists(Constants.ftp_root + "\\device\\" + bin))
                             {
                                 fileBin = @"device/" + bin;
                             }
-                            if (!String.IsNullOrEmpty(jpg) && File.Exists(@"device/" + jpg))
+                            if (!String.IsNullOrEmpty(jpg) && File.Exists(Constants.ftp_root + "\\device\\" + jpg))
                             {
                                 fileJpg = @"device/" + jpg;
                             }
