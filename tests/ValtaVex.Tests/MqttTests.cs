@@ -1,0 +1,96 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using MQTTnet;
+using MQTTnet.Client;
+using Xunit;
+
+namespace ValtaVex.Tests
+{
+    public class MqttTests
+    {
+        const int Port = 18832;
+
+        // A device as the broker sees it: raw MQTT 3.1.1 CONNECT + SUBSCRIBE on a socket.
+        static NetworkStream Subscribe(string clientId, string filter)
+        {
+            var tcp = new TcpClient("127.0.0.1", Port);
+            var stream = tcp.GetStream();
+            stream.ReadTimeout = 5000;
+            byte[] id = Encoding.UTF8.GetBytes(clientId), f = Encoding.UTF8.GetBytes(filter);
+            var connect = new MemoryStream();
+            connect.Write(new byte[] { 0x10, (byte)(12 + id.Length), 0, 4, (byte)'M', (byte)'Q', (byte)'T', (byte)'T', 4, 2, 0, 0, 0, (byte)id.Length }, 0, 14);
+            connect.Write(id, 0, id.Length);
+            connect.Write(new byte[] { 0x82, (byte)(5 + f.Length), 0, 1, 0, (byte)f.Length }, 0, 6);
+            connect.Write(f, 0, f.Length);
+            connect.WriteByte(0);
+            stream.Write(connect.ToArray(), 0, (int)connect.Length);
+            Assert.Equal(new byte[] { 0x20, 2, 0, 0 }, Read(stream, 4));
+            Assert.Equal(new byte[] { 0x90, 3, 0, 1, 0 }, Read(stream, 5));
+            return stream;
+        }
+
+        static byte[] Read(Stream stream, int count)
+        {
+            var data = new byte[count];
+            for (int n = 0, r; n < count; n += r)
+                if ((r = stream.Read(data, n, count - n)) <= 0) throw new EndOfStreamException();
+            return data;
+        }
+
+        static string ReadPublishTopic(Stream stream)
+        {
+            Assert.Equal(0x30, Read(stream, 1)[0]);
+            int length = 0, shift = 0, b;
+            do { b = Read(stream, 1)[0]; length |= (b & 0x7F) << shift; shift += 7; } while ((b & 0x80) != 0);
+            byte[] body = Read(stream, length);
+            return Encoding.UTF8.GetString(body, 2, body[0] << 8 | body[1]);
+        }
+
+        [Fact]
+        public void OpenDoorReachesTheDeviceThroughTheBrokerAndStopFreesThePort()
+        {
+            Constants.mqtt_port = Port;
+            var server = new MqttServer(null);
+            server.Start();
+            for (int i = 0; i < 100 && !server.IsOnline("server_client"); i++) Thread.Sleep(100);
+            Assert.True(server.IsStarted);
+            using (var device = Subscribe("sub_G0001", "10/10/G0001"))
+            {
+                server.OpenDoor("G0001");
+                Assert.Equal("10/10/G0001", ReadPublishTopic(device));
+                server.Stop();
+            }
+            var listener = new TcpListener(IPAddress.Loopback, Port);
+            listener.Start();
+            listener.Stop();
+        }
+
+        [Fact]
+        public async Task PlusWildcardMatchesExactlyOneLevel()
+        {
+            var broker = new MqttFactory().CreateMqttServer();
+            await broker.StartAsync(new MQTTnet.Server.MqttServerOptionsBuilder().WithDefaultEndpointPort(Port).Build());
+            var client = new MqttFactory().CreateMqttClient();
+            try
+            {
+                await client.ConnectAsync(new MqttClientOptionsBuilder().WithClientId("pub_test").WithTcpServer("127.0.0.1", Port).Build());
+                using (var device = Subscribe("sub_G0002", "10/+/G0002"))
+                {
+                    foreach (var topic in new[] { "10/10/G0001", "10/10/G0002/x", "10/G0002", "10/10/G0002" })
+                        await client.PublishAsync(new MqttApplicationMessageBuilder().WithTopic(topic).WithPayload(new byte[] { 1 }).Build());
+                    Assert.Equal("10/10/G0002", ReadPublishTopic(device));
+                }
+            }
+            finally
+            {
+                await client.DisconnectAsync();
+                await broker.StopAsync();
+            }
+        }
+    }
+}
