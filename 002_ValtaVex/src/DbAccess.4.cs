@@ -648,7 +648,7 @@ namespace ValtaVex
 
         public override long getNewOpenKeyId(string serial, long lastId, RecordType type = RecordType.CardNo)
         {
-            return getColumn<long>("select top 1 cardno from mqtt_record where strcomp(serial,'" + escapeSql(serial) + "',0)=0 and doorno=" + (int)type + " and id>" + lastId + " order by id desc ");
+            return Util.HexToLong(getColumn<string>("select top 1 cardno from mqtt_record where strcomp(serial,'" + escapeSql(serial) + "',0)=0 and doorno=" + (int)type + " and id>" + lastId + " order by id desc "), true);
         }
 
         public override List<mqtt_record> queryRecords(string serial, int lastId, int count = 20)

@@ -643,7 +643,7 @@ namespace ValtaVex
         {
             times = 0;
             minutes = 0;
-            using (OleDbCommand cmd = new OleDbCommand("select rest_times,rest_time1_start,rest_time1_end,rest_time2_start,rest_time2_end,rest_time3_start,rest_time3_end from t_att_order where f_id=" + orderId, conn))
+            using (OleDbCommand cmd = new OleDbCommand("select rest_times,rest_time1_start,rest_time1_end,rest_time2_start,rest_time2_end,rest_time3_start,rest_time3_end from t_att_order where [id]=" + orderId, conn))
             {
                 OleDbDataReader rs = cmd.ExecuteReader();
                 if (rs.Read())
@@ -664,7 +664,7 @@ namespace ValtaVex
                     rs.Close();
                     // Only leaves that lie strictly inside the window are counted. A leave
                     // starting or ending exactly on a window bound is left out.
-                    cmd.CommandText = "SELECT id,start_time,end_time from t_att_ask_leave where user_id=" + userId + " and " + time_start + "<time_start and " + time_end + ">time_end;";
+                    cmd.CommandText = "SELECT id,time_start,time_end from t_att_ask_leave where user_id=" + userId + " and " + time_start + "<time_start and " + time_end + ">time_end;";
                     rs = cmd.ExecuteReader();
                     while (rs.Read())
                     {

@@ -85,7 +85,7 @@ namespace ValtaVex
                             cmd.Parameters.Add("@consumername", MySqlDbType.VarChar, 50).Value = consumer.consumer_name;
                             cmd.Parameters.Add("@consumerno", MySqlDbType.VarChar, 20).Value = consumer.consumer_no;
                             cmd.Parameters.Add("@cardno", MySqlDbType.Double).Value = (Int64)consumer.card_no;
-                            cmd.Parameters.Add("@groupid", MySqlDbType.Int32).Value = consumer.group_id;
+                            cmd.Parameters.Add("@groupid", MySqlDbType.Int32).Value = topGroupId;
                             cmd.Parameters.Add("@beginymd", MySqlDbType.DateTime).Value = consumer.begin_date;
                             cmd.Parameters.Add("@endymd", MySqlDbType.DateTime).Value = consumer.end_date; 
                             cmd.Parameters.Add("@addindex", MySqlDbType.Int32).Value = 0;

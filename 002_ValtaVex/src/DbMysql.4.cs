@@ -18,7 +18,7 @@ namespace ValtaVex
         public override List<PeriodAdd> getPeriodsAdd(ref long maxIndex, int pageSize)
         {
             List<PeriodAdd> items = new List<PeriodAdd>();
-            using (MySqlCommand cmd = new MySqlCommand("select * from t_period where addIndex>" + maxIndex + " order by addIndex limit " + pageSize, conn))
+            using (MySqlCommand cmd = new MySqlCommand("select * from t_period where periodNo>0 and addIndex>" + maxIndex + " order by addIndex limit " + pageSize, conn))
             {
                 using (MySqlDataReader r = cmd.ExecuteReader())
                 {

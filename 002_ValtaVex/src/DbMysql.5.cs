@@ -357,7 +357,7 @@ namespace ValtaVex
         /// </summary>
         public override long getNewOpenKeyId(string serial, long lastId,RecordType type = RecordType.CardNo)
         {
-          return getColumn<long>("select cardno from mqtt_record where serial=BINARY'" + escapeSql(serial) + "' and doorno=" + (int)type + " and id>" + lastId + " order by id desc limit 1");
+          return Util.HexToLong(getColumn<string>("select cardno from mqtt_record where serial=BINARY'" + escapeSql(serial) + "' and doorno=" + (int)type + " and id>" + lastId + " order by id desc limit 1"), true);
         }
 
         /// <summary>

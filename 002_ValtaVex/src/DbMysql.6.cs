@@ -484,5 +484,475 @@ where `id`=" + id;
                 };
             });
         }
+
+        /// <summary>
+        /// 获取指定时间段
+        /// </summary>
+        public override Period getPeriod(int id)
+        {
+            return getRecord("select * from t_period where `id`=" + id, rs =>
+            {
+                return new Period
+                {
+                    id = int.Parse(rs["id"].ToString()),
+                    name = rs["periodName"].ToString(),
+                    periodNo = int.Parse(rs["periodNo"].ToString()),
+                    nextPeriodNo = int.Parse(rs["nextPeriodNo"].ToString()),
+                    dateStart = DateTime.Parse(rs["dateStart"].ToString()),
+                    dateEnd = DateTime.Parse(rs["dateEnd"].ToString()),
+                    time1Start = rs["time1Start"].ToString(),
+                    time1End = rs["time1End"].ToString(),
+                    time2Start = rs["time2Start"].ToString(),
+                    time2End = rs["time2End"].ToString(),
+                    time3Start = rs["time3Start"].ToString(),
+                    time3End = rs["time3End"].ToString(),
+                    weekDays = rs["weekDays"].ToString(),
+                    monthTimes = int.Parse(rs["monthTimes"].ToString()),
+                    dayTimes = int.Parse(rs["dayTimes"].ToString()),
+                    time1Times = int.Parse(rs["time1Times"].ToString()),
+                    time2Times = int.Parse(rs["time2Times"].ToString()),
+                    time3Times = int.Parse(rs["time3Times"].ToString()),
+                };
+            });
+        }
+
+        /// <summary>
+        /// 新增时间段. The new row takes the next addIndex from the periodNo 0 counter row, the
+        /// counter row is set to it and the period number is marked used in t_period_nos.
+        /// </summary>
+        public override bool addPeriod(Period period)
+        {
+            int addIndex = getColumn<int>("select addIndex from t_period where periodNo=0") + 1;
+            using (MySqlCommand cmd = new MySqlCommand("insert into t_period(periodName,periodNo,nextPeriodNo,dateStart,dateEnd,time1Start,time1End,time2Start,time2End,time3Start,time3End,weekDays,monthTimes,dayTimes,time1Times,time2Times,time3Times,addIndex) values(@name,@periodNo,@nextPeriodNo,@dateStart,@dateEnd,@time1Start,@time1End,@time2Start,@time2End,@time3Start,@time3End,@weekDays,@monthTimes,@dayTimes,@time1Times,@time2Times,@time3Times,@addIndex)", conn))
+            {
+                addPeriodParams(cmd, period, addIndex);
+                cmd.ExecuteNonQuery();
+                cmd.Parameters.Clear();
+                exec(cmd, "update t_period set addIndex=" + addIndex + " where periodNo=0");
+                exec(cmd, "update t_period_nos set used=1 where periodNo=" + period.periodNo);
+                return true;
+            }
+        }
+
+        /// <summary>
+        /// 修改时间段. Both counters move: t_period's stamps the changed row, t_period_del's stamps
+        /// the period number, which gets one t_period_del row inserted the first time and updated
+        /// after that.
+        /// </summary>
+        public override bool updatePeriod(int id, Period period)
+        {
+            int addIndex = getColumn<int>("select addIndex from t_period where periodNo=0") + 1;
+            int addIndex2 = getColumn<int>("select addIndex from t_period_del where periodNo=0") + 1;
+            using (MySqlCommand cmd = new MySqlCommand("update t_period set periodName=@name,periodNo=@periodNo,nextPeriodNo=@nextPeriodNo,dateStart=@dateStart,dateEnd=@dateEnd,time1Start=@time1Start,time1End=@time1End,time2Start=@time2Start,time2End=@time2End,time3Start=@time3Start,time3End=@time3End,weekDays=@weekDays,monthTimes=@monthTimes,dayTimes=@dayTimes,time1Times=@time1Times,time2Times=@time2Times,time3Times=@time3Times,addIndex=@addIndex where `id`=" + id, conn))
+            {
+                addPeriodParams(cmd, period, addIndex);
+                cmd.ExecuteNonQuery();
+                cmd.Parameters.Clear();
+                exec(cmd, "update t_period set addIndex=" + addIndex + " where periodNo=0");
+                exec(cmd, "update t_period_del set addIndex=" + addIndex2 + " where periodNo=0");
+                if (getColumn<int>(cmd, "select count(*) from t_period_del where periodNo=" + period.periodNo) == 0)
+                    exec(cmd, "insert into t_period_del(periodNo,addIndex) values(" + period.periodNo + "," + addIndex2 + ")");
+                else
+                    exec(cmd, "update t_period_del set addIndex=" + addIndex2 + " where periodNo=" + period.periodNo);
+                return true;
+            }
+        }
+
+        private static void addPeriodParams(MySqlCommand cmd, Period period, int addIndex)
+        {
+            // Dates are stored as yyyy-MM-dd text and times as HH:mm text.
+            cmd.Parameters.Add("@name", MySqlDbType.VarChar, 50).Value = period.name;
+            cmd.Parameters.Add("@periodNo", MySqlDbType.Int32).Value = period.periodNo;
+            cmd.Parameters.Add("@nextPeriodNo", MySqlDbType.Int32).Value = period.nextPeriodNo;
+            cmd.Parameters.Add("@dateStart", MySqlDbType.VarChar, 10).Value = period.dateStart.ToString("yyyy-MM-dd");
+            cmd.Parameters.Add("@dateEnd", MySqlDbType.VarChar, 10).Value = period.dateEnd.ToString("yyyy-MM-dd");
+            cmd.Parameters.Add("@time1Start", MySqlDbType.VarChar, 5).Value = period.time1Start;
+            cmd.Parameters.Add("@time1End", MySqlDbType.VarChar, 5).Value = period.time1End;
+            cmd.Parameters.Add("@time2Start", MySqlDbType.VarChar, 5).Value = period.time2Start;
+            cmd.Parameters.Add("@time2End", MySqlDbType.VarChar, 5).Value = period.time2End;
+            cmd.Parameters.Add("@time3Start", MySqlDbType.VarChar, 5).Value = period.time3Start;
+            cmd.Parameters.Add("@time3End", MySqlDbType.VarChar, 5).Value = period.time3End;
+            cmd.Parameters.Add("@weekDays", MySqlDbType.VarChar, 15).Value = period.weekDays;
+            cmd.Parameters.Add("@monthTimes", MySqlDbType.Int32).Value = period.monthTimes;
+            cmd.Parameters.Add("@dayTimes", MySqlDbType.Int32).Value = period.dayTimes;
+            cmd.Parameters.Add("@time1Times", MySqlDbType.Int32).Value = period.time1Times;
+            cmd.Parameters.Add("@time2Times", MySqlDbType.Int32).Value = period.time2Times;
+            cmd.Parameters.Add("@time3Times", MySqlDbType.Int32).Value = period.time3Times;
+            cmd.Parameters.Add("@addIndex", MySqlDbType.Int32).Value = addIndex;
+        }
+
+        /// <summary>
+        /// 删除指定时间段. Periods that pointed at the deleted one now point at its successor, its
+        /// number is freed, and the deletion is stamped in t_period_del with the next counter value.
+        /// </summary>
+        public override void deletePeriod(int id)
+        {
+            using (MySqlCommand cmd = new MySqlCommand())
+            {
+                cmd.Connection = conn;
+                DataRow row = getRow(cmd, "select * from t_period where `id`=" + id);
+                if (row == null) return;
+                int nextPeriodNo = int.Parse(row["nextPeriodNo"].ToString());
+                int periodNo = int.Parse(row["periodNo"].ToString());
+
+                exec(cmd, "delete from t_period where `id`=" + id);
+                exec(cmd, "update t_period set nextPeriodNo=" + nextPeriodNo + " where nextPeriodNo=" + periodNo);
+                exec(cmd, "update t_period_nos set used=0 where periodNo=" + periodNo);
+
+                int addIndex = getColumn<int>(cmd, "select addIndex from t_period_del where periodNo=0") + 1;
+                exec(cmd, "update t_period_del set addIndex=" + addIndex + " where periodNo=0");
+                if (getColumn<int>(cmd, "select count(*) from t_period_del where periodNo=" + periodNo) == 0)
+                    exec(cmd, "insert into t_period_del(periodNo,addIndex) values(" + periodNo + "," + addIndex + ")");
+                else
+                    exec(cmd, "update t_period_del set addIndex=" + addIndex + " where periodNo=" + periodNo);
+            }
+        }
+
+        /// <summary>
+        /// 获取空闲的时间段编号, the lowest free one.
+        /// </summary>
+        public override int getUnUsedPeriodNo()
+        {
+            return getColumn<int>("select periodNo from t_period_nos where used=0 order by periodNo limit 1");
+        }
+
+        public override List<int> getUnUsedPeriodNos()
+        {
+            return getRecords("select periodNo from t_period_nos where used=0 order by periodNo", rs => int.Parse(rs[0].ToString()));
+        }
+
+        /// <summary>
+        /// 查询身份证登记. idcardNo and address are stored encrypted by Util.Ept4Database.
+        /// </summary>
+        public override List<IDCard> getIDCards()
+        {
+            return getRecords("select * from t_idcard", rs =>
+            {
+                return new IDCard
+                {
+                    id = int.Parse(rs["id"].ToString()),
+                    consumerId = long.Parse(rs["consumerId"].ToString()),
+                    name = rs["name"].ToString(),
+                    sex = int.Parse(rs["sex"].ToString()),
+                    nation = int.Parse(rs["nation"].ToString()),
+                    birthday = DateTime.Parse(rs["birthday"].ToString()),
+                    idcardNo = Util.Dpt4Database(rs["idcardNo"].ToString()),
+                    idcardUID = rs["idcardUID"].ToString(),
+                    address = Util.Dpt4Database(rs["address"].ToString()),
+                    issueOffice = rs["issueOffice"].ToString(),
+                    expiresStart = DateTime.Parse(rs["expiresStart"].ToString()),
+                    expiresEnd = DateTime.Parse(rs["expiresEnd"].ToString()),
+                    photo = rs["photo"].ToString(),
+                    idType = int.Parse(rs["idType"].ToString()),
+                    addTime = Util.UtcSecondsToDateTime(long.Parse(rs["addTime"].ToString()))
+                };
+            });
+        }
+
+        /// <summary>
+        /// 新增身份证登记. Returns false, writing nothing, when the same ID number is stored already.
+        /// </summary>
+        public override bool addIDCard(IDCard idcard)
+        {
+            string address = Util.Ept4Database(idcard.address);
+            string idcardNo = Util.Ept4Database(idcard.idcardNo);
+            using (MySqlCommand cmd = new MySqlCommand("select count(*) from t_idcard where idcardNo=@idcardNo", conn))
+            {
+                cmd.Parameters.Add("@idcardNo", MySqlDbType.VarChar, 100).Value = idcardNo;
+                if (int.Parse(cmd.ExecuteScalar().ToString()) != 0)
+                    return false;
+                cmd.CommandText = "insert into t_idcard(consumerId,name,sex,nation,birthday,address,idcardNo,idcardUID,issueOffice,expiresStart,expiresEnd,idType,photo,addTime) values(@consumerId,@name,@sex,@nation,@birthday,@address,@idcardNo,@idcardUID,@issueOffice,@expiresStart,@expiresEnd,@idType,@photo,@addTime)";
+                cmd.Parameters.Add("@consumerId", MySqlDbType.Int32).Value = idcard.consumerId;
+                cmd.Parameters.Add("@name", MySqlDbType.VarChar, 50).Value = idcard.name;
+                cmd.Parameters.Add("@sex", MySqlDbType.Int32).Value = idcard.sex;
+                cmd.Parameters.Add("@nation", MySqlDbType.Int32).Value = idcard.nation;
+                cmd.Parameters.Add("@birthday", MySqlDbType.VarChar, 10).Value = idcard.birthday.ToString("yyyy-MM-dd");
+                cmd.Parameters.Add("@address", MySqlDbType.VarChar, 255).Value = address;
+                cmd.Parameters.Add("@idcardUID", MySqlDbType.VarChar, 20).Value = idcard.idcardUID;
+                cmd.Parameters.Add("@issueOffice", MySqlDbType.VarChar, 50).Value = idcard.issueOffice;
+                cmd.Parameters.Add("@expiresStart", MySqlDbType.VarChar, 10).Value = idcard.expiresStart.ToString("yyyy-MM-dd");
+                cmd.Parameters.Add("@expiresEnd", MySqlDbType.VarChar, 10).Value = idcard.expiresEnd.ToString("yyyy-MM-dd");
+                cmd.Parameters.Add("@idType", MySqlDbType.Int32).Value = idcard.idType;
+                cmd.Parameters.Add("@photo", MySqlDbType.VarChar, 100).Value = idcard.photo;
+                cmd.Parameters.Add("@addTime", MySqlDbType.Int32).Value = Util.GetUTCSeconds();
+                cmd.ExecuteNonQuery();
+                return true;
+            }
+        }
+
+        /// <summary>
+        /// Runs sql with its {0} filled by parameters bound from the comma-separated idlist through
+        /// addInParams; an empty list matches no row.
+        /// </summary>
+        private List<T> getRecordsIn<T>(string sql, string idlist, Func<MySqlDataReader, T> funNewRecord)
+        {
+            List<T> list = new List<T>();
+            using (MySqlCommand cmd = new MySqlCommand())
+            {
+                cmd.Connection = conn;
+                cmd.CommandText = string.Format(sql, addInParams(cmd, idlist ?? ""));
+                using (MySqlDataReader rs = cmd.ExecuteReader())
+                {
+                    while (rs.Read())
+                        list.Add(funNewRecord(rs));
+                }
+            }
+            return list;
+        }
+
+        /// <summary>
+        /// Joins the names with commas, keeping only the part after the last backslash of each, so
+        /// "A\B\C" gives "C". An empty list gives an empty string.
+        /// </summary>
+        private string getNames(string sql, string idlist)
+        {
+            if (string.IsNullOrEmpty(idlist)) return "";
+            return string.Join(",", getRecordsIn(sql, idlist, rs =>
+            {
+                string name = rs[0].ToString();
+                return name.Substring(name.LastIndexOf('\\') + 1);
+            }));
+        }
+
+        public override string getGroupNames(string idlist)
+        {
+            return getNames("select f_GroupName from t_group where `id` in({0})", idlist);
+        }
+
+        public override string getConsumerNames(string idlist)
+        {
+            return getNames("select f_ConsumerName from t_consumer where `id` in({0})", idlist);
+        }
+
+        public override string getHolidayNames(string idlist)
+        {
+            return getNames("select name from t_att_rest_day where `id` in({0})", idlist);
+        }
+
+        public override List<Group> getGroups(string idlist)
+        {
+            return getRecordsIn("select * from t_group where `id` in({0})", idlist, rs =>
+            {
+                return new Group
+                {
+                    id = long.Parse(rs["id"].ToString()),
+                    group_id = long.Parse(rs["f_GroupID"].ToString()),
+                    group_no = rs["f_GroupNO"].ToString(),
+                    group_name = rs["f_GroupName"].ToString()
+                };
+            });
+        }
+
+        public override List<Consumer> getConsumers(string idlist)
+        {
+            return getRecordsIn("select a.*,b.f_GroupName from t_consumer as a,t_group as b where b.id=a.f_GroupID and a.`id` in({0})", idlist, newConsumer);
+        }
+
+        /// <summary>
+        /// 获取部门人员: the people of the listed groups (t_group ids).
+        /// </summary>
+        public override List<Consumer> getConsumersByGroup(string idlist)
+        {
+            return getRecordsIn("select a.*,b.f_GroupName from t_consumer as a,t_group as b where b.id=a.f_GroupID and b.`id` in({0})", idlist, newConsumer);
+        }
+
+        private static Consumer newConsumer(MySqlDataReader rs)
+        {
+            return new Consumer
+            {
+                id = long.Parse(rs["id"].ToString()),
+                consumer_id = int.Parse(rs["f_ConsumerID"].ToString()),
+                consumer_no = rs["f_ConsumerNO"].ToString(),
+                consumer_name = rs["f_ConsumerName"].ToString(),
+                card_no = (long)double.Parse(rs["f_CardNO"].ToString()),
+                group_id = int.Parse(rs["f_GroupID"].ToString()),
+                group_name = rs["f_GroupName"].ToString(),
+                begin_date = DateTime.Parse(rs["f_BeginYMD"].ToString()).ToString("yyyy-MM-dd"),
+                end_date = DateTime.Parse(rs["f_EndYMD"].ToString()).ToString("yyyy-MM-dd"),
+                face_pic = rs["f_FacePic"].ToString(),
+                periodNo = int.Parse(rs["periodNo"].ToString())
+            };
+        }
+
+        public override List<AttHoliday> getHolidays(string idlist)
+        {
+            return getRecordsIn("select * from t_att_rest_day where `id` in({0})", idlist, rs =>
+            {
+                return new AttHoliday
+                {
+                    id = int.Parse(rs["id"].ToString()),
+                    name = rs["name"].ToString(),
+                    date_start = Util.UtcSecondsToDateTime(int.Parse(rs["date_start"].ToString())),
+                    date_end = Util.UtcSecondsToDateTime(int.Parse(rs["date_end"].ToString()))
+                };
+            });
+        }
+
+        /// <summary>
+        /// Adds the person filters of the result queries. They are joined with OR, so a row matches
+        /// when any given one holds; with none given every person is kept.
+        /// </summary>
+        private static string addPersonFilter(MySqlCommand cmd, string no, string name, long cardNo, long groupId)
+        {
+            if (string.IsNullOrEmpty(no) && string.IsNullOrEmpty(name) && cardNo <= 0 && groupId <= 0) return "";
+            string sql = " and (1=0";
+            if (!string.IsNullOrEmpty(no)) { sql += " or b.f_ConsumerNo=@no"; cmd.Parameters.AddWithValue("@no", no); }
+            if (!string.IsNullOrEmpty(name)) { sql += " or b.f_ConsumerName like @name"; cmd.Parameters.AddWithValue("@name", "%" + name + "%"); }
+            if (cardNo > 0) { sql += " or b.f_CardNo=@cardNo"; cmd.Parameters.AddWithValue("@cardNo", cardNo); }
+            if (groupId > 0) { sql += " or b.f_GroupId=@groupId"; cmd.Parameters.AddWithValue("@groupId", groupId); }
+            return sql + ")";
+        }
+
+        /// <summary>
+        /// 根据条件获取人员考勤日统计, both ends of the date range included, ordered by date and user.
+        /// </summary>
+        public override List<AttResultDay> getAttDayResults(string no, string name, long cardNo, long groupId, DateTime dateStart, DateTime dateEnd)
+        {
+            List<AttResultDay> list = new List<AttResultDay>();
+            using (MySqlCommand cmd = new MySqlCommand())
+            {
+                cmd.Connection = conn;
+                cmd.Parameters.AddWithValue("@dateStart", dateStart.ToString("yyyy-MM-dd"));
+                cmd.Parameters.AddWithValue("@dateEnd", dateEnd.ToString("yyyy-MM-dd"));
+                cmd.CommandText = "select a.*,b.f_ConsumerNo,b.f_ConsumerName,b.f_CardNo from t_att_result_day as a,t_consumer as b where b.id=a.user_id and a.`date`>=@dateStart and a.`date`<=@dateEnd"
+                    + addPersonFilter(cmd, no, name, cardNo, groupId) + " order by a.`date`,a.user_id";
+                using (MySqlDataReader rs = cmd.ExecuteReader())
+                {
+                    while (rs.Read())
+                    {
+                        list.Add(new AttResultDay
+                        {
+                            id = int.Parse(rs["id"].ToString()),
+                            user_id = int.Parse(rs["user_id"].ToString()),
+                            user_name = rs["f_ConsumerName"].ToString(),
+                            user_no = rs["f_ConsumerNo"].ToString(),
+                            type = int.Parse(rs["type"].ToString()),
+                            times = Util.ObjectToInt(rs["times"]),
+                            times_real = Util.ObjectToInt(rs["times_real"]),
+                            time1_start = rs["time1_start"].ToString(),
+                            time1_start_completion = Util.ObjectToFloat(rs["time1_start_completion"]),
+                            time1_end = rs["time1_end"].ToString(),
+                            time1_end_completion = Util.ObjectToFloat(rs["time1_end_completion"]),
+                            time1_late = Util.ObjectToInt(rs["time1_late"]),
+                            time1_leave = Util.ObjectToInt(rs["time1_leave"]),
+                            time2_start = rs["time2_start"].ToString(),
+                            time2_start_completion = Util.ObjectToFloat(rs["time2_start_completion"]),
+                            time2_end = rs["time2_end"].ToString(),
+                            time2_end_completion = Util.ObjectToFloat(rs["time2_end_completion"]),
+                            time2_late = Util.ObjectToInt(rs["time2_late"]),
+                            time2_leave = Util.ObjectToInt(rs["time2_leave"]),
+                            time3_start = rs["time3_start"].ToString(),
+                            time3_start_completion = Util.ObjectToFloat(rs["time3_start_completion"]),
+                            time3_end = rs["time3_end"].ToString(),
+                            time3_end_completion = Util.ObjectToFloat(rs["time3_end_completion"]),
+                            time3_late = Util.ObjectToInt(rs["time3_late"]),
+                            time3_leave = Util.ObjectToInt(rs["time3_leave"]),
+                            ask_leave = Util.ObjectToInt(rs["ask_leave"]),
+                            ask_leave_times = Util.ObjectToInt(rs["ask_leave_times"]),
+                            date = DateTime.Parse(rs["date"].ToString()),
+                            completion = Util.ObjectToFloat(rs["completion"]),
+                            late = Util.ObjectToInt(rs["late"]),
+                            leave = Util.ObjectToInt(rs["leave"]),
+                            overtime = Util.ObjectToInt(rs["overtime"]),
+                            overtime_start = rs["overtime_start"].ToString(),
+                            overtime_end = rs["overtime_end"].ToString()
+                        });
+                    }
+                }
+            }
+            return list;
+        }
+
+        /// <summary>
+        /// 根据条件获取人员考勤月统计 for the yyyy-MM month, with the same person filters as the day
+        /// results.
+        /// </summary>
+        public override List<AttResultMonth> getAttMonthResults(string no, string name, long cardNo, long groupId, DateTime month)
+        {
+            List<AttResultMonth> list = new List<AttResultMonth>();
+            using (MySqlCommand cmd = new MySqlCommand())
+            {
+                cmd.Connection = conn;
+                cmd.Parameters.AddWithValue("@month", month.ToString("yyyy-MM"));
+                cmd.CommandText = "select a.*,b.f_ConsumerNo,b.f_ConsumerName,b.f_CardNo from t_att_result_month as a,t_consumer as b where b.id=a.user_id and a.`month`=@month"
+                    + addPersonFilter(cmd, no, name, cardNo, groupId);
+                using (MySqlDataReader rs = cmd.ExecuteReader())
+                {
+                    while (rs.Read())
+                    {
+                        list.Add(new AttResultMonth
+                        {
+                            id = int.Parse(rs["id"].ToString()),
+                            user_id = int.Parse(rs["user_id"].ToString()),
+                            user_name = rs["f_ConsumerName"].ToString(),
+                            user_no = rs["f_ConsumerNo"].ToString(),
+                            work_days = Util.ObjectToInt(rs["work_days"]),
+                            work_days_real = Util.ObjectToInt(rs["work_days_real"]),
+                            card_times = Util.ObjectToInt(rs["card_times"]),
+                            lost_card_times = Util.ObjectToInt(rs["lost_card_times"]),
+                            ask_leave = Util.ObjectToInt(rs["ask_leave"]),
+                            completion = Util.ObjectToFloat(rs["completion"]),
+                            late_times = Util.ObjectToInt(rs["late_times"]),
+                            leave_times = Util.ObjectToInt(rs["leave_times"]),
+                            trip = Util.ObjectToInt(rs["trip"]),
+                            overtime = Util.ObjectToInt(rs["overtime"])
+                        });
+                    }
+                }
+            }
+            return list;
+        }
+
+        /// <summary>
+        /// Counts the user's leave requests lying strictly inside [time_start, time_end] (UTC
+        /// seconds) and sums their minutes less the order's rest breaks. A leave over several days
+        /// counts, on each day, the clock span from time_start's to time_end's time of day. An
+        /// unknown order leaves both at 0.
+        /// </summary>
+        public override void att_cal_ask_leave(long userId, int orderId, int time_start, int time_end, out int times, out int minutes)
+        {
+            times = 0;
+            minutes = 0;
+            DataRow order = getRow("select rest_times,rest_time1_start,rest_time1_end,rest_time2_start,rest_time2_end,rest_time3_start,rest_time3_end from t_att_order where `id`=" + orderId);
+            if (order == null) return;
+            int rest_times = int.Parse(order[0].ToString());
+            string rest_time1_start = order[1].ToString();
+            string rest_time1_end = order[2].ToString();
+            string rest_time2_start = order[3].ToString();
+            string rest_time2_end = order[4].ToString();
+            string rest_time3_start = order[5].ToString();
+            string rest_time3_end = order[6].ToString();
+            string start = Util.UtcSecondsToDateTime(time_start).ToString("HH:mm");
+            string end = Util.UtcSecondsToDateTime(time_end).ToString("HH:mm");
+
+            DataTable leaves = getRows("select id,time_start,time_end from t_att_ask_leave where user_id=" + userId + " and " + time_start + "<time_start and " + time_end + ">time_end");
+            foreach (DataRow rs in leaves.Rows)
+            {
+                times++;
+                int leave_start = int.Parse(rs[1].ToString());
+                int leave_end = int.Parse(rs[2].ToString());
+                string start_ymd = Util.UtcSecondsToDateTime(leave_start).ToString("yyyy-MM-dd");
+                string end_ymd = Util.UtcSecondsToDateTime(leave_end).ToString("yyyy-MM-dd");
+                int days = (leave_end - leave_start) / 86400;
+                int res = String.Compare(start_ymd, end_ymd);
+                if (res == 0)
+                {
+                    minutes += Funs.CalMinutesInt(leave_start, leave_end, rest_times, rest_time1_start, rest_time1_end, rest_time2_start, rest_time2_end, rest_time3_start, rest_time3_end);
+                }
+                else if (res < 0)
+                {
+                    // First day up to the end clock time, whole middle days, last day from the
+                    // start clock time.
+                    minutes += Funs.CalMinutesInt(leave_start, (int)Util.GetUTCSeconds(DateTime.Parse(start_ymd + " " + end)), rest_times, rest_time1_start, rest_time1_end, rest_time2_start, rest_time2_end, rest_time3_start, rest_time3_end);
+                    for (int i = 1; i < days; i++)
+                    {
+                        start_ymd = DateTime.Parse(start_ymd).AddDays(1).ToString("yyyy-MM-dd");
+                        minutes += Funs.CalMinutesInt((int)Util.GetUTCSeconds(DateTime.Parse(start_ymd + " " + start)), (int)Util.GetUTCSeconds(DateTime.Parse(start_ymd + " " + end)), rest_times, rest_time1_start, rest_time1_end, rest_time2_start, rest_time2_end, rest_time3_start, rest_time3_end);
+                    }
+                    start_ymd = DateTime.Parse(start_ymd).AddDays(1).ToString("yyyy-MM-dd");
+                    minutes += Funs.CalMinutesInt((int)Util.GetUTCSeconds(DateTime.Parse(start_ymd + " " + start)), leave_end, rest_times, rest_time1_start, rest_time1_end, rest_time2_start, rest_time2_end, rest_time3_start, rest_time3_end);
+                }
+            }
+        }
     }
 }

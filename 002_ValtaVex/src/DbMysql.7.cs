@@ -533,7 +533,7 @@ namespace ValtaVex
                 exec(cmd, "INSERT INTO t_att_result_day(user_id,`date`,order_id,type,times,times_real,"
                     + "time1_start,time1_end,time1_late,time1_leave,time1_start_completion,time1_end_completion,time1_start_approval_id,time1_end_approval_id,"
                     + "time2_start,time2_end,time2_late,time2_leave,time2_start_completion,time2_end_completion,time2_start_approval_id,time2_end_approval_id,"
-                    + "late,leave,completion,overtime,overtime_start,overtime_end,makeup,ask_leave,ask_leave_times,leave_in_lieu)"
+                    + "late,`leave`,completion,overtime,overtime_start,overtime_end,makeup,ask_leave,ask_leave_times,leave_in_lieu)"
                      + " VALUES(" + userId + ", @date, " + order.id + ", " + type + ", 2, " + times + ", "
                      + "@time1, @time2, " + early_leave1 + ", " + early_leave2 + ", " + comp1_d + ", " + comp2_d + ", " + id1 + ", " + id2
                      + ", @time3, @time4, " + early_leave3 + ", " + early_leave4 + ", " + comp3_d + ", " + comp_full2 + ", " + id3 + ", " + id4 + ","

@@ -97,6 +97,7 @@ namespace ValtaVex
         {
             // Only the first column of the first row is read. A DB null, no row, or a T other than
             // int, long or string gives default(T).
+            cmd.CommandText = query;
             using (reader dr = (reader)cmd.ExecuteReader())
                 if (dr.Read())
                 {

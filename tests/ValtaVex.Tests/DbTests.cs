@@ -1,0 +1,213 @@
+using System;
+using System.Configuration;
+using System.Linq;
+using MySql.Data.MySqlClient;
+using Xunit;
+
+namespace ValtaVex.Tests
+{
+    /// <summary>
+    /// Runs DbMysql against the MariaDB database of App.config's db_string, loaded from db/schema.sql.
+    /// Each test removes the rows it adds and puts back the period counters it moves.
+    /// </summary>
+    public class DbTests
+    {
+        static readonly string connString = ConfigurationManager.AppSettings["db_string"];
+
+        static IDb OpenDb()
+        {
+            IDb db = new DbMysql(connString);
+            Assert.True(db.Open());
+            return db;
+        }
+
+        static object Scalar(string sql)
+        {
+            using (var conn = new MySqlConnection(connString))
+            {
+                conn.Open();
+                using (var cmd = new MySqlCommand(sql, conn))
+                    return cmd.ExecuteScalar();
+            }
+        }
+
+        static Period NewPeriod(int periodNo, string name)
+        {
+            return new Period
+            {
+                name = name, periodNo = periodNo, nextPeriodNo = 0,
+                dateStart = new DateTime(2026, 1, 1), dateEnd = new DateTime(2026, 12, 31),
+                time1Start = "08:00", time1End = "12:00", time2Start = "13:00", time2End = "18:00", time3Start = "00:00", time3End = "00:00",
+                weekDays = "1111100", monthTimes = 0, dayTimes = 2, time1Times = 1, time2Times = 1, time3Times = 0
+            };
+        }
+
+        /// <summary>
+        /// Adds a period, hands it to body, then deletes it and restores both period counters.
+        /// </summary>
+        static void WithPeriod(IDb db, Action<Period, int> body)
+        {
+            object add = Scalar("select addIndex from t_period where periodNo=0");
+            object del = Scalar("select addIndex from t_period_del where periodNo=0");
+            int periodNo = db.getUnUsedPeriodNo();
+            Assert.True(db.addPeriod(NewPeriod(periodNo, "dbtest period")));
+            Period added = db.getPeriods().Single(p => p.periodNo == periodNo);
+            try
+            {
+                body(added, int.Parse(add.ToString()));
+            }
+            finally
+            {
+                db.deletePeriod(added.id);
+                Scalar("delete from t_period_del where periodNo=" + periodNo);
+                Scalar("update t_period set addIndex=" + add + " where periodNo=0");
+                Scalar("update t_period_del set addIndex=" + del + " where periodNo=0");
+            }
+        }
+
+        [Fact]
+        public void DeviceKeysNamesAndRecordsAsTheApiUsesThem()
+        {
+            const string serial = "TDB01";
+            using (IDb db = OpenDb())
+            {
+                int deviceId = db.addDevice("dbtest", serial, "123456", 1, "AABBCCDDEEFF", "", 0, "127.0.0.1");
+                try
+                {
+                    Assert.True(deviceId > 0);
+                    Assert.True(db.isExistsDevice(serial, true));
+                    Assert.False(db.isExistsDevice("tdb01", true));
+                    Assert.Equal("dbtest", db.getDevice(serial).name);
+
+                    Assert.True(db.addDeviceKey(serial, 0x1234, 0x1234, Constants.key_type, new DateTime(2030, 1, 1), 0));
+                    Assert.True(db.isExistsDeviceKey(serial, 0x1234, Constants.key_type, true));
+                    Assert.True(db.addDeviceKeyName(serial, 0x1234, MessageType.Text, "Zhang"));
+                    Assert.True(db.isExistsDeviceKeyName(serial, 0x1234, MessageType.Text));
+
+                    long maxIndex = 0;
+                    var adds = db.getMembersAdd(serial, ref maxIndex, 10);
+                    Assert.Equal(0x1234, adds.Single().id);
+                    Assert.Equal(1, maxIndex);
+                    long addIndex = 0, delIndex = 0;
+                    db.setFileDownIndex(serial, 1, 1, 0);
+                    db.getFileDownIndex(serial, 1, ref addIndex, ref delIndex);
+                    Assert.Equal(1, addIndex);
+
+                    db.addBrushRecord(deviceId, serial, "12345678", RecordType.CardNo, 1700000000, 1);
+                    var records = db.queryRecords(serial, 0, 20);
+                    Assert.Equal("12345678", records.Single().keyId);
+
+                    Assert.True(db.deleteDeviceKey(serial, 0x1234, Constants.key_type, true));
+                    Assert.Equal(0x1234, db.getMembersDeleteAll(serial, ref delIndex).Single().id);
+                    Assert.Equal(1, db.getMembersLostCount(serial, 1, 0));
+                    Assert.True(db.deleteDeviceKeyName(serial, 0x1234, MessageType.Text));
+                    db.deleteRecords(serial, (int)records[0].id);
+                    Assert.Empty(db.queryRecords(serial, 0, 20));
+                }
+                finally
+                {
+                    db.deleteDevice(serial);
+                }
+            }
+        }
+
+        [Fact]
+        public void PeriodsGroupsAndConsumersReturnWhatWasStored()
+        {
+            using (IDb db = OpenDb())
+            {
+                WithPeriod(db, (added, counter) =>
+                {
+                    Period p = db.getPeriod(added.id);
+                    Assert.Equal("dbtest period", p.name);
+                    Assert.Equal(new DateTime(2026, 12, 31), p.dateEnd);
+                    Assert.Equal("13:00", p.time2Start);
+                    Assert.Equal(2, p.dayTimes);
+                    Assert.DoesNotContain(added.periodNo, db.getUnUsedPeriodNos());
+                    Assert.True(db.updatePeriod(added.id, NewPeriod(added.periodNo, "dbtest renamed")));
+                    Assert.Equal("dbtest renamed", db.getPeriod(added.id).name);
+                });
+
+                int groupId = db.addGroup(new GroupAdd { group_name = "dbtest group", group_no = "G7" });
+                Assert.True(groupId > 0);
+                int consumerId = db.addConsumer(new ConsumerAdd
+                {
+                    consumer_no = "DBT-1", consumer_name = "dbtest person", card_no = 87654321, group_id = groupId,
+                    begin_date = "2026-01-01", end_date = "2026-12-31", periodNo = 3
+                });
+                try
+                {
+                    Assert.True(consumerId > 0);
+                    Assert.Equal("G7", db.getGroups(groupId.ToString()).Single().group_no);
+                    Assert.Equal("dbtest group", db.getGroupNames(groupId.ToString()));
+                    Assert.Equal("dbtest person", db.getConsumerNames(consumerId.ToString()));
+                    Consumer c = db.getConsumers(consumerId.ToString()).Single();
+                    Assert.Equal(87654321, c.card_no);
+                    Assert.Equal("2026-12-31", c.end_date);
+                    Assert.Equal(3, c.periodNo);
+                    Assert.Equal(consumerId, db.getConsumersByGroup(groupId.ToString()).Single().id);
+                }
+                finally
+                {
+                    db.deleteConsumer(consumerId);
+                    db.deleteGroup(groupId);
+                }
+            }
+        }
+
+        [Fact]
+        public void CopyDeviceKeysReadsTheTargetIdThroughGetColumn()
+        {
+            using (IDb db = OpenDb())
+            {
+                db.addDevice("dbtest from", "TDB02", "1", 2, "", "", 0, "127.0.0.1");
+                int toId = db.addDevice("dbtest to", "TDB03", "1", 3, "", "", 0, "127.0.0.1");
+                try
+                {
+                    Assert.True(db.addDeviceKey("TDB02", 0x55, 0x55, Constants.key_type, new DateTime(2030, 1, 1), 0));
+                    db.copyDeviceKeys("TDB02", "TDB03");
+                    Assert.True(db.isExistsDeviceKey("TDB03", 0x55, Constants.key_type, true));
+                    Assert.Equal(toId.ToString(), Scalar("select deviceId from mqtt_device_key where serial='TDB03'").ToString());
+                }
+                finally
+                {
+                    db.deleteDevice("TDB02");
+                    db.deleteDevice("TDB03");
+                }
+            }
+        }
+
+        [Fact]
+        public void NewOpenKeyIdReadsTheHexCardNumber()
+        {
+            using (IDb db = OpenDb())
+            {
+                int deviceId = db.addDevice("dbtest", "TDB04", "1", 4, "", "", 0, "127.0.0.1");
+                try
+                {
+                    db.addBrushRecord(deviceId, "TDB04", "00ABCDEF", RecordType.CardNo, 1700000000, 1);
+                    Assert.Equal(0xABCDEF, db.getNewOpenKeyId("TDB04", 0, RecordType.CardNo));
+                }
+                finally
+                {
+                    db.deleteDevice("TDB04");
+                }
+            }
+        }
+
+        [Fact]
+        public void PeriodsAddLeavesOutTheCounterRow()
+        {
+            using (IDb db = OpenDb())
+            {
+                WithPeriod(db, (added, counter) =>
+                {
+                    long maxIndex = counter;
+                    var list = db.getPeriodsAdd(ref maxIndex, 10);
+                    Assert.Equal(added.periodNo, list.Single().periodNo);
+                    Assert.Equal(counter + 1, maxIndex);
+                });
+            }
+        }
+    }
+}
