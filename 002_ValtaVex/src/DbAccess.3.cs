@@ -296,7 +296,7 @@ namespace ValtaVex
                         users.Add(new UserMemberAdd
                         {
                             id = Util.HexToLong(rs["keyId"].ToString()),
-                            expires = Util.ObjectToInt(rs["keyType"]) == 10 ? Util.ObjectToLong(rs["keyDate"]) : Util.GetUTCSecondsFromYmdHis(rs["keyDate"].ToString()),
+                            expires = Util.ObjectToInt(rs["keyType"]) == 10 || rs["keyDate"].ToString().Length != 14 ? Util.ObjectToLong(rs["keyDate"]) : Util.GetUTCSecondsFromYmdHis(rs["keyDate"].ToString()),
                             type = Util.ObjectToInt(rs["keyType"]),
                             floorNo = Util.ObjectToInt(rs["floorNo"]),
                             periodNo = Util.ObjectToInt(rs["periodNo"]),
@@ -351,7 +351,7 @@ namespace ValtaVex
                         users.Add(new UserMemberAdd
                         {
                             id = Util.HexToLong(rs["keyId"].ToString()),
-                            expires = Util.ObjectToInt(rs["keyType"]) == 10 ? Util.ObjectToLong(rs["keyDate"]) : Util.GetUTCSecondsFromYmdHis(rs["keyDate"].ToString()),
+                            expires = Util.ObjectToInt(rs["keyType"]) == 10 || rs["keyDate"].ToString().Length != 14 ? Util.ObjectToLong(rs["keyDate"]) : Util.GetUTCSecondsFromYmdHis(rs["keyDate"].ToString()),
                             type = Util.ObjectToInt(rs["keyType"]),
                             floorNo = Util.ObjectToInt(rs["floorNo"]),
                             periodNo = Util.ObjectToInt(rs["periodNo"]),

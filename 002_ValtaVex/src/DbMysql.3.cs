@@ -422,7 +422,7 @@ namespace ValtaVex
                         list.Add(new UserMemberAdd
                         {
                             id = Util.HexToLong(rs["keyId"].ToString(), false),
-                            expires = Util.ObjectToInt(rs["keyType"]) == 10 ? Util.ObjectToLong(rs["keyDate"]) : Util.GetUTCSecondsFromYmdHis(rs["keyDate"].ToString()),
+                            expires = Util.ObjectToInt(rs["keyType"]) == 10 || rs["keyDate"].ToString().Length != 14 ? Util.ObjectToLong(rs["keyDate"]) : Util.GetUTCSecondsFromYmdHis(rs["keyDate"].ToString()),
                             type = Util.ObjectToInt(rs["keyType"]),
                             floorNo = Util.ObjectToInt(rs["floorNo"]),
                             periodNo = Util.ObjectToInt(rs["periodNo"]),
@@ -469,7 +469,7 @@ namespace ValtaVex
                         list.Add(new UserMemberAdd
                         {
                             id = Util.HexToLong(rs["keyId"].ToString(), false),
-                            expires = Util.ObjectToInt(rs["keyType"]) == 10 ? Util.ObjectToLong(rs["keyDate"]) : Util.GetUTCSecondsFromYmdHis(rs["keyDate"].ToString()),
+                            expires = Util.ObjectToInt(rs["keyType"]) == 10 || rs["keyDate"].ToString().Length != 14 ? Util.ObjectToLong(rs["keyDate"]) : Util.GetUTCSecondsFromYmdHis(rs["keyDate"].ToString()),
                             type = Util.ObjectToInt(rs["keyType"]),
                             floorNo = Util.ObjectToInt(rs["floorNo"]),
                             periodNo = Util.ObjectToInt(rs["periodNo"]),
