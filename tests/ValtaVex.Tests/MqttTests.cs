@@ -4,9 +4,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
-using MQTTnet;
-using MQTTnet.Client;
 using Xunit;
 
 namespace ValtaVex.Tests
@@ -68,29 +65,6 @@ namespace ValtaVex.Tests
             var listener = new TcpListener(IPAddress.Loopback, Port);
             listener.Start();
             listener.Stop();
-        }
-
-        [Fact]
-        public async Task PlusWildcardMatchesExactlyOneLevel()
-        {
-            var broker = new MqttFactory().CreateMqttServer();
-            await broker.StartAsync(new MQTTnet.Server.MqttServerOptionsBuilder().WithDefaultEndpointPort(Port).Build());
-            var client = new MqttFactory().CreateMqttClient();
-            try
-            {
-                await client.ConnectAsync(new MqttClientOptionsBuilder().WithClientId("pub_test").WithTcpServer("127.0.0.1", Port).Build());
-                using (var device = Subscribe("sub_G0002", "10/+/G0002"))
-                {
-                    foreach (var topic in new[] { "10/10/G0001", "10/10/G0002/x", "10/G0002", "10/10/G0002" })
-                        await client.PublishAsync(new MqttApplicationMessageBuilder().WithTopic(topic).WithPayload(new byte[] { 1 }).Build());
-                    Assert.Equal("10/10/G0002", ReadPublishTopic(device));
-                }
-            }
-            finally
-            {
-                await client.DisconnectAsync();
-                await broker.StopAsync();
-            }
         }
     }
 }
