@@ -1,0 +1,143 @@
+using System;
+using System.Configuration;
+using System.Data;
+using System.Linq;
+using Xunit;
+
+namespace ValtaVex.Tests
+{
+    /// <summary>
+    /// The attendance jobs on MariaDB: a person with an arrangement, a shift and punches in
+    /// mqtt_record, worked out by att_deal_date and gathered by att_deal_month. Each test makes
+    /// its own rows and removes them.
+    /// </summary>
+    public class AttendanceTests : IDisposable
+    {
+        const string Serial = "ATTTEST";
+        readonly IDb db = new DbMysql(ConfigurationManager.AppSettings["db_string"]);
+        readonly AttConfig savedConfig;
+        readonly long userId;
+        int orderId, arrangeId;
+
+        public AttendanceTests()
+        {
+            Assert.True(db.Open());
+            savedConfig = db.getAttConfig();
+            db.setAttConfig(new AttConfig { late_normal = 5, late_completion = 60, late_completion_days = 0.5f, leave_normal = 5, leave_completion = 60, leave_completion_days = 0.5f, makeup_times = 2, overtime = 30, card_valid_time = 30 });
+            string no = "att" + Guid.NewGuid().ToString("N").Substring(0, 10);
+            userId = db.addConsumer(new ConsumerAdd { consumer_no = no, consumer_name = no, card_no = 3000000000L + new Random().Next(1000000), begin_date = "2001-01-01", end_date = "2099-12-31" });
+            Assert.True(userId > 0);
+        }
+
+        public void Dispose()
+        {
+            Query("delete from t_att_result_day where user_id=@id");
+            Query("delete from t_att_result_month where user_id=@id");
+            db.deleteRecords(Serial, int.MaxValue);
+            if (arrangeId > 0) db.deleteAttArrange(arrangeId);
+            if (orderId > 0) db.deleteAttOrder(orderId);
+            db.deleteConsumer(userId);
+            db.setAttConfig(savedConfig);
+            db.Close();
+        }
+
+        DataTable Query(string sql)
+        {
+            using (IDbCommand cmd = db.getConnection().CreateCommand())
+            {
+                cmd.CommandText = sql;
+                IDbDataParameter p = cmd.CreateParameter();
+                p.ParameterName = "@id";
+                p.Value = userId;
+                cmd.Parameters.Add(p);
+                DataTable table = new DataTable();
+                table.Load(cmd.ExecuteReader());
+                return table;
+            }
+        }
+
+        void Arrange(AttOrder order)
+        {
+            order.name = "att" + Guid.NewGuid().ToString("N").Substring(0, 10);
+            Assert.True(db.addAttOrder(order));
+            orderId = db.getAttOrders().Find(o => o.name == order.name).id;
+            AttArrange arrange = new AttArrange { name = order.name, order_id = orderId, workingday = "1,2,3,4,5,6,7", holiday = "", depart = "", employee = userId.ToString() };
+            Assert.True(db.addAttArrange(arrange));
+            arrangeId = arrange.id;
+        }
+
+        void Punch(string date, params string[] times)
+        {
+            foreach (string t in times)
+                db.addBrushRecord(0, Serial, userId.ToString("X8"), RecordType.FaceId, Util.GetUTCSeconds(DateTime.Parse(date + " " + t)), 0);
+        }
+
+        DataRow Day(string date)
+        {
+            DataRow[] rows = Query("select * from t_att_result_day where user_id=@id").Select("date='" + date + "'");
+            Assert.Single(rows);
+            return rows[0];
+        }
+
+        [Theory]
+        [InlineData(1)]
+        [InlineData(2)]
+        [InlineData(4)]
+        [InlineData(6)]
+        public void DayJobTakesEveryOnTimePunchOfTheShift(int times)
+        {
+            Arrange(new AttOrder { times = times, time1_start = "08:00", time1_end = "10:00", time2_start = "11:00", time2_end = "13:00", time3_start = "14:00", time3_end = "16:00" });
+            string[] punches = { "07:58", "10:01", "10:58", "13:01", "13:58", "16:01" };
+            Punch("2001-03-05", punches.Take(times).ToArray());
+
+            db.att_deal_date(userId, "2001-03-05");
+            db.att_deal_date(userId, "2001-03-05");
+
+            DataRow day = Day("2001-03-05");
+            Assert.Equal(orderId, Convert.ToInt32(day["order_id"]));
+            Assert.Equal(times, Convert.ToInt32(day["times_real"]));
+            Assert.Equal(0, Convert.ToInt32(day["type"]));
+            Assert.Equal("07:58", day["time1_start"]);
+            Assert.Equal(0, Convert.ToInt32(day["overtime"]));
+        }
+
+        [Fact]
+        public void DayJobCountsOvertimeAfterTheShiftEnd()
+        {
+            Arrange(new AttOrder { times = 2, time1_start = "08:00", time1_end = "17:00" });
+            Punch("2001-03-05", "07:58", "17:02", "19:30");
+
+            db.att_deal_date(userId, "2001-03-05");
+
+            DataRow day = Day("2001-03-05");
+            Assert.Equal("17:02", day["time1_end"]);
+            Assert.Equal("17:30", day["overtime_start"]);
+            Assert.Equal("19:30", day["overtime_end"]);
+            Assert.Equal(120, Convert.ToInt32(day["overtime"]));
+        }
+
+        [Fact]
+        public void MonthJobGathersTheDays()
+        {
+            Arrange(new AttOrder { times = 2, time1_start = "08:00", time1_end = "17:00" });
+            Punch("2001-03-05", "07:58", "17:02", "18:30");
+            Punch("2001-03-06", "08:20");
+            db.att_deal_date(userId, "2001-03-05");
+            db.att_deal_date(userId, "2001-03-06");
+            db.att_deal_date(userId, "2001-03-07");
+
+            db.att_deal_month(userId, "2001-03");
+
+            DataTable month = Query("select * from t_att_result_month where user_id=@id");
+            Assert.Single(month.Rows);
+            DataRow m = month.Rows[0];
+            Assert.Equal("2001-03", m["month"]);
+            Assert.Equal(3, Convert.ToInt32(m["work_days"]));
+            Assert.Equal(2, Convert.ToInt32(m["work_days_real"]));
+            Assert.Equal(1, Convert.ToInt32(m["late_times"]));
+            Assert.Equal(3, Convert.ToInt32(m["lost_card_times"]));
+            Assert.Equal(60, Convert.ToInt32(m["overtime"]));
+            Assert.Equal(1f, Convert.ToSingle(m["completion"]));
+        }
+    }
+}
