@@ -148,8 +148,8 @@ namespace ValtaVex
             cmd.Parameters.AddWithValue("@date", date);
             cmd.Parameters.AddWithValue("@order_id", order.id);
             // As in the other versions, a day without any punch is stored as type 8 with
-            // completion 1.
-            if (time1 == "")
+            // completion 1, here only when no leave request covers the point either.
+            if (time1 == "" && id1 == 0)
             {
                 exec(cmd, "INSERT INTO t_att_result_day(user_id,[date],order_id,type,times,times_real,completion,overtime,overtime_start,overtime_end)"
                     + " VALUES(@user_id, @date, @order_id, 8, 1, 0, 1, 0, '', '')");
@@ -390,7 +390,8 @@ namespace ValtaVex
             cmd.Parameters.AddWithValue("@user_id", (int)userId);
             cmd.Parameters.AddWithValue("@date", date);
             cmd.Parameters.AddWithValue("@order_id", order.id);
-            if (time1 == "" && time2 == "")
+            // A day without any punch or leave is stored as type 8 with completion 1.
+            if (time1 == "" && time2 == "" && id1 == 0 && id2 == 0)
             {
                 cmd.Parameters.AddWithValue("@overtime", minutes_ot);
                 cmd.Parameters.AddWithValue("@real_start", real_start);

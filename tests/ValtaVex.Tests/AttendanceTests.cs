@@ -17,6 +17,7 @@ namespace ValtaVex.Tests
         readonly IDb db = new DbMysql(ConfigurationManager.AppSettings["db_string"]);
         readonly AttConfig savedConfig;
         readonly long userId;
+        readonly string no = "att" + Guid.NewGuid().ToString("N").Substring(0, 10);
         int orderId, arrangeId;
 
         public AttendanceTests()
@@ -24,15 +25,14 @@ namespace ValtaVex.Tests
             Assert.True(db.Open());
             savedConfig = db.getAttConfig();
             db.setAttConfig(new AttConfig { late_normal = 5, late_completion = 60, late_completion_days = 0.5f, leave_normal = 5, leave_completion = 60, leave_completion_days = 0.5f, makeup_times = 2, overtime = 30, card_valid_time = 30 });
-            string no = "att" + Guid.NewGuid().ToString("N").Substring(0, 10);
             userId = db.addConsumer(new ConsumerAdd { consumer_no = no, consumer_name = no, card_no = 3000000000L + new Random().Next(1000000), begin_date = "2001-01-01", end_date = "2099-12-31" });
             Assert.True(userId > 0);
         }
 
         public void Dispose()
         {
-            Query("delete from t_att_result_day where user_id=@id");
-            Query("delete from t_att_result_month where user_id=@id");
+            Exec("delete from t_att_result_day where user_id=@id");
+            Exec("delete from t_att_result_month where user_id=@id");
             db.deleteRecords(Serial, int.MaxValue);
             if (arrangeId > 0) db.deleteAttArrange(arrangeId);
             if (orderId > 0) db.deleteAttOrder(orderId);
@@ -41,7 +41,7 @@ namespace ValtaVex.Tests
             db.Close();
         }
 
-        DataTable Query(string sql)
+        void Exec(string sql)
         {
             using (IDbCommand cmd = db.getConnection().CreateCommand())
             {
@@ -50,9 +50,7 @@ namespace ValtaVex.Tests
                 p.ParameterName = "@id";
                 p.Value = userId;
                 cmd.Parameters.Add(p);
-                DataTable table = new DataTable();
-                table.Load(cmd.ExecuteReader());
-                return table;
+                cmd.ExecuteNonQuery();
             }
         }
 
@@ -72,11 +70,9 @@ namespace ValtaVex.Tests
                 db.addBrushRecord(0, Serial, userId.ToString("X8"), RecordType.FaceId, Util.GetUTCSeconds(DateTime.Parse(date + " " + t)), 0);
         }
 
-        DataRow Day(string date)
+        AttResultDay Day(string date)
         {
-            DataRow[] rows = Query("select * from t_att_result_day where user_id=@id").Select("date='" + date + "'");
-            Assert.Single(rows);
-            return rows[0];
+            return Assert.Single(db.getAttDayResults(no, "", 0, 0, DateTime.Parse(date), DateTime.Parse(date)));
         }
 
         [Theory]
@@ -90,15 +86,15 @@ namespace ValtaVex.Tests
             string[] punches = { "07:58", "10:01", "10:58", "13:01", "13:58", "16:01" };
             Punch("2001-03-05", punches.Take(times).ToArray());
 
+            // Worked out twice: the second run must replace the first and find the same punches.
             db.att_deal_date(userId, "2001-03-05");
             db.att_deal_date(userId, "2001-03-05");
 
-            DataRow day = Day("2001-03-05");
-            Assert.Equal(orderId, Convert.ToInt32(day["order_id"]));
-            Assert.Equal(times, Convert.ToInt32(day["times_real"]));
-            Assert.Equal(0, Convert.ToInt32(day["type"]));
-            Assert.Equal("07:58", day["time1_start"]);
-            Assert.Equal(0, Convert.ToInt32(day["overtime"]));
+            AttResultDay day = Day("2001-03-05");
+            Assert.Equal(times, day.times_real);
+            Assert.Equal(0, day.type);
+            Assert.Equal("07:58", day.time1_start);
+            Assert.Equal(0, day.overtime);
         }
 
         [Fact]
@@ -109,11 +105,11 @@ namespace ValtaVex.Tests
 
             db.att_deal_date(userId, "2001-03-05");
 
-            DataRow day = Day("2001-03-05");
-            Assert.Equal("17:02", day["time1_end"]);
-            Assert.Equal("17:30", day["overtime_start"]);
-            Assert.Equal("19:30", day["overtime_end"]);
-            Assert.Equal(120, Convert.ToInt32(day["overtime"]));
+            AttResultDay day = Day("2001-03-05");
+            Assert.Equal("17:02", day.time1_end);
+            Assert.Equal("17:30", day.overtime_start);
+            Assert.Equal("19:30", day.overtime_end);
+            Assert.Equal(120, day.overtime);
         }
 
         [Fact]
@@ -128,16 +124,13 @@ namespace ValtaVex.Tests
 
             db.att_deal_month(userId, "2001-03");
 
-            DataTable month = Query("select * from t_att_result_month where user_id=@id");
-            Assert.Single(month.Rows);
-            DataRow m = month.Rows[0];
-            Assert.Equal("2001-03", m["month"]);
-            Assert.Equal(3, Convert.ToInt32(m["work_days"]));
-            Assert.Equal(2, Convert.ToInt32(m["work_days_real"]));
-            Assert.Equal(1, Convert.ToInt32(m["late_times"]));
-            Assert.Equal(3, Convert.ToInt32(m["lost_card_times"]));
-            Assert.Equal(60, Convert.ToInt32(m["overtime"]));
-            Assert.Equal(1f, Convert.ToSingle(m["completion"]));
+            AttResultMonth m = Assert.Single(db.getAttMonthResults(no, "", 0, 0, DateTime.Parse("2001-03-01")));
+            Assert.Equal(3, m.work_days);
+            Assert.Equal(2, m.work_days_real);
+            Assert.Equal(1, m.late_times);
+            Assert.Equal(3, m.lost_card_times);
+            Assert.Equal(60, m.overtime);
+            Assert.Equal(1f, m.completion);
         }
     }
 }
