@@ -235,7 +235,7 @@ namespace ValtaVex
                 {
                     id6 = int.Parse(dataRow[0].ToString());
                     time2 = Util.UtcSecondsToDateTime(id6).ToString("HH:mm");
-                    if (String.Compare(time2, order.time1_latest) < 0)
+                    if (String.Compare(time2, order.time1_latest) > 0)
                     {
                         time2 = "";
                     }
@@ -452,7 +452,7 @@ namespace ValtaVex
                 {
                     id8 = int.Parse(dataRow[0].ToString());
                     time4 = Util.UtcSecondsToDateTime(id8).ToString("HH:mm");
-                    if (String.Compare(time4, order.time2_latest) < 0)
+                    if (String.Compare(time4, order.time2_latest) > 0)
                     {
                         time4 = "";
                     }
