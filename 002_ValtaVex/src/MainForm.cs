@@ -19,6 +19,8 @@ namespace ValtaVex
             Height = 500;
             txtLog = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill };
             Controls.Add(txtLog);
+            // 先创建窗口句柄，服务线程的日志才能通过BeginInvoke显示
+            CreateHandle();
 
             Constants.Init(AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Constants.path_spliter, '/'));
             Util.StartLog();
@@ -51,11 +53,6 @@ namespace ValtaVex
         private void ShowLine(string line)
         {
             Util.SaveLog(line);
-            if (!IsHandleCreated)
-            {
-                txtLog.AppendText(line + Environment.NewLine);
-                return;
-            }
             BeginInvoke(new Action(() => txtLog.AppendText(line + Environment.NewLine)));
         }
 
