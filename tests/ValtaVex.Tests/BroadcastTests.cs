@@ -37,7 +37,7 @@ namespace ValtaVex.Tests
             return dev;
         }
 
-        static byte[] Frame(int cmdId, byte[] data)
+        internal static byte[] Frame(int cmdId, byte[] data)
         {
             MsgSendCmd_t msg = new MsgSendCmd_t();
             msg.cmdId = cmdId;
