@@ -524,8 +524,7 @@ namespace ValtaVex
                         if (File.Exists(file))
                         {
                             file2 = Constants.ftp_root + @"\device\" + serialTo + @"\" + keyId + ".bin";
-                            // File.Copy throws when the target device folder does not exist. No
-                            // exception is caught here.
+                            Directory.CreateDirectory(Constants.ftp_root + @"\device\" + serialTo);
                             File.Copy(file, file2, true);
                             file = Constants.ftp_root + @"\device\" + serialFrom + @"\" + keyId + ".jpg";
                             if (File.Exists(file))

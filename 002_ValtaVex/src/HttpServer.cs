@@ -101,6 +101,7 @@ namespace ValtaVex
                 if (method != null && serial != null)
                 {
                     method = method.ToLower();
+                    lock (api) // 请求各自一个线程，但共用API的一个数据库连接
                     try
                     {
                         jsonBean.message = "";
@@ -144,7 +145,7 @@ namespace ValtaVex
                                                 requestParams["mac"],
                                                 requestParams["btkey"],
                                                 btkey_type,
-                                                request.UserHostAddress,
+                                                request.RemoteEndPoint.Address.ToString(),
                                                 isOnline);
                                         }
                                         else
@@ -454,7 +455,7 @@ namespace ValtaVex
                             string[] kv = strs[i].Split('=');
                             if (kv.Length == 2)
                             {
-                                pairs.Add(kv[0], kv[1]);
+                                pairs.Add(kv[0], WebUtility.UrlDecode(kv[1]));
                             }
                             else
                                 pairs.Add(kv[0], "");

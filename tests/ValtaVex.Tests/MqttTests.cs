@@ -16,9 +16,9 @@ namespace ValtaVex.Tests
         const int Port = 18832;
 
         // A device as the broker sees it: raw MQTT 3.1.1 CONNECT + SUBSCRIBE on a socket.
-        static NetworkStream Subscribe(string clientId, string filter)
+        internal static NetworkStream Subscribe(int port, string clientId, string filter)
         {
-            var tcp = new TcpClient("127.0.0.1", Port);
+            var tcp = new TcpClient("127.0.0.1", port);
             var stream = tcp.GetStream();
             stream.ReadTimeout = 5000;
             byte[] id = Encoding.UTF8.GetBytes(clientId), f = Encoding.UTF8.GetBytes(filter);
@@ -42,7 +42,7 @@ namespace ValtaVex.Tests
             return data;
         }
 
-        static string ReadPublishTopic(Stream stream)
+        internal static string ReadPublishTopic(Stream stream)
         {
             Assert.Equal(0x30, Read(stream, 1)[0]);
             int length = 0, shift = 0, b;
@@ -59,7 +59,7 @@ namespace ValtaVex.Tests
             server.Start();
             for (int i = 0; i < 100 && !server.IsOnline("server_client"); i++) Thread.Sleep(100);
             Assert.True(server.IsStarted);
-            using (var device = Subscribe("sub_G0001", "10/10/G0001"))
+            using (var device = Subscribe(Port, "sub_G0001", "10/10/G0001"))
             {
                 server.OpenDoor("G0001");
                 Assert.Equal("10/10/G0001", ReadPublishTopic(device));
@@ -79,7 +79,7 @@ namespace ValtaVex.Tests
             try
             {
                 await client.ConnectAsync(new MqttClientOptionsBuilder().WithClientId("pub_test").WithTcpServer("127.0.0.1", Port).Build());
-                using (var device = Subscribe("sub_G0002", "10/+/G0002"))
+                using (var device = Subscribe(Port, "sub_G0002", "10/+/G0002"))
                 {
                     foreach (var topic in new[] { "10/10/G0001", "10/10/G0002/x", "10/G0002", "10/10/G0002" })
                         await client.PublishAsync(new MqttApplicationMessageBuilder().WithTopic(topic).WithPayload(new byte[] { 1 }).Build());
