@@ -13,9 +13,9 @@ namespace ValtaVex.Tests
         const int Port = 18832;
 
         // A device as the broker sees it: raw MQTT 3.1.1 CONNECT + SUBSCRIBE on a socket.
-        static NetworkStream Subscribe(string clientId, string filter)
+        internal static NetworkStream Subscribe(int port, string clientId, string filter)
         {
-            var tcp = new TcpClient("127.0.0.1", Port);
+            var tcp = new TcpClient("127.0.0.1", port);
             var stream = tcp.GetStream();
             stream.ReadTimeout = 5000;
             byte[] id = Encoding.UTF8.GetBytes(clientId), f = Encoding.UTF8.GetBytes(filter);
@@ -39,7 +39,7 @@ namespace ValtaVex.Tests
             return data;
         }
 
-        static string ReadPublishTopic(Stream stream)
+        internal static string ReadPublishTopic(Stream stream)
         {
             Assert.Equal(0x30, Read(stream, 1)[0]);
             int length = 0, shift = 0, b;
@@ -56,7 +56,7 @@ namespace ValtaVex.Tests
             server.Start();
             for (int i = 0; i < 100 && !server.IsOnline("server_client"); i++) Thread.Sleep(100);
             Assert.True(server.IsStarted);
-            using (var device = Subscribe("sub_G0001", "10/10/G0001"))
+            using (var device = Subscribe(Port, "sub_G0001", "10/10/G0001"))
             {
                 server.OpenDoor("G0001");
                 Assert.Equal("10/10/G0001", ReadPublishTopic(device));
