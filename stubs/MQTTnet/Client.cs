@@ -78,7 +78,6 @@ namespace MQTTnet.Client
 
         readonly object sync = new object();
         MqttChannel channel;
-        Timer pingTimer;
         string clientId;
         int lastPacketId;
 
@@ -124,9 +123,10 @@ namespace MQTTnet.Client
                 {
                     clientId = options.ClientId;
                     channel = c;
-                    // ping at half the keep-alive, so the server hears from us well within its limit
-                    if (keepAlive > 0) pingTimer = new Timer(Ping, c, keepAlive * 500, keepAlive * 500);
                 }
+                // ping at half the keep-alive, so the server hears from us well within its limit; a thread of
+                // its own, so a busy thread pool cannot hold the pings back
+                if (keepAlive > 0) new Thread(() => PingLoop(c, keepAlive * 500)) { IsBackground = true }.Start();
                 new Thread(() => ReadLoop(c)) { IsBackground = true }.Start();
                 if (Connected != null) Connected(this, EventArgs.Empty);
             });
@@ -164,16 +164,20 @@ namespace MQTTnet.Client
             });
         }
 
-        void Ping(object state)
+        void PingLoop(MqttChannel c, int interval)
         {
-            var c = (MqttChannel)state;
-            try
+            while (channel == c)
             {
-                c.Send(MqttPackets.Build(0xC0));
-            }
-            catch (Exception)
-            {
-                Lost(c);
+                Thread.Sleep(interval);
+                if (channel != c) return;
+                try
+                {
+                    c.Send(MqttPackets.Build(0xC0));
+                }
+                catch (Exception)
+                {
+                    Lost(c);
+                }
             }
         }
 
@@ -206,8 +210,6 @@ namespace MQTTnet.Client
             {
                 if (channel != c) return;
                 channel = null;
-                if (pingTimer != null) pingTimer.Dispose();
-                pingTimer = null;
             }
             c.Close();
             if (Disconnected != null) Disconnected(this, EventArgs.Empty);
