@@ -186,7 +186,7 @@ namespace ValtaVex.Tests
         {
             AddDevice(Serial, "gate 1");
             AddDevice(Serial2, "gate 2");
-            using (var device = MqttTests.Subscribe(Constants.mqtt_port, Serial, "10/10/" + Serial))
+            using (var device = MqttDevice.Subscribe(Constants.mqtt_port, Serial, "10/10/" + Serial))
             {
                 Assert.Equal(true, Data(Post("device.state.get", "serial", Serial), "value"));
                 foreach (string method in new[] { "device.opendoor", "device.data.clear", "device.data.update", "device.time.sync", "device.reset", "device.records.upload" })
@@ -194,7 +194,7 @@ namespace ValtaVex.Tests
                 Assert.Equal(0, Code("face.register", "serial", Serial, "keyid", "0000A001", "type", "device"));
                 Assert.Equal(0, Code("face.register", "serial", Serial, "keyid", "0000A001", "type", "file"));
                 for (int i = 0; i < 9; i++)  // device.data.clear sends two commands
-                    Assert.Equal("10/10/" + Serial, MqttTests.ReadPublishTopic(device));
+                    Assert.Equal("10/10/" + Serial, MqttDevice.ReadPublishTopic(device));
                 Assert.Equal(9, Code("device.opendoor", "serial", Serial2));
             }
         }

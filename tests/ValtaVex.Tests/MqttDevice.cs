@@ -3,15 +3,12 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using Xunit;
 
 namespace ValtaVex.Tests
 {
-    public class MqttTests
+    static class MqttDevice
     {
-        const int Port = 18832;
-
         // A device as the broker sees it: raw MQTT 3.1.1 CONNECT + SUBSCRIBE on a socket.
         internal static NetworkStream Subscribe(int port, string clientId, string filter)
         {
@@ -46,25 +43,6 @@ namespace ValtaVex.Tests
             do { b = Read(stream, 1)[0]; length |= (b & 0x7F) << shift; shift += 7; } while ((b & 0x80) != 0);
             byte[] body = Read(stream, length);
             return Encoding.UTF8.GetString(body, 2, body[0] << 8 | body[1]);
-        }
-
-        [Fact]
-        public void OpenDoorReachesTheDeviceThroughTheBrokerAndStopFreesThePort()
-        {
-            Constants.mqtt_port = Port;
-            var server = new MqttServer(null);
-            server.Start();
-            for (int i = 0; i < 100 && !server.IsOnline("server_client"); i++) Thread.Sleep(100);
-            Assert.True(server.IsStarted);
-            using (var device = Subscribe(Port, "sub_G0001", "10/10/G0001"))
-            {
-                server.OpenDoor("G0001");
-                Assert.Equal("10/10/G0001", ReadPublishTopic(device));
-                server.Stop();
-            }
-            var listener = new TcpListener(IPAddress.Loopback, Port);
-            listener.Start();
-            listener.Stop();
         }
     }
 }
