@@ -490,30 +490,35 @@ where `id`=" + id;
         /// </summary>
         public override Period getPeriod(int id)
         {
-            return getRecord("select * from t_period where `id`=" + id, rs =>
+            using (MySqlCommand cmd = new MySqlCommand("select * from t_period where `id`=@id", conn))
             {
-                return new Period
+                cmd.Parameters.Add("@id", MySqlDbType.Int32).Value = id;
+                using (MySqlDataReader rs = cmd.ExecuteReader())
                 {
-                    id = int.Parse(rs["id"].ToString()),
-                    name = rs["periodName"].ToString(),
-                    periodNo = int.Parse(rs["periodNo"].ToString()),
-                    nextPeriodNo = int.Parse(rs["nextPeriodNo"].ToString()),
-                    dateStart = DateTime.Parse(rs["dateStart"].ToString()),
-                    dateEnd = DateTime.Parse(rs["dateEnd"].ToString()),
-                    time1Start = rs["time1Start"].ToString(),
-                    time1End = rs["time1End"].ToString(),
-                    time2Start = rs["time2Start"].ToString(),
-                    time2End = rs["time2End"].ToString(),
-                    time3Start = rs["time3Start"].ToString(),
-                    time3End = rs["time3End"].ToString(),
-                    weekDays = rs["weekDays"].ToString(),
-                    monthTimes = int.Parse(rs["monthTimes"].ToString()),
-                    dayTimes = int.Parse(rs["dayTimes"].ToString()),
-                    time1Times = int.Parse(rs["time1Times"].ToString()),
-                    time2Times = int.Parse(rs["time2Times"].ToString()),
-                    time3Times = int.Parse(rs["time3Times"].ToString()),
-                };
-            });
+                    if (!rs.Read()) return null;
+                    return new Period
+                    {
+                        id = int.Parse(rs["id"].ToString()),
+                        name = rs["periodName"].ToString(),
+                        periodNo = int.Parse(rs["periodNo"].ToString()),
+                        nextPeriodNo = int.Parse(rs["nextPeriodNo"].ToString()),
+                        dateStart = DateTime.Parse(rs["dateStart"].ToString()),
+                        dateEnd = DateTime.Parse(rs["dateEnd"].ToString()),
+                        time1Start = rs["time1Start"].ToString(),
+                        time1End = rs["time1End"].ToString(),
+                        time2Start = rs["time2Start"].ToString(),
+                        time2End = rs["time2End"].ToString(),
+                        time3Start = rs["time3Start"].ToString(),
+                        time3End = rs["time3End"].ToString(),
+                        weekDays = rs["weekDays"].ToString(),
+                        monthTimes = int.Parse(rs["monthTimes"].ToString()),
+                        dayTimes = int.Parse(rs["dayTimes"].ToString()),
+                        time1Times = int.Parse(rs["time1Times"].ToString()),
+                        time2Times = int.Parse(rs["time2Times"].ToString()),
+                        time3Times = int.Parse(rs["time3Times"].ToString()),
+                    };
+                }
+            }
         }
 
         /// <summary>
@@ -527,9 +532,8 @@ where `id`=" + id;
             {
                 addPeriodParams(cmd, period, addIndex);
                 cmd.ExecuteNonQuery();
-                cmd.Parameters.Clear();
-                exec(cmd, "update t_period set addIndex=" + addIndex + " where periodNo=0");
-                exec(cmd, "update t_period_nos set used=1 where periodNo=" + period.periodNo);
+                exec(cmd, "update t_period set addIndex=@addIndex where periodNo=0");
+                exec(cmd, "update t_period_nos set used=1 where periodNo=@periodNo");
                 return true;
             }
         }
@@ -543,17 +547,18 @@ where `id`=" + id;
         {
             int addIndex = getColumn<int>("select addIndex from t_period where periodNo=0") + 1;
             int addIndex2 = getColumn<int>("select addIndex from t_period_del where periodNo=0") + 1;
-            using (MySqlCommand cmd = new MySqlCommand("update t_period set periodName=@name,periodNo=@periodNo,nextPeriodNo=@nextPeriodNo,dateStart=@dateStart,dateEnd=@dateEnd,time1Start=@time1Start,time1End=@time1End,time2Start=@time2Start,time2End=@time2End,time3Start=@time3Start,time3End=@time3End,weekDays=@weekDays,monthTimes=@monthTimes,dayTimes=@dayTimes,time1Times=@time1Times,time2Times=@time2Times,time3Times=@time3Times,addIndex=@addIndex where `id`=" + id, conn))
+            using (MySqlCommand cmd = new MySqlCommand("update t_period set periodName=@name,periodNo=@periodNo,nextPeriodNo=@nextPeriodNo,dateStart=@dateStart,dateEnd=@dateEnd,time1Start=@time1Start,time1End=@time1End,time2Start=@time2Start,time2End=@time2End,time3Start=@time3Start,time3End=@time3End,weekDays=@weekDays,monthTimes=@monthTimes,dayTimes=@dayTimes,time1Times=@time1Times,time2Times=@time2Times,time3Times=@time3Times,addIndex=@addIndex where `id`=@id", conn))
             {
                 addPeriodParams(cmd, period, addIndex);
+                cmd.Parameters.Add("@id", MySqlDbType.Int32).Value = id;
                 cmd.ExecuteNonQuery();
-                cmd.Parameters.Clear();
-                exec(cmd, "update t_period set addIndex=" + addIndex + " where periodNo=0");
-                exec(cmd, "update t_period_del set addIndex=" + addIndex2 + " where periodNo=0");
-                if (getColumn<int>(cmd, "select count(*) from t_period_del where periodNo=" + period.periodNo) == 0)
-                    exec(cmd, "insert into t_period_del(periodNo,addIndex) values(" + period.periodNo + "," + addIndex2 + ")");
+                cmd.Parameters.Add("@addIndex2", MySqlDbType.Int32).Value = addIndex2;
+                exec(cmd, "update t_period set addIndex=@addIndex where periodNo=0");
+                exec(cmd, "update t_period_del set addIndex=@addIndex2 where periodNo=0");
+                if (getColumn<int>(cmd, "select count(*) from t_period_del where periodNo=@periodNo") == 0)
+                    exec(cmd, "insert into t_period_del(periodNo,addIndex) values(@periodNo,@addIndex2)");
                 else
-                    exec(cmd, "update t_period_del set addIndex=" + addIndex2 + " where periodNo=" + period.periodNo);
+                    exec(cmd, "update t_period_del set addIndex=@addIndex2 where periodNo=@periodNo");
                 return true;
             }
         }
@@ -590,21 +595,22 @@ where `id`=" + id;
             using (MySqlCommand cmd = new MySqlCommand())
             {
                 cmd.Connection = conn;
-                DataRow row = getRow(cmd, "select * from t_period where `id`=" + id);
+                cmd.Parameters.Add("@id", MySqlDbType.Int32).Value = id;
+                DataRow row = getRow(cmd, "select * from t_period where `id`=@id");
                 if (row == null) return;
-                int nextPeriodNo = int.Parse(row["nextPeriodNo"].ToString());
-                int periodNo = int.Parse(row["periodNo"].ToString());
+                cmd.Parameters.Add("@nextPeriodNo", MySqlDbType.Int32).Value = int.Parse(row["nextPeriodNo"].ToString());
+                cmd.Parameters.Add("@periodNo", MySqlDbType.Int32).Value = int.Parse(row["periodNo"].ToString());
 
-                exec(cmd, "delete from t_period where `id`=" + id);
-                exec(cmd, "update t_period set nextPeriodNo=" + nextPeriodNo + " where nextPeriodNo=" + periodNo);
-                exec(cmd, "update t_period_nos set used=0 where periodNo=" + periodNo);
+                exec(cmd, "delete from t_period where `id`=@id");
+                exec(cmd, "update t_period set nextPeriodNo=@nextPeriodNo where nextPeriodNo=@periodNo");
+                exec(cmd, "update t_period_nos set used=0 where periodNo=@periodNo");
 
-                int addIndex = getColumn<int>(cmd, "select addIndex from t_period_del where periodNo=0") + 1;
-                exec(cmd, "update t_period_del set addIndex=" + addIndex + " where periodNo=0");
-                if (getColumn<int>(cmd, "select count(*) from t_period_del where periodNo=" + periodNo) == 0)
-                    exec(cmd, "insert into t_period_del(periodNo,addIndex) values(" + periodNo + "," + addIndex + ")");
+                cmd.Parameters.Add("@addIndex", MySqlDbType.Int32).Value = getColumn<int>(cmd, "select addIndex from t_period_del where periodNo=0") + 1;
+                exec(cmd, "update t_period_del set addIndex=@addIndex where periodNo=0");
+                if (getColumn<int>(cmd, "select count(*) from t_period_del where periodNo=@periodNo") == 0)
+                    exec(cmd, "insert into t_period_del(periodNo,addIndex) values(@periodNo,@addIndex)");
                 else
-                    exec(cmd, "update t_period_del set addIndex=" + addIndex + " where periodNo=" + periodNo);
+                    exec(cmd, "update t_period_del set addIndex=@addIndex where periodNo=@periodNo");
             }
         }
 
@@ -913,8 +919,19 @@ where `id`=" + id;
         {
             times = 0;
             minutes = 0;
-            DataRow order = getRow("select rest_times,rest_time1_start,rest_time1_end,rest_time2_start,rest_time2_end,rest_time3_start,rest_time3_end from t_att_order where `id`=" + orderId);
-            if (order == null) return;
+            DataRow order;
+            DataTable leaves;
+            using (MySqlCommand cmd = new MySqlCommand())
+            {
+                cmd.Connection = conn;
+                cmd.Parameters.Add("@orderId", MySqlDbType.Int32).Value = orderId;
+                cmd.Parameters.Add("@userId", MySqlDbType.Int64).Value = userId;
+                cmd.Parameters.Add("@timeStart", MySqlDbType.Int32).Value = time_start;
+                cmd.Parameters.Add("@timeEnd", MySqlDbType.Int32).Value = time_end;
+                order = getRow(cmd, "select rest_times,rest_time1_start,rest_time1_end,rest_time2_start,rest_time2_end,rest_time3_start,rest_time3_end from t_att_order where `id`=@orderId");
+                if (order == null) return;
+                leaves = getRows(cmd, "select id,time_start,time_end from t_att_ask_leave where user_id=@userId and @timeStart<time_start and @timeEnd>time_end");
+            }
             int rest_times = int.Parse(order[0].ToString());
             string rest_time1_start = order[1].ToString();
             string rest_time1_end = order[2].ToString();
@@ -925,7 +942,6 @@ where `id`=" + id;
             string start = Util.UtcSecondsToDateTime(time_start).ToString("HH:mm");
             string end = Util.UtcSecondsToDateTime(time_end).ToString("HH:mm");
 
-            DataTable leaves = getRows("select id,time_start,time_end from t_att_ask_leave where user_id=" + userId + " and " + time_start + "<time_start and " + time_end + ">time_end");
             foreach (DataRow rs in leaves.Rows)
             {
                 times++;

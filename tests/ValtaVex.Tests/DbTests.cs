@@ -126,6 +126,7 @@ namespace ValtaVex.Tests
                     Assert.DoesNotContain(added.periodNo, db.getUnUsedPeriodNos());
                     Assert.True(db.updatePeriod(added.id, NewPeriod(added.periodNo, "dbtest renamed")));
                     Assert.Equal("dbtest renamed", db.getPeriod(added.id).name);
+                    Assert.Equal(Scalar("select addIndex from t_period_del where periodNo=0"), Scalar("select addIndex from t_period_del where periodNo=" + added.periodNo));
                 });
 
                 int groupId = db.addGroup(new GroupAdd { group_name = "dbtest group", group_no = "G7" });
@@ -151,6 +152,26 @@ namespace ValtaVex.Tests
                 {
                     db.deleteConsumer(consumerId);
                     db.deleteGroup(groupId);
+                }
+            }
+        }
+
+        [Fact]
+        public void AnEmptyConsumerNumberDoesNotClashWithAVisitor()
+        {
+            using (IDb db = OpenDb())
+            {
+                int visitorId = db.addVisitor(new Visitor { consumer_name = "dbtest visitor", card_no = 87650001, mobile = "", begin_date = "2026-01-01", end_date = "2026-12-31" });
+                int consumerId = db.addConsumer(new ConsumerAdd { consumer_no = "", consumer_name = "dbtest person", card_no = 87650002, begin_date = "2026-01-01", end_date = "2026-12-31" });
+                try
+                {
+                    Assert.True(visitorId > 0);
+                    Assert.True(consumerId > visitorId);
+                }
+                finally
+                {
+                    db.deleteConsumer(visitorId);
+                    db.deleteConsumer(consumerId);
                 }
             }
         }
