@@ -176,6 +176,37 @@ namespace ValtaVex.Tests
             }
         }
 
+        static IDCard NewIDCard(string name, string idcardNo, string address)
+        {
+            return new IDCard
+            {
+                name = name, idcardNo = idcardNo, address = address, idcardUID = "", issueOffice = "", photo = "",
+                birthday = new DateTime(1990, 1, 1), expiresStart = new DateTime(2020, 1, 1), expiresEnd = new DateTime(2040, 1, 1)
+            };
+        }
+
+        [Fact]
+        public void IDCardsAreStoredEncryptedAndReadBackPlain()
+        {
+            using (IDb db = OpenDb())
+            {
+                try
+                {
+                    Assert.True(db.addIDCard(NewIDCard("dbtest card 1", "110101199001011234", "北京市东城区1号")));
+                    Assert.True(db.addIDCard(NewIDCard("dbtest card 2", "110101199001015678", "Road 2")));
+                    Assert.False(db.addIDCard(NewIDCard("dbtest card 3", "110101199001011234", "Road 3")));
+                    Assert.Equal(0L, Scalar("select count(*) from t_idcard where idcardNo like '1101%' or address='Road 2'"));
+                    var cards = db.getIDCards().Where(c => c.name.StartsWith("dbtest")).OrderBy(c => c.name).ToList();
+                    Assert.Equal(new[] { "110101199001011234", "110101199001015678" }, cards.Select(c => c.idcardNo));
+                    Assert.Equal(new[] { "北京市东城区1号", "Road 2" }, cards.Select(c => c.address));
+                }
+                finally
+                {
+                    Scalar("delete from t_idcard where name like 'dbtest%'");
+                }
+            }
+        }
+
         [Fact]
         public void CopyDeviceKeysReadsTheTargetIdThroughGetColumn()
         {
