@@ -838,9 +838,8 @@ namespace ValtaVex
     }
 
     /// <summary>
-    /// 读卡器参数 (发卡记录/下发卡号): read with MSP_CMD_GET_SEND_CARD (70, reply 71), written
-    /// with MSP_CMD_WRITE_SEND_CARD (72, reply 73). The layout is the device's own, so the payload
-    /// is kept whole as received and sent back as it is.
+    /// 读卡器参数(发卡记录/下发卡号)：用 MSP_CMD_GET_SEND_CARD (70，应答71) 读取，
+    /// 用 MSP_CMD_WRITE_SEND_CARD (72，应答73) 写入。格式由设备定义，按收到的数据整体保存并原样写回。
     /// </summary>
     public class SendCardParam_T : Bytes
     {
@@ -867,9 +866,8 @@ namespace ValtaVex
     }
 
     /// <summary>
-    /// 上下班参数 (通行记录): read with MSP_CMD_GET_POST_RECORD (74, reply 75), written with
-    /// MSP_CMD_WRITE_POST_RECORD (76, reply 77). Kept whole as the device sends it, like
-    /// SendCardParam_T.
+    /// 上下班参数(通行记录)：用 MSP_CMD_GET_POST_RECORD (74，应答75) 读取，
+    /// 用 MSP_CMD_WRITE_POST_RECORD (76，应答77) 写入。与 SendCardParam_T 一样按设备发来的数据整体保存。
     /// </summary>
     public class PostRecordParam_T : Bytes
     {
@@ -896,8 +894,7 @@ namespace ValtaVex
     }
 
     /// <summary>
-    /// 重启设备 (broadcast command 8). Only the device id, laid out as in ChangeDeviceAddr_T:
-    /// 12 bytes, padded with zeros.
+    /// 重启设备(广播命令8)：只有设备ID，格式同 ChangeDeviceAddr_T，12字节，不足以\0填充。
     /// </summary>
     public class Reboot_T : Bytes
     {

@@ -522,11 +522,12 @@ where `id`=" + id;
         }
 
         /// <summary>
-        /// 新增时间段. The new row takes the next addIndex from the periodNo 0 counter row, the
-        /// counter row is set to it and the period number is marked used in t_period_nos.
+        /// 新增时间段
         /// </summary>
         public override bool addPeriod(Period period)
         {
+            // The new row takes the next addIndex from the periodNo 0 counter row, the counter row is
+            // set to it and the period number is marked used in t_period_nos.
             int addIndex = getColumn<int>("select addIndex from t_period where periodNo=0") + 1;
             using (MySqlCommand cmd = new MySqlCommand("insert into t_period(periodName,periodNo,nextPeriodNo,dateStart,dateEnd,time1Start,time1End,time2Start,time2End,time3Start,time3End,weekDays,monthTimes,dayTimes,time1Times,time2Times,time3Times,addIndex) values(@name,@periodNo,@nextPeriodNo,@dateStart,@dateEnd,@time1Start,@time1End,@time2Start,@time2End,@time3Start,@time3End,@weekDays,@monthTimes,@dayTimes,@time1Times,@time2Times,@time3Times,@addIndex)", conn))
             {
@@ -539,12 +540,12 @@ where `id`=" + id;
         }
 
         /// <summary>
-        /// 修改时间段. Both counters move: t_period's stamps the changed row, t_period_del's stamps
-        /// the period number, which gets one t_period_del row inserted the first time and updated
-        /// after that.
+        /// 修改时间段
         /// </summary>
         public override bool updatePeriod(int id, Period period)
         {
+            // Both counters move: t_period's stamps the changed row, t_period_del's stamps the period
+            // number, which gets one t_period_del row inserted the first time and updated after that.
             int addIndex = getColumn<int>("select addIndex from t_period where periodNo=0") + 1;
             int addIndex2 = getColumn<int>("select addIndex from t_period_del where periodNo=0") + 1;
             using (MySqlCommand cmd = new MySqlCommand("update t_period set periodName=@name,periodNo=@periodNo,nextPeriodNo=@nextPeriodNo,dateStart=@dateStart,dateEnd=@dateEnd,time1Start=@time1Start,time1End=@time1End,time2Start=@time2Start,time2End=@time2End,time3Start=@time3Start,time3End=@time3End,weekDays=@weekDays,monthTimes=@monthTimes,dayTimes=@dayTimes,time1Times=@time1Times,time2Times=@time2Times,time3Times=@time3Times,addIndex=@addIndex where `id`=@id", conn))
@@ -587,11 +588,12 @@ where `id`=" + id;
         }
 
         /// <summary>
-        /// 删除指定时间段. Periods that pointed at the deleted one now point at its successor, its
-        /// number is freed, and the deletion is stamped in t_period_del with the next counter value.
+        /// 删除指定时间段
         /// </summary>
         public override void deletePeriod(int id)
         {
+            // Periods that pointed at the deleted one now point at its successor, its number is freed,
+            // and the deletion is stamped in t_period_del with the next counter value.
             using (MySqlCommand cmd = new MySqlCommand())
             {
                 cmd.Connection = conn;
@@ -615,10 +617,11 @@ where `id`=" + id;
         }
 
         /// <summary>
-        /// 获取空闲的时间段编号, the lowest free one.
+        /// 获取空闲的时间段编号
         /// </summary>
         public override int getUnUsedPeriodNo()
         {
+            // The lowest free number.
             return getColumn<int>("select periodNo from t_period_nos where used=0 order by periodNo limit 1");
         }
 
@@ -628,10 +631,11 @@ where `id`=" + id;
         }
 
         /// <summary>
-        /// 查询身份证登记. idcardNo and address are stored encrypted by Util.Ept4Database.
+        /// 查询身份证登记
         /// </summary>
         public override List<IDCard> getIDCards()
         {
+            // idcardNo and address are stored encrypted by Util.Ept4Database.
             return getRecords("select * from t_idcard", rs =>
             {
                 return new IDCard
@@ -656,10 +660,11 @@ where `id`=" + id;
         }
 
         /// <summary>
-        /// 新增身份证登记. Returns false, writing nothing, when the same ID number is stored already.
+        /// 新增身份证登记
         /// </summary>
         public override bool addIDCard(IDCard idcard)
         {
+            // Returns false, writing nothing, when the same ID number is stored already.
             string address = Util.Ept4Database(idcard.address);
             string idcardNo = Util.Ept4Database(idcard.idcardNo);
             using (MySqlCommand cmd = new MySqlCommand("select count(*) from t_idcard where idcardNo=@idcardNo", conn))
@@ -755,10 +760,11 @@ where `id`=" + id;
         }
 
         /// <summary>
-        /// 获取部门人员: the people of the listed groups (t_group ids).
+        /// 获取部门人员
         /// </summary>
         public override List<Consumer> getConsumersByGroup(string idlist)
         {
+            // The people of the listed groups (t_group ids).
             return getRecordsIn("select a.*,b.f_GroupName from t_consumer as a,t_group as b where b.id=a.f_GroupID and b.`id` in({0})", idlist, newConsumer);
         }
 
@@ -810,10 +816,11 @@ where `id`=" + id;
         }
 
         /// <summary>
-        /// 根据条件获取人员考勤日统计, both ends of the date range included, ordered by date and user.
+        /// 根据条件获取人员考勤日统计
         /// </summary>
         public override List<AttResultDay> getAttDayResults(string no, string name, long cardNo, long groupId, DateTime dateStart, DateTime dateEnd)
         {
+            // Both ends of the date range are included; rows come ordered by date and user.
             List<AttResultDay> list = new List<AttResultDay>();
             using (MySqlCommand cmd = new MySqlCommand())
             {
@@ -870,11 +877,11 @@ where `id`=" + id;
         }
 
         /// <summary>
-        /// 根据条件获取人员考勤月统计 for the yyyy-MM month, with the same person filters as the day
-        /// results.
+        /// 根据条件获取人员考勤月统计
         /// </summary>
         public override List<AttResultMonth> getAttMonthResults(string no, string name, long cardNo, long groupId, DateTime month)
         {
+            // One yyyy-MM month, with the same person filters as the day results.
             List<AttResultMonth> list = new List<AttResultMonth>();
             using (MySqlCommand cmd = new MySqlCommand())
             {

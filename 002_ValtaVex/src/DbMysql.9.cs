@@ -478,8 +478,8 @@ namespace ValtaVex
                         work_days_real++;
                     late_times += Util.ObjectToInt(row["late"]);
                     leave_times += Util.ObjectToInt(row["leave"]);
-                    // A check taken in a make-up band carries completion days (补卡); a check with
-                    // neither a punch nor a leave request is a lost punch (漏卡).
+                    // A check taken in a make-up band carries completion days; a check with
+                    // neither a punch nor a leave request is a lost punch.
                     int checks = times_real;
                     foreach (string n in new string[] { "time1_start", "time1_end", "time2_start", "time2_end", "time3_start", "time3_end" })
                     {

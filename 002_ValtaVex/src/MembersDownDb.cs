@@ -5,10 +5,10 @@ namespace ValtaVex
     /// <summary>
     /// 成员下载文件：MessageThread 在 ftp_root/device/&lt;serial&gt;/down 下写 .del/.key/.tem/.pho 文件，
     /// 设备按 members_down_info (t=64) 给出的文件名下载。
-    /// Each file starts with a 16-byte header of four 4-byte numbers, low byte first. After it:
-    /// .del holds UserMemberDelete records and .key UserMemberAdd records as their base64 text;
-    /// .tem holds tempItem (file name, then tempsize bytes of the .bin template);
-    /// .pho holds photoItem (file name, 4-byte length, then the .jpg bytes).
+    /// 每个文件以16字节文件头开始(4个4字节数值，低字节在前)，其后：
+    /// .del 为 UserMemberDelete 记录，.key 为 UserMemberAdd 记录，均为其base64文本；
+    /// .tem 为 tempItem(文件名，再接 tempsize 字节的 .bin 模板)；
+    /// .pho 为 photoItem(文件名、4字节长度，再接 .jpg 数据)。
     /// </summary>
     public class MembersDownDb
     {
@@ -90,8 +90,8 @@ namespace ValtaVex
         }
 
         /// <summary>
-        /// 模板：name (NAME_SIZE), data (tempsize)。Every template has the tempDb header's tempsize,
-        /// so Parse reads as many data bytes as the item holds (size it first with SetFile).
+        /// 模板：name (NAME_SIZE), data (tempsize)。每个模板都是 tempDb 文件头的 tempsize 字节，
+        /// Parse 按本项 data 的长度读取(先用 SetFile 设置长度)。
         /// </summary>
         public class tempItem : Bytes
         {

@@ -196,7 +196,7 @@ namespace ValtaVex
 
 
 
-#region 弹出消息
+        #region 弹出消息
 
 
 

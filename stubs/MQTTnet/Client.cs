@@ -72,13 +72,13 @@ namespace MQTTnet.Client
 
     public class MqttClient
     {
-        public event EventHandler<MqttApplicationMessageReceivedEventArgs> ApplicationMessageReceived;
+        // The client subscribes to nothing, so no message ever arrives to be raised.
+        public event EventHandler<MqttApplicationMessageReceivedEventArgs> ApplicationMessageReceived { add { } remove { } }
         public event EventHandler Connected;
         public event EventHandler Disconnected;
 
         readonly object sync = new object();
         MqttChannel channel;
-        string clientId;
         int lastPacketId;
 
         public bool IsConnected
@@ -121,7 +121,6 @@ namespace MQTTnet.Client
                 }
                 lock (sync)
                 {
-                    clientId = options.ClientId;
                     channel = c;
                 }
                 // ping at half the keep-alive, so the server hears from us well within its limit; a thread of
@@ -181,21 +180,15 @@ namespace MQTTnet.Client
             }
         }
 
+        /// Reads until the connection ends. The server only answers (PUBACK, PINGRESP): the
+        /// client subscribes to nothing, so no PUBLISH comes to it.
         void ReadLoop(MqttChannel c)
         {
             try
             {
                 byte header;
-                byte[] body;
-                while ((body = c.Read(out header)) != null)
+                while (c.Read(out header) != null)
                 {
-                    if (header >> 4 != 3) continue; // CONNACK, PUBACK, SUBACK, PINGRESP need no answer
-                    int packetId;
-                    var message = MqttPackets.ParsePublish(header, body, out packetId);
-                    if (message.QualityOfServiceLevel == MqttQualityOfServiceLevel.AtLeastOnce)
-                        c.Send(MqttPackets.Build(0x40, MqttPackets.Id(packetId)));
-                    var handler = ApplicationMessageReceived;
-                    if (handler != null) handler(this, new MqttApplicationMessageReceivedEventArgs(clientId, message));
                 }
             }
             catch (Exception)

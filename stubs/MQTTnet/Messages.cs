@@ -88,8 +88,7 @@ namespace MQTTnet.Protocol
         ConnectionRefusedUnacceptableProtocolVersion,
         ConnectionRefusedIdentifierRejected,
         ConnectionRefusedServerUnavailable,
-        ConnectionRefusedBadUserNameOrPassword,
-        ConnectionRefusedNotAuthorized
+        ConnectionRefusedBadUserNameOrPassword
     }
 
     public enum MqttQualityOfServiceLevel

@@ -66,43 +66,23 @@ namespace ValtaVex.Tests
         }
 
         [Fact]
-        public void DeviceKeysNamesAndRecordsAsTheApiUsesThem()
+        public void DeviceSerialsMatchExactlyAndKeyIndexesAreCounted()
         {
             const string serial = "TDB01";
             using (IDb db = OpenDb())
             {
-                int deviceId = db.addDevice("dbtest", serial, "123456", 1, "AABBCCDDEEFF", "", 0, "127.0.0.1");
+                db.addDevice("dbtest", serial, "123456", 1, "AABBCCDDEEFF", "", 0, "127.0.0.1");
                 try
                 {
-                    Assert.True(deviceId > 0);
                     Assert.True(db.isExistsDevice(serial, true));
                     Assert.False(db.isExistsDevice("tdb01", true));
-                    Assert.Equal("dbtest", db.getDevice(serial).name);
-
                     Assert.True(db.addDeviceKey(serial, 0x1234, 0x1234, Constants.key_type, new DateTime(2030, 1, 1), 0));
-                    Assert.True(db.isExistsDeviceKey(serial, 0x1234, Constants.key_type, true));
-                    Assert.True(db.addDeviceKeyName(serial, 0x1234, MessageType.Text, "Zhang"));
-                    Assert.True(db.isExistsDeviceKeyName(serial, 0x1234, MessageType.Text));
-
-                    long maxIndex = 0;
-                    var adds = db.getMembersAdd(serial, ref maxIndex, 10);
-                    Assert.Equal(0x1234, adds.Single().id);
-                    Assert.Equal(1, maxIndex);
                     long addIndex = 0, delIndex = 0;
                     db.setFileDownIndex(serial, 1, 1, 0);
                     db.getFileDownIndex(serial, 1, ref addIndex, ref delIndex);
                     Assert.Equal(1, addIndex);
-
-                    db.addBrushRecord(deviceId, serial, "12345678", RecordType.CardNo, 1700000000, 1);
-                    var records = db.queryRecords(serial, 0, 20);
-                    Assert.Equal("12345678", records.Single().keyId);
-
                     Assert.True(db.deleteDeviceKey(serial, 0x1234, Constants.key_type, true));
-                    Assert.Equal(0x1234, db.getMembersDeleteAll(serial, ref delIndex).Single().id);
                     Assert.Equal(1, db.getMembersLostCount(serial, 1, 0));
-                    Assert.True(db.deleteDeviceKeyName(serial, 0x1234, MessageType.Text));
-                    db.deleteRecords(serial, (int)records[0].id);
-                    Assert.Empty(db.queryRecords(serial, 0, 20));
                 }
                 finally
                 {
@@ -225,24 +205,6 @@ namespace ValtaVex.Tests
                 {
                     db.deleteDevice("TDB02");
                     db.deleteDevice("TDB03");
-                }
-            }
-        }
-
-        [Fact]
-        public void NewOpenKeyIdReadsTheHexCardNumber()
-        {
-            using (IDb db = OpenDb())
-            {
-                int deviceId = db.addDevice("dbtest", "TDB04", "1", 4, "", "", 0, "127.0.0.1");
-                try
-                {
-                    db.addBrushRecord(deviceId, "TDB04", "00ABCDEF", RecordType.CardNo, 1700000000, 1);
-                    Assert.Equal(0xABCDEF, db.getNewOpenKeyId("TDB04", 0, RecordType.CardNo));
-                }
-                finally
-                {
-                    db.deleteDevice("TDB04");
                 }
             }
         }

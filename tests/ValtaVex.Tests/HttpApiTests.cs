@@ -194,7 +194,7 @@ namespace ValtaVex.Tests
                 Assert.Equal(0, Code("face.register", "serial", Serial, "keyid", "0000A001", "type", "device"));
                 Assert.Equal(0, Code("face.register", "serial", Serial, "keyid", "0000A001", "type", "file"));
                 for (int i = 0; i < 9; i++)  // device.data.clear sends two commands
-                    Assert.Equal("10/10/" + Serial, MqttDevice.ReadPublishTopic(device));
+                    Assert.Equal("10/10/" + Serial, MqttDevice.ReadPublishTopic(device, out _));
                 Assert.Equal(9, Code("device.opendoor", "serial", Serial2));
             }
         }

@@ -2,13 +2,19 @@ using System;
 using System.Configuration;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
+using MQTTnet;
+using MQTTnet.Client;
+using MySql.Data.MySqlClient;
 using Xunit;
 
 namespace ValtaVex.Tests
 {
-    // Device messages through MessageThread with the configured database (db_string) and no
-    // broker: the MqttClient is null, so a publish fails and is logged, after the work is done.
+    // Device messages through MessageThread with the configured database (db_string). Without a
+    // broker the MqttClient is null, so a publish fails and is logged, after the work is done; the
+    // t=54 case runs the program's MqttServer and a device subscribed to its own topic.
     // The files are found where the program puts them only with MONO_IOMAP=all (as it is run).
     public class MessageTests : IDisposable
     {
@@ -33,7 +39,11 @@ namespace ValtaVex.Tests
         {
             using (IDb db = IDb.CreateInstance())
             {
-                if (db.Open()) db.deleteDevice(Serial);
+                if (db.Open())
+                {
+                    db.deleteDevice(Serial);
+                    db.clearDeviceCheckMembers(Serial);
+                }
             }
             // Without MONO_IOMAP the "\" joined paths are single names beside root.
             foreach (string d in Directory.GetDirectories(Path.GetTempPath(), Path.GetFileName(root) + "*"))
@@ -42,10 +52,19 @@ namespace ValtaVex.Tests
                 File.Delete(f);
         }
 
-        void Send(int t, long add, long del)
+        string Message(int t, string d)
         {
-            string d = new IndexData { add = add, del = del }.ToString();
-            new MessageThread("10/10/RD", "{\"s\":\"" + Serial + "\",\"t\":" + t + ",\"d\":\"" + d + "\"}", null, server, null).Start();
+            return "{\"s\":\"" + Serial + "\",\"t\":" + t + ",\"d\":\"" + d + "\"}";
+        }
+
+        void AddKeys(params long[] ids)
+        {
+            using (IDb db = IDb.CreateInstance())
+            {
+                Assert.True(db.Open());
+                foreach (long id in ids)
+                    Assert.True(db.addDeviceKey(Serial, id, id, Constants.key_type, DateTime.Now.AddDays(1), 0));
+            }
         }
 
         [Fact]
@@ -58,15 +77,15 @@ namespace ValtaVex.Tests
             File.WriteAllBytes(folder + "\\0000000B.bin", bin);
             File.WriteAllBytes(folder + "\\0000000B.jpg", jpgB);
             File.WriteAllBytes(folder + "\\0000000C.jpg", jpgC);
+            AddKeys(0xA, 0xB, 0xC);
             using (IDb db = IDb.CreateInstance())
             {
                 Assert.True(db.Open());
-                foreach (long id in new long[] { 0xA, 0xB, 0xC })
-                    Assert.True(db.addDeviceKey(Serial, id, id, Constants.key_type, DateTime.Now.AddDays(1), 0));
                 db.deleteDeviceKey(Serial, 0xA, Constants.key_type, false);
             }
 
-            Send(MqttMessage.members_request_all, 1, 0);  // device has key index 1, no deletions
+            // device has key index 1, no deletions
+            new MessageThread("10/10/RD", Message(MqttMessage.members_request_all, new IndexData { add = 1, del = 0 }.ToString()), null, server, null).Start();
             string down = folder + "\\down";
             for (int n = 0; n < 100 && !(Directory.Exists(down) && Directory.GetFiles(down, "*.pho").Any()); n++)
                 Thread.Sleep(100);
@@ -107,22 +126,56 @@ namespace ValtaVex.Tests
             Assert.Equal(jpgC, photoItem.data);
         }
 
-        class Log : ILogCallback
+        [Fact]
+        public async Task CheckPurviewAckSendsTheMembersAfterTheDeviceIndex()
         {
-            public readonly ManualResetEvent checkMembers = new ManualResetEvent(false);
-            public void OnAddLog(IServer server, string content, string header = "")
+            AddKeys(0xA, 0xB);
+            Constants.mqtt_port = 18836;
+            var mqtt = new MqttServer(null);
+            mqtt.Start();
+            try
             {
-                if (content == "proc_check_members") checkMembers.Set();
+                for (int i = 0; i < 100 && !mqtt.IsOnline("server_client"); i++) Thread.Sleep(100);
+                using (var device = MqttDevice.Subscribe(Constants.mqtt_port, Serial, "10/10/" + Serial))
+                {
+                    var client = new MqttFactory().CreateMqttClient();
+                    await client.ConnectAsync(new MqttClientOptionsBuilder().WithClientId("pub_t").WithTcpServer("127.0.0.1", Constants.mqtt_port).Build());
+                    // the device holds key index 1 (0xA) and no deletions
+                    await client.PublishAsync(new MqttApplicationMessageBuilder().WithTopic("10/10/RD")
+                        .WithPayload(Encoding.UTF8.GetBytes(Message(MqttMessage.check_purview_ack, new IndexData { add = 1, del = 0 }.ToString()))).Build());
+                    await client.DisconnectAsync();
+
+                    string payload;
+                    Assert.Equal("10/10/" + Serial, MqttDevice.ReadPublishTopic(device, out payload));
+                    string[] lines = payload.TrimEnd('\0').Split('\n');
+                    Assert.Equal("t=" + MqttMessage.check_add_member, lines[1]);
+                    Assert.Equal("i=2", lines[2]);
+                    var member = new UserMemberAdd();
+                    Assert.True(member.Parse(lines[3].Substring(2)));
+                    Assert.Equal(0xB, member.id);
+                }
+            }
+            finally
+            {
+                mqtt.Stop();
             }
         }
 
         [Fact]
-        public void CheckPurviewAckRunsTheIndexedMemberCheck()
+        public void CheckErrorStoresTheMembersTheDeviceReports()
         {
-            var log = new Log();
-            server.AddLogCallback(log);
-            Send(MqttMessage.check_purview_ack, 1, 1);
-            Assert.True(log.checkMembers.WaitOne(10000));
+            string d = new UserMemberAdd { id = 0xB, type = (int)Constants.key_type, expires = 1700000000, periodNo = 2 }.ToString()
+                + new UserMemberAdd { id = 0xC, type = (int)Constants.key_type, expires = 1700000000, periodNo = 0 }.ToString();
+            new MessageThread("10/10/RD", Message(MqttMessage.check_error, d), null, server, null).Start();
+            using (var conn = new MySqlConnection(Constants.db_string))
+            using (var cmd = new MySqlCommand("select group_concat(concat(keyId,':',periodNo) order by keyId) from mqtt_device_key_check where serial='" + Serial + "'", conn))
+            {
+                conn.Open();
+                object rows = null;
+                for (int n = 0; n < 50 && !"0000000B:2,0000000C:0".Equals(rows = cmd.ExecuteScalar()); n++)
+                    Thread.Sleep(100);
+                Assert.Equal("0000000B:2,0000000C:0", rows);
+            }
         }
     }
 }

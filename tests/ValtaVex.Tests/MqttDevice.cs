@@ -36,13 +36,15 @@ namespace ValtaVex.Tests
             return data;
         }
 
-        internal static string ReadPublishTopic(Stream stream)
+        internal static string ReadPublishTopic(Stream stream, out string payload)
         {
             Assert.Equal(0x30, Read(stream, 1)[0]);
             int length = 0, shift = 0, b;
             do { b = Read(stream, 1)[0]; length |= (b & 0x7F) << shift; shift += 7; } while ((b & 0x80) != 0);
             byte[] body = Read(stream, length);
-            return Encoding.UTF8.GetString(body, 2, body[0] << 8 | body[1]);
+            int topicLength = body[0] << 8 | body[1];
+            payload = Encoding.UTF8.GetString(body, 2 + topicLength, body.Length - 2 - topicLength);
+            return Encoding.UTF8.GetString(body, 2, topicLength);
         }
     }
 }

@@ -23,7 +23,7 @@ namespace ValtaVex.Tests
             }
             string log = Constants.log_path + "\\ValtaVex.log";
             for (int i = 0; i < 30 && !File.ReadAllText(log).Contains("device found"); i++) Thread.Sleep(100);
-            Assert.Contains("device found", log + File.ReadAllText(log));
+            Assert.Contains("device found", File.ReadAllText(log));
             form.Close();
             Assert.False(Listening(Constants.mqtt_port));
             Assert.False(Listening(Constants.ftp_port));
