@@ -459,30 +459,7 @@ where `id`=" + id;
             // Only rows with periodNo above zero are returned, so any row numbered zero or below
             // is never listed.
             string sql = "select * from t_period where periodNo>0";
-            return getRecords(sql, rs =>
-            {
-                return new Period
-                {
-                    id = int.Parse(rs["id"].ToString()),
-                    name = rs["periodName"].ToString(),
-                    periodNo = int.Parse(rs["periodNo"].ToString()),
-                    nextPeriodNo = int.Parse(rs["nextPeriodNo"].ToString()),
-                    dateStart = DateTime.Parse(rs["dateStart"].ToString()),
-                    dateEnd = DateTime.Parse(rs["dateEnd"].ToString()),
-                    time1Start = rs["time1Start"].ToString(),
-                    time1End = rs["time1End"].ToString(),
-                    time2Start = rs["time2Start"].ToString(),
-                    time2End = rs["time2End"].ToString(),
-                    time3Start = rs["time3Start"].ToString(),
-                    time3End = rs["time3End"].ToString(),
-                    weekDays = rs["weekDays"].ToString(),
-                    monthTimes = int.Parse(rs["monthTimes"].ToString()),
-                    dayTimes = int.Parse(rs["dayTimes"].ToString()),
-                    time1Times = int.Parse(rs["time1Times"].ToString()),
-                    time2Times = int.Parse(rs["time2Times"].ToString()),
-                    time3Times = int.Parse(rs["time3Times"].ToString()),
-                };
-            });
+            return getRecords(sql, newPeriod);
         }
 
         /// <summary>
@@ -495,30 +472,34 @@ where `id`=" + id;
                 cmd.Parameters.Add("@id", MySqlDbType.Int32).Value = id;
                 using (MySqlDataReader rs = cmd.ExecuteReader())
                 {
-                    if (!rs.Read()) return null;
-                    return new Period
-                    {
-                        id = int.Parse(rs["id"].ToString()),
-                        name = rs["periodName"].ToString(),
-                        periodNo = int.Parse(rs["periodNo"].ToString()),
-                        nextPeriodNo = int.Parse(rs["nextPeriodNo"].ToString()),
-                        dateStart = DateTime.Parse(rs["dateStart"].ToString()),
-                        dateEnd = DateTime.Parse(rs["dateEnd"].ToString()),
-                        time1Start = rs["time1Start"].ToString(),
-                        time1End = rs["time1End"].ToString(),
-                        time2Start = rs["time2Start"].ToString(),
-                        time2End = rs["time2End"].ToString(),
-                        time3Start = rs["time3Start"].ToString(),
-                        time3End = rs["time3End"].ToString(),
-                        weekDays = rs["weekDays"].ToString(),
-                        monthTimes = int.Parse(rs["monthTimes"].ToString()),
-                        dayTimes = int.Parse(rs["dayTimes"].ToString()),
-                        time1Times = int.Parse(rs["time1Times"].ToString()),
-                        time2Times = int.Parse(rs["time2Times"].ToString()),
-                        time3Times = int.Parse(rs["time3Times"].ToString()),
-                    };
+                    return rs.Read() ? newPeriod(rs) : null;
                 }
             }
+        }
+
+        private static Period newPeriod(MySqlDataReader rs)
+        {
+            return new Period
+            {
+                id = int.Parse(rs["id"].ToString()),
+                name = rs["periodName"].ToString(),
+                periodNo = int.Parse(rs["periodNo"].ToString()),
+                nextPeriodNo = int.Parse(rs["nextPeriodNo"].ToString()),
+                dateStart = DateTime.Parse(rs["dateStart"].ToString()),
+                dateEnd = DateTime.Parse(rs["dateEnd"].ToString()),
+                time1Start = rs["time1Start"].ToString(),
+                time1End = rs["time1End"].ToString(),
+                time2Start = rs["time2Start"].ToString(),
+                time2End = rs["time2End"].ToString(),
+                time3Start = rs["time3Start"].ToString(),
+                time3End = rs["time3End"].ToString(),
+                weekDays = rs["weekDays"].ToString(),
+                monthTimes = int.Parse(rs["monthTimes"].ToString()),
+                dayTimes = int.Parse(rs["dayTimes"].ToString()),
+                time1Times = int.Parse(rs["time1Times"].ToString()),
+                time2Times = int.Parse(rs["time2Times"].ToString()),
+                time3Times = int.Parse(rs["time3Times"].ToString()),
+            };
         }
 
         /// <summary>
