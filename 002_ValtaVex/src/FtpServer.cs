@@ -66,11 +66,12 @@ namespace ValtaVex
                 try
                 {
                     Task.Run(() => host.StopAsync(CancellationToken.None)).Wait();
+                    // The library can throw here while a connection that just closed is still being torn down
+                    services.Dispose();
                 }
                 catch (Exception)
                 {
                 }
-                services.Dispose();
                 isStarted = false;
             }
         }
