@@ -178,7 +178,7 @@ INSERT IGNORE INTO t_group VALUES (1,0,'0',0,0);
 CREATE TABLE IF NOT EXISTS t_consumer (
   id int NOT NULL AUTO_INCREMENT PRIMARY KEY,
   f_ConsumerID int NOT NULL DEFAULT 0,
-  f_ConsumerNO varchar(60) COLLATE utf8mb4_general_nopad_ci NOT NULL DEFAULT '',
+  f_ConsumerNO varchar(60) COLLATE utf8mb4_general_nopad_ci DEFAULT '',
   f_ConsumerName varchar(150) NOT NULL DEFAULT '',
   f_CardNO bigint NOT NULL DEFAULT 0,
   f_GroupID int NOT NULL DEFAULT 0,

@@ -142,16 +142,19 @@ namespace ValtaVex.Tests
             using (IDb db = OpenDb())
             {
                 int visitorId = db.addVisitor(new Visitor { consumer_name = "dbtest visitor", card_no = 87650001, mobile = "", begin_date = "2026-01-01", end_date = "2026-12-31" });
+                int noNumberId = db.addConsumer(new ConsumerAdd { consumer_no = null, consumer_name = "dbtest no number", card_no = 87650003, begin_date = "2026-01-01", end_date = "2026-12-31" });
                 int consumerId = db.addConsumer(new ConsumerAdd { consumer_no = "", consumer_name = "dbtest person", card_no = 87650002, begin_date = "2026-01-01", end_date = "2026-12-31" });
                 try
                 {
                     Assert.True(visitorId > 0);
-                    Assert.True(consumerId > visitorId);
+                    Assert.True(noNumberId > visitorId);
+                    Assert.True(consumerId > noNumberId);
                 }
                 finally
                 {
                     db.deleteConsumer(visitorId);
                     db.deleteConsumer(consumerId);
+                    db.deleteConsumer(noNumberId);
                 }
             }
         }
