@@ -89,6 +89,15 @@ namespace ValtaVex
             long time1_end_completion = Util.GetUTCSeconds(DateTime.Parse(date + " " + time1_end1));
             long time1_end_latest = Util.GetUTCSeconds(DateTime.Parse(date + " " + order.time1_latest));
 
+            // A shift 1 that ends past midnight has its end, completion and latest bounds on the
+            // next day, as shift 2 below.
+            if (time1_end_normal < time1_start_normal_s)
+            {
+                time1_end_normal = Util.GetUTCSeconds(DateTime.Parse(date + " " + order.time1_end).AddDays(1));
+                time1_end_completion = Util.GetUTCSeconds(DateTime.Parse(date + " " + time1_end1).AddDays(1));
+                time1_end_latest = Util.GetUTCSeconds(DateTime.Parse(date + " " + order.time1_latest).AddDays(1));
+            }
+
             //如果在请假范围之内，则直接统计请假，请假优先
             row = getRow(cmd, "select * from t_att_ask_leave where user_id=" + userId + " and time_start<=" + time1_start_normal_s + " and time_end>" + time1_start_normal_s);
             if (row == null)
@@ -268,7 +277,7 @@ namespace ValtaVex
             if (time1_out_s > 0)
             {
                 //将此次刷卡之前的记录全部置为已使用
-                exec(cmd, "update mqtt_record set is_deal=1 where user_id=" + userId + " and [datetime]<=" + time1_out_s + " and [datetime]>=" + time1_in_s);
+                exec(cmd, "update mqtt_record set is_deal=1 where user_id=" + userId + " and [datetime]<=" + time1_out_s + " and [datetime]>=" + Math.Max(time1_in_s, day_start));
             }
 
             // The time1_* locals are reused for shift 2 from this point on. Anything below that
@@ -277,13 +286,15 @@ namespace ValtaVex
             time1_start2 = Funs.TimeAdd(order.time2_start, c.late_completion);
             time1_end1 = Funs.TimeDel(order.time2_end, c.leave_completion);
 
-            time1_start_earliest = Util.GetUTCSeconds(DateTime.Parse(date + " " + order.time2_earliest));
-            time1_start_normal_s = Util.GetUTCSeconds(DateTime.Parse(date + " " + order.time2_start));
-            time1_start_normal = Util.GetUTCSeconds(DateTime.Parse(date + " " + time1_start1));
-            time1_start_completion = Util.GetUTCSeconds(DateTime.Parse(date + " " + time1_start2));
-            time1_end_normal = Util.GetUTCSeconds(DateTime.Parse(date + " " + order.time2_end));
-            time1_end_completion = Util.GetUTCSeconds(DateTime.Parse(date + " " + time1_end1));
-            time1_end_latest = Util.GetUTCSeconds(DateTime.Parse(date + " " + order.time2_latest));
+            // Shift 2 lies on the next day when shift 1 or the break crosses midnight.
+            string date2 = string.Compare(order.time1_start, order.time1_end) > 0 || string.Compare(order.time1_end, order.time2_start) > 0 ? DateTime.Parse(date).AddDays(1).ToString("yyyy-MM-dd") : date;
+            time1_start_earliest = Util.GetUTCSeconds(DateTime.Parse(date2 + " " + order.time2_earliest));
+            time1_start_normal_s = Util.GetUTCSeconds(DateTime.Parse(date2 + " " + order.time2_start));
+            time1_start_normal = Util.GetUTCSeconds(DateTime.Parse(date2 + " " + time1_start1));
+            time1_start_completion = Util.GetUTCSeconds(DateTime.Parse(date2 + " " + time1_start2));
+            time1_end_normal = Util.GetUTCSeconds(DateTime.Parse(date2 + " " + order.time2_end));
+            time1_end_completion = Util.GetUTCSeconds(DateTime.Parse(date2 + " " + time1_end1));
+            time1_end_latest = Util.GetUTCSeconds(DateTime.Parse(date2 + " " + order.time2_latest));
 
             // For a shift 2 that ends past midnight, the end, completion and latest bounds move to
             // the next day. The start bounds do not move.
@@ -305,18 +316,18 @@ namespace ValtaVex
                 time2_start_ask_leave_id = int.Parse(row["id"].ToString());
                 time_end = int.Parse(row["time_end"].ToString());
                 // A leave is only counted once if it is the same one already counted at shift 1
-                // end.
+                // end; its minutes in shift 2 are still added.
                 if (!(time2_start_ask_leave_id == time1_end_ask_leave_id))
                 {
                     time1_ask_leave_times++;
-                    if (time_end > time1_end_normal)
-                    {
-                        time1_ask_leave_second += Funs.CalMinutes(order.time2_start, order.time2_end, order.rest_times, order.rest_time1_start, order.rest_time1_end, order.rest_time2_start, order.rest_time2_end, order.rest_time3_start, order.rest_time3_end);
-                    }
-                    else
-                    {
-                        time1_ask_leave_second += Funs.CalMinutes(order.time2_start, Util.UtcSecondsToDateTime(time_end).ToString("HH:mm"), order.rest_times, order.rest_time1_start, order.rest_time1_end, order.rest_time2_start, order.rest_time2_end, order.rest_time3_start, order.rest_time3_end);
-                    }
+                }
+                if (time_end > time1_end_normal)
+                {
+                    time1_ask_leave_second += Funs.CalMinutes(order.time2_start, order.time2_end, order.rest_times, order.rest_time1_start, order.rest_time1_end, order.rest_time2_start, order.rest_time2_end, order.rest_time3_start, order.rest_time3_end);
+                }
+                else
+                {
+                    time1_ask_leave_second += Funs.CalMinutes(order.time2_start, Util.UtcSecondsToDateTime(time_end).ToString("HH:mm"), order.rest_times, order.rest_time1_start, order.rest_time1_end, order.rest_time2_start, order.rest_time2_end, order.rest_time3_start, order.rest_time3_end);
                 }
             }
 
@@ -371,16 +382,17 @@ namespace ValtaVex
             //将此次刷卡之前的记录全部置为已使用
             if (time2_in_s > 0)
             {
-                // The lower bound is the shift 1 clock-out second, or 0 when there was none.
-                exec(cmd, "update mqtt_record set is_deal=1 where user_id=" + userId + " and [datetime]<=" + time2_in_s + " and [datetime]>=" + time1_out_s);
+                // The lower bound is the shift 1 clock-out second, or the start of the day when
+                // there was none.
+                exec(cmd, "update mqtt_record set is_deal=1 where user_id=" + userId + " and [datetime]<=" + time2_in_s + " and [datetime]>=" + Math.Max(time1_out_s, day_start));
             }
 
             d1 = Funs.TimeDel(order.time2_end, c.leave_normal);
             t1 = Util.GetUTCSeconds(DateTime.Parse(date + " " + d1));
 
-            // The overtime threshold is measured from the shift 1 end plus c.overtime, not from
-            // the shift 2 end, and it moves a day only when shift 2's normal clock-out wraps.
-            string timeOvertime = Funs.TimeAdd(order.time1_end, c.overtime);
+            // The overtime threshold is measured from the shift 2 end plus c.overtime, and it
+            // moves a day only when shift 2's normal clock-out wraps.
+            string timeOvertime = Funs.TimeAdd(order.time2_end, c.overtime);
             long tOvertime = Util.GetUTCSeconds(DateTime.Parse(date + " " + timeOvertime));
 
             if (t1 < time1_start_normal_s)
@@ -461,7 +473,7 @@ namespace ValtaVex
             if (time2_out_s > 0)
             {
                 //将此次刷卡之前的记录全部置为已使用
-                exec(cmd, "update mqtt_record set is_deal=1 where user_id=" + userId + " and [datetime]<=" + time2_out_s + " and [datetime]>=" + time2_in_s);
+                exec(cmd, "update mqtt_record set is_deal=1 where user_id=" + userId + " and [datetime]<=" + time2_out_s + " and [datetime]>=" + Math.Max(time2_in_s, day_start));
             }
 
             // time1_start_normal is reused as the upper limit for overtime: the next day's shift 1
@@ -474,10 +486,9 @@ namespace ValtaVex
             if (c.overtime > -1)
                 att_cal_overtime(userId, time1_start_normal, tOvertime, ref d_overtime_start, ref d_overtime_end, ref makeup);
 
-            // With no punch text at all (every point on leave or missing), a short row is written
-            // with type 8, completion 1 and only the overtime fields. The leave ids and leave
-            // minutes are not stored in this case.
-            if (time1_in == "" && time1_out == "" && time2_in == "" && time2_out == "")
+            // With no punch and no leave at all (every point missing), a short row is written
+            // with type 8, completion 1 and only the overtime fields.
+            if (time1_in == "" && time1_out == "" && time2_in == "" && time2_out == "" && time1_start_ask_leave_id == 0 && time1_end_ask_leave_id == 0 && time2_start_ask_leave_id == 0 && time2_end_ask_leave_id == 0)
             {
                 exec(cmd, "INSERT INTO t_att_result_day(user_id,[date],order_id,type,times,times_real,completion,overtime,overtime_start,overtime_end)   " +
                     "VALUES(" + userId + ", '" + date + "', " + order.id + ", 8, 2, 0, 1, " + makeup + ", '" + d_overtime_start + "',  '" + d_overtime_end + "')");

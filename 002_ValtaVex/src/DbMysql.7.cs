@@ -24,7 +24,7 @@ namespace ValtaVex
             order.time2_latest = Funs.TimeAdd(order.time2_end, config.card_valid_time);
 
             // Midnight (UTC seconds) of the given date, used as the lower bound when marking
-            // first-session punches as processed.
+            // punches as processed.
             int max = (int)Util.GetUTCSeconds(DateTime.Parse(date));
 
             int time_leave;
@@ -88,6 +88,14 @@ namespace ValtaVex
             long punch_off_normal = Util.GetUTCSeconds(DateTime.Parse(date + " " + time_punch_off_complete));
             long session_end_latest = Util.GetUTCSeconds(DateTime.Parse(date + " " + order.time1_latest));
 
+            // A first session that crosses midnight has its end-side bounds on the next day, as
+            // the second session below.
+            if (session_end < session_start)
+            {//跨天
+                session_end = Util.GetUTCSeconds(DateTime.Parse(date + " " + order.time1_end).AddDays(1));
+                punch_off_normal = Util.GetUTCSeconds(DateTime.Parse(date + " " + time_punch_off_complete).AddDays(1));
+                session_end_latest = Util.GetUTCSeconds(DateTime.Parse(date + " " + order.time1_latest).AddDays(1));
+            }
 
             /*
              * 上半班
@@ -280,8 +288,8 @@ namespace ValtaVex
             if (id6 > 0)
             {
                 // The range starts at the first-session clock-in (id5), so every punch between
-                // clock-in and clock-out is consumed. If id5 is 0, everything up to id6 is marked.
-                exec(cmd, "update mqtt_record set is_deal=1 where user_id=" + userId + " and `datetime`<=" + id6 + " and `datetime`>=" + id5);
+                // clock-in and clock-out is consumed. If id5 is 0, it starts at midnight of the date.
+                exec(cmd, "update mqtt_record set is_deal=1 where user_id=" + userId + " and `datetime`<=" + id6 + " and `datetime`>=" + Math.Max(id5, max));
             }
 
 
@@ -292,13 +300,16 @@ namespace ValtaVex
             //下班时刻
             time_punch_off_complete = Funs.TimeDel(order.time2_end, config.leave_completion);
 
-            session_start_earliest = Util.GetUTCSeconds(DateTime.Parse(date + " " + order.time2_earliest));
-            session_start = Util.GetUTCSeconds(DateTime.Parse(date + " " + order.time2_start));
-            punch_on_normal = Util.GetUTCSeconds(DateTime.Parse(date + " " + time_punch_on_normal));
-            punch_on_complete = Util.GetUTCSeconds(DateTime.Parse(date + " " + time_punch_on_complete));
-            session_end = Util.GetUTCSeconds(DateTime.Parse(date + " " + order.time2_end));
-            punch_off_normal = Util.GetUTCSeconds(DateTime.Parse(date + " " + time_punch_off_complete));
-            session_end_latest = Util.GetUTCSeconds(DateTime.Parse(date + " " + order.time2_latest));
+            // The second session lies on the next day when the first session or the break
+            // crosses midnight.
+            string date2 = String.Compare(order.time1_start, order.time1_end) > 0 || String.Compare(order.time1_end, order.time2_start) > 0 ? DateTime.Parse(date).AddDays(1).ToString("yyyy-MM-dd") : date;
+            session_start_earliest = Util.GetUTCSeconds(DateTime.Parse(date2 + " " + order.time2_earliest));
+            session_start = Util.GetUTCSeconds(DateTime.Parse(date2 + " " + order.time2_start));
+            punch_on_normal = Util.GetUTCSeconds(DateTime.Parse(date2 + " " + time_punch_on_normal));
+            punch_on_complete = Util.GetUTCSeconds(DateTime.Parse(date2 + " " + time_punch_on_complete));
+            session_end = Util.GetUTCSeconds(DateTime.Parse(date2 + " " + order.time2_end));
+            punch_off_normal = Util.GetUTCSeconds(DateTime.Parse(date2 + " " + time_punch_off_complete));
+            session_end_latest = Util.GetUTCSeconds(DateTime.Parse(date2 + " " + order.time2_latest));
 
 
             // The second session can cross midnight. In that case every end-side bound is shifted
@@ -325,18 +336,19 @@ namespace ValtaVex
                 id3 = int.Parse(dataRow["id"].ToString());
                 time_leave = int.Parse(dataRow["time_end"].ToString());
                 // Leave covering this clock-in is compared with the previous check's request, so
-                // one request spanning the break is counted only once.
+                // one request spanning the break is counted only once; its minutes in this
+                // session are still added.
                 if (id3 != id2)
                 {
                     abs_nums++;
-                    if (time_leave > session_end)
-                    {
-                        time_real += Funs.CalMinutes(order.time2_start, order.time2_end, order.rest_times, order.rest_time1_start, order.rest_time1_end, order.rest_time2_start, order.rest_time2_end, order.rest_time3_start, order.rest_time3_end);
-                    }
-                    else
-                    {
-                        time_real += Funs.CalMinutes(order.time2_start, Util.UtcSecondsToDateTime(time_leave).ToString("HH:mm"), order.rest_times, order.rest_time1_start, order.rest_time1_end, order.rest_time2_start, order.rest_time2_end, order.rest_time3_start, order.rest_time3_end);
-                    }
+                }
+                if (time_leave > session_end)
+                {
+                    time_real += Funs.CalMinutes(order.time2_start, order.time2_end, order.rest_times, order.rest_time1_start, order.rest_time1_end, order.rest_time2_start, order.rest_time2_end, order.rest_time3_start, order.rest_time3_end);
+                }
+                else
+                {
+                    time_real += Funs.CalMinutes(order.time2_start, Util.UtcSecondsToDateTime(time_leave).ToString("HH:mm"), order.rest_times, order.rest_time1_start, order.rest_time1_end, order.rest_time2_start, order.rest_time2_end, order.rest_time3_start, order.rest_time3_end);
                 }
             }
 
@@ -391,8 +403,8 @@ namespace ValtaVex
             if (id7 > 0)
             {
                 // The range runs from the first-session clock-out (id6) to the second-session
-                // clock-in. If id6 is 0, the lower bound falls to epoch zero.
-                exec(cmd, "update mqtt_record set is_deal=1 where user_id=" + userId + " and `datetime`<=" + id7 + " and `datetime`>=" + id6);
+                // clock-in. If id6 is 0, the lower bound is midnight of the date.
+                exec(cmd, "update mqtt_record set is_deal=1 where user_id=" + userId + " and `datetime`<=" + id7 + " and `datetime`>=" + Math.Max(id6, max));
             }
 
 
@@ -403,13 +415,12 @@ namespace ValtaVex
 
             //下午班日期
             pm_max = Util.GetUTCSeconds(DateTime.Parse(date + " " + time_punch_on_normal));
-            // The overtime window is anchored on the first session's end plus the overtime
-            // allowance, not on the second session's end.
-            long pm_max_overtime = Util.GetUTCSeconds(DateTime.Parse(date + " " + Funs.TimeAdd(order.time1_end, config.overtime)));
+            // The overtime window starts at the second session's end plus the overtime allowance.
+            long pm_max_overtime = Util.GetUTCSeconds(DateTime.Parse(date + " " + Funs.TimeAdd(order.time2_end, config.overtime)));
             if (pm_max < session_start)
             {//跨天
                 pm_max = Util.GetUTCSeconds(DateTime.Parse(date + " " + time_punch_on_normal).AddDays(1));
-                pm_max_overtime = Util.GetUTCSeconds(DateTime.Parse(date + " " + Funs.TimeAdd(order.time1_end, config.overtime)).AddDays(1));
+                pm_max_overtime = Util.GetUTCSeconds(DateTime.Parse(date + " " + Funs.TimeAdd(order.time2_end, config.overtime)).AddDays(1));
             }
 
             /*
@@ -495,8 +506,8 @@ namespace ValtaVex
             {
                 // Marks as processed every punch between the second-session clock-in and the last
                 // clock-out. If the second-session clock-in was missing, id7 is 0, so the lower
-                // bound reaches back to epoch zero.
-                exec(cmd, "update mqtt_record set is_deal=1 where user_id=" + userId + " and `datetime`<=" + id8 + " and `datetime`>=" + id7);
+                // bound is midnight of the date.
+                exec(cmd, "update mqtt_record set is_deal=1 where user_id=" + userId + " and `datetime`<=" + id8 + " and `datetime`>=" + Math.Max(id7, max));
             }
 
             //计算加班
@@ -517,9 +528,9 @@ namespace ValtaVex
             cmd.Parameters.AddWithValue("@real_start", real_start);
             cmd.Parameters.AddWithValue("@real_end", real_end);
 
-            // No punch in any slot is stored as type 8 with completion 1 and no detail columns.
-            // This includes a day where every check was covered by leave.
-            if (time1 == "" && time2 == "" && time3 == "" && time4 == "")
+            // No punch and no leave in any slot is stored as type 8 with completion 1 and no detail
+            // columns.
+            if (time1 == "" && time2 == "" && time3 == "" && time4 == "" && id1 == 0 && id2 == 0 && id3 == 0 && id4 == 0)
             {
                 exec(cmd, "INSERT INTO t_att_result_day(user_id,`date`,order_id,type,times,times_real,completion,overtime,overtime_start,overtime_end)  "
                      + " VALUES(" + userId + ", @date, " + order.id + ", 8, 2, 0, 1, " + minutes_ot + ", @real_start, @real_end)");

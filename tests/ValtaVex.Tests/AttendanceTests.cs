@@ -113,6 +113,58 @@ namespace ValtaVex.Tests
         }
 
         [Fact]
+        public void DayJobCountsOvertimeAfterTheSecondSession()
+        {
+            Arrange(new AttOrder { times = 4, time1_start = "08:00", time1_end = "12:00", time2_start = "13:00", time2_end = "17:00" });
+            Punch("2001-03-05", "07:58", "12:02", "12:58", "17:02", "18:00");
+
+            db.att_deal_date(userId, "2001-03-05");
+
+            AttResultDay day = Day("2001-03-05");
+            Assert.Equal("17:02", day.time2_end);
+            Assert.Equal("17:30", day.overtime_start);
+            Assert.Equal(30, day.overtime);
+        }
+
+        [Fact]
+        public void DayJobTakesANightFirstSessionAndTheSecondSessionNextDay()
+        {
+            Arrange(new AttOrder { times = 4, time1_start = "22:00", time1_end = "02:00", time2_start = "03:00", time2_end = "07:00" });
+            Punch("2001-03-05", "21:58");
+            Punch("2001-03-06", "02:02", "02:58", "07:02");
+
+            db.att_deal_date(userId, "2001-03-05");
+
+            AttResultDay day = Day("2001-03-05");
+            Assert.Equal("02:02", day.time1_end);
+            Assert.Equal("07:02", day.time2_end);
+            Assert.Equal(4, day.times_real);
+            Assert.Equal(0, day.type);
+        }
+
+        [Theory]
+        [InlineData("11:00", "14:00", 120)]
+        [InlineData("07:00", "18:00", 480)]
+        public void DayJobCountsLeaveInBothSessions(string from, string to, int minutes)
+        {
+            Arrange(new AttOrder { times = 4, time1_start = "08:00", time1_end = "12:00", time2_start = "13:00", time2_end = "17:00" });
+            Punch("2001-03-05", "07:58", "17:02");
+            Assert.True(db.addAttAskLeave(new AttAskLeave { user_id = userId, type = 1, time_start = DateTime.Parse("2001-03-05 " + from), time_end = DateTime.Parse("2001-03-05 " + to), remark = "" }));
+            try
+            {
+                db.att_deal_date(userId, "2001-03-05");
+
+                AttResultDay day = Day("2001-03-05");
+                Assert.Equal(minutes, day.ask_leave);
+                Assert.Equal(1, day.ask_leave_times);
+            }
+            finally
+            {
+                Exec("delete from t_att_ask_leave where user_id=@id");
+            }
+        }
+
+        [Fact]
         public void MonthJobGathersTheDays()
         {
             Arrange(new AttOrder { times = 2, time1_start = "08:00", time1_end = "17:00" });
