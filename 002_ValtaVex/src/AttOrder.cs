@@ -61,9 +61,9 @@ namespace ValtaVex
         /// </summary>
         public int CalTimeLength()
         {
-            // A single-point shift has no span to measure, so it reports the fixed value 8.
+            // A single-point shift has no span to measure, so it reports a fixed eight hours (480).
             if (times == 1)
-                return 8;
+                return 480;
             int resttime = 0;
             if (rest_times >= 1)
                 resttime += CalTimeSpan(rest_time1_start, rest_time1_end);

@@ -135,8 +135,14 @@ namespace ValtaVex
             //处理第2次休息时间
             if (flag == 1 && rest_times >= 2)
             {
-                // The second rest has no before-start shift of its own. It uses whatever dayDate
-                // the first rest left.
+                // The second rest starts from the dayDate the first rest left, and one that reads as
+                // earlier than the start belongs to the next day, as the first rest.
+                if (string.Compare(dayDate + " " + rest_time2_start, startDate) < 0)
+                {
+                    DateTime dt2 = DateTime.Parse(dayDate);
+                    dt2 = dt2.AddDays(1);
+                    dayDate = dt2.ToString("yyyy-MM-dd");
+                }
                 string dt1_start = dayDate + " " + rest_time2_start;
                 string dt1_end = dayDate + " " + rest_time2_end;
                 //处理2次休息跨越凌晨
@@ -182,6 +188,12 @@ namespace ValtaVex
             {
                 // The third rest works like the second, on the dayDate carried forward from the
                 // earlier rests.
+                if (string.Compare(dayDate + " " + rest_time3_start, startDate) < 0)
+                {
+                    DateTime dt2 = DateTime.Parse(dayDate);
+                    dt2 = dt2.AddDays(1);
+                    dayDate = dt2.ToString("yyyy-MM-dd");
+                }
                 string dt1_start = dayDate + " " + rest_time3_start;
                 string dt1_end = dayDate + " " + rest_time3_end;
                 //处理3次休息跨越凌晨

@@ -165,6 +165,18 @@ namespace ValtaVex.Tests
         }
 
         [Fact]
+        public void NightShiftMinutesLeaveOutARestAfterMidnight()
+        {
+            Assert.Equal(420, Funs.CalMinutes("22:00", "06:00", 2, "23:00", "23:30", "02:00", "02:30", "", ""));
+        }
+
+        [Fact]
+        public void SinglePointShiftLastsEightHours()
+        {
+            Assert.Equal(480, new AttOrder { times = 1 }.CalTimeLength());
+        }
+
+        [Fact]
         public void MonthJobGathersTheDays()
         {
             Arrange(new AttOrder { times = 2, time1_start = "08:00", time1_end = "17:00" });
