@@ -1178,7 +1178,7 @@ namespace ValtaVex
         {
             foreach (var v in messages)
             {
-                mqttClient.PublishAsync(v);
+                mqttClient.PublishAsync(v).GetAwaiter().GetResult();
             }
 
 

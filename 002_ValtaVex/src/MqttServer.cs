@@ -188,30 +188,32 @@ namespace ValtaVex
                                 .WithDefaultEndpointPort(Constants.mqtt_port)
                                 .WithConnectionValidator(p =>
                                 {
-                                    if (p.ClientId == "server_client" && p.Username == "pubsub")
+                                    if (p.ClientId == "server_client" && p.Username == "pubsub" && p.Password == "pubsub")
                                         p.ReturnCode = MQTTnet.Protocol.MqttConnectReturnCode.ConnectionAccepted;
                                     else if (Constants.mqtt_auth_enabled)
                                     {
                                         string devid = p.ClientId.Replace("'", ""); ;
-                                        string username = p.Username.Replace("'", "");
-                                        IDb db = IDb.CreateInstance();
-                                        if (db.Open())
+                                        string username = (p.Username ?? "").Replace("'", "");
+                                        using (IDb db = IDb.CreateInstance())
                                         {
-                                            if (db.isExistsDevice(devid, true))
+                                            if (db.Open())
                                             {
-                                                if (db.isExistsUser(username, p.Password))
+                                                if (db.isExistsDevice(devid, true))
                                                 {
-                                                    p.ReturnCode = MQTTnet.Protocol.MqttConnectReturnCode.ConnectionAccepted;
+                                                    if (db.isExistsUser(username, p.Password))
+                                                    {
+                                                        p.ReturnCode = MQTTnet.Protocol.MqttConnectReturnCode.ConnectionAccepted;
+                                                    }
+                                                    else
+                                                        p.ReturnCode = MQTTnet.Protocol.MqttConnectReturnCode.ConnectionRefusedBadUserNameOrPassword;
                                                 }
                                                 else
-                                                    p.ReturnCode = MQTTnet.Protocol.MqttConnectReturnCode.ConnectionRefusedBadUserNameOrPassword;
+                                                    p.ReturnCode = MQTTnet.Protocol.MqttConnectReturnCode.ConnectionRefusedIdentifierRejected;
+                                                db.Close();
                                             }
                                             else
-                                                p.ReturnCode = MQTTnet.Protocol.MqttConnectReturnCode.ConnectionRefusedIdentifierRejected;
-                                            db.Close();
+                                                p.ReturnCode = MQTTnet.Protocol.MqttConnectReturnCode.ConnectionRefusedServerUnavailable;
                                         }
-                                        else
-                                            p.ReturnCode = MQTTnet.Protocol.MqttConnectReturnCode.ConnectionRefusedServerUnavailable;
                                     }
                                     else
                                         p.ReturnCode = MQTTnet.Protocol.MqttConnectReturnCode.ConnectionAccepted;
@@ -225,7 +227,7 @@ namespace ValtaVex
             }
             try
             {
-                mqttServer.StartAsync(optionsBuilder.Build());
+                mqttServer.StartAsync(optionsBuilder.Build()).GetAwaiter().GetResult();
                 Thread.Sleep(2000);
                 if (!isStarted)
                 {
@@ -357,10 +359,11 @@ namespace ValtaVex
                                 .WithTcpServer("127.0.0.1", Constants.mqtt_port)
                                 .WithCredentials("pubsub", "pubsub")
                                 .Build();
-                mqttClient.ConnectAsync(options);
+                mqttClient.ConnectAsync(options).GetAwaiter().GetResult();
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                AddLog("client connect error : " + e.Message);
             }
         }
 

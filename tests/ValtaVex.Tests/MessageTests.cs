@@ -177,5 +177,27 @@ namespace ValtaVex.Tests
                 Assert.Equal("0000000B:2,0000000C:0", rows);
             }
         }
+
+        [Fact]
+        public async Task InternalClientIdWithAWrongPasswordIsRefused()
+        {
+            Constants.mqtt_port = 18836;
+            Constants.mqtt_auth_enabled = true;
+            var mqtt = new MqttServer(null);
+            mqtt.Start();
+            try
+            {
+                for (int i = 0; i < 100 && !mqtt.IsOnline("server_client"); i++) Thread.Sleep(100);
+                Assert.True(mqtt.IsOnline("server_client"));
+                var client = new MqttFactory().CreateMqttClient();
+                await Assert.ThrowsAsync<IOException>(() => client.ConnectAsync(new MqttClientOptionsBuilder().WithClientId("server_client")
+                    .WithTcpServer("127.0.0.1", Constants.mqtt_port).WithCredentials("pubsub", "wrong").Build()));
+            }
+            finally
+            {
+                Constants.mqtt_auth_enabled = false;
+                mqtt.Stop();
+            }
+        }
     }
 }
