@@ -21,7 +21,7 @@ namespace ValtaVex
         {
             this.api = api;
 
-            listener.AuthenticationSchemes = AuthenticationSchemes.Anonymous;
+            listener.AuthenticationSchemes = AuthenticationSchemes.Basic;
             listener.Prefixes.Add(string.Format("http://*:{0}/api/", Constants.http_port));
         }
 
@@ -79,6 +79,7 @@ namespace ValtaVex
             catch
             {
                 Console.WriteLine("error");
+                if (bContinue && listener.IsListening) listener.BeginGetContext(GetContent, listener);
             }
         }
 
@@ -93,7 +94,14 @@ namespace ValtaVex
 
             JsonBean jsonBean = new JsonBean();
             jsonBean.code = 2;
-            if (request.HttpMethod == "POST" && request.QueryString.HasKeys())
+            HttpListenerBasicIdentity identity = context.User == null ? null : context.User.Identity as HttpListenerBasicIdentity;
+            if (identity == null || identity.Name != Constants.sys_user || identity.Password != Constants.sys_pwd)
+            {
+                jsonBean.code = 4;
+                response.StatusCode = 401;
+                response.AddHeader("WWW-Authenticate", "Basic realm=\"\"");
+            }
+            else if (request.HttpMethod == "POST" && request.QueryString.HasKeys())
             {
                 Dictionary<string, string> requestParams = GetPostValues(request);
                 string method = request.QueryString["method"];
@@ -426,13 +434,21 @@ namespace ValtaVex
             if (jsonBean.code != 13)
                 jsonBean.message = ErrorMessage.Get(jsonBean.code);
 
-            response.AppendHeader("Access-Control-Allow-Methods", "OPTIONS,POST,GET");
-            response.AppendHeader("Access-Control-Allow-Headers", "x-requested-with,content-type");
-            response.AppendHeader("Access-Control-Allow-Origin", "*");
-            byte[] buffer = Encoding.UTF8.GetBytes(jsonBean.ToString());
-            response.ContentLength64 = buffer.Length;
-            response.OutputStream.Write(buffer, 0, buffer.Length);
-            response.Close();
+            try
+            {
+                response.AppendHeader("Access-Control-Allow-Methods", "OPTIONS,POST,GET");
+                response.AppendHeader("Access-Control-Allow-Headers", "x-requested-with,content-type");
+                response.AppendHeader("Access-Control-Allow-Origin", "*");
+                byte[] buffer = Encoding.UTF8.GetBytes(jsonBean.ToString());
+                response.ContentLength64 = buffer.Length;
+                response.OutputStream.Write(buffer, 0, buffer.Length);
+                response.Close();
+            }
+            catch (Exception e)
+            {
+                response.Abort();
+                AddLog(string.Format("    err:{0}", e.Message));
+            }
 
             AddLog(string.Format("res:{0}", jsonBean));
         }
@@ -455,10 +471,10 @@ namespace ValtaVex
                             string[] kv = strs[i].Split('=');
                             if (kv.Length == 2)
                             {
-                                pairs.Add(kv[0], WebUtility.UrlDecode(kv[1]));
+                                pairs.Add(WebUtility.UrlDecode(kv[0]), WebUtility.UrlDecode(kv[1]));
                             }
                             else
-                                pairs.Add(kv[0], "");
+                                pairs.Add(WebUtility.UrlDecode(kv[0]), "");
                         }
                     }
                 }

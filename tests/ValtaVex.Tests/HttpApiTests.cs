@@ -6,6 +6,7 @@ using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -18,7 +19,8 @@ using Xunit;
 namespace ValtaVex.Tests
 {
     // The HTTP API as an integrator calls it: API (as MainForm joins it) with the database of
-    // db_string and its MQTT, HTTP and FTP servers on test ports, urlencoded POSTs from WebClient.
+    // db_string and its MQTT, HTTP and FTP servers on test ports, urlencoded POSTs from WebClient
+    // with the sys_user login.
     // The "\" joined key file paths are found where the program puts them only with MONO_IOMAP=all.
     public class HttpApiTests : IClassFixture<HttpApiTests.Program>, IDisposable
     {
@@ -87,7 +89,7 @@ namespace ValtaVex.Tests
         {
             var values = new NameValueCollection();
             for (int i = 0; i < kv.Length; i += 2) values.Add(kv[i], kv[i + 1]);
-            using (var client = new WebClient())
+            using (var client = new WebClient { Credentials = new NetworkCredential(Constants.sys_user, Constants.sys_pwd) })
                 return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(client.UploadValues(Url + method, values)));
         }
 
@@ -197,6 +199,38 @@ namespace ValtaVex.Tests
                     Assert.Equal("10/10/" + Serial, MqttDevice.ReadPublishTopic(device, out _));
                 Assert.Equal(9, Code("device.opendoor", "serial", Serial2));
             }
+        }
+
+        [Fact]
+        public void CallsWithoutTheLoginAreRefused()
+        {
+            AddDevice(Serial, "gate");
+            foreach (var login in new[] { null, new NetworkCredential(Constants.sys_user, Constants.sys_pwd + "x") })
+                using (var client = new WebClient { Credentials = login })
+                {
+                    var e = Assert.Throws<WebException>(() => client.UploadValues(Url + "device.delete", new NameValueCollection { { "serial", Serial } }));
+                    Assert.Equal(HttpStatusCode.Unauthorized, ((HttpWebResponse)e.Response).StatusCode);
+                }
+            Assert.Equal(0, Code("device.info.get", "serial", Serial));
+        }
+
+        [Fact]
+        public void AClientThatLeavesBeforeItsAnswerLeavesTheServerRunning()
+        {
+            AddDevice(Serial, "gate");
+            string login = Convert.ToBase64String(Encoding.UTF8.GetBytes(Constants.sys_user + ":" + Constants.sys_pwd));
+            byte[] request = Encoding.ASCII.GetBytes("POST /api/?method=device.info.get HTTP/1.1\r\nHost: 127.0.0.1\r\nAuthorization: Basic " + login
+                + "\r\nContent-Type: application/x-www-form-urlencoded\r\nContent-Length: " + ("serial=" + Serial).Length + "\r\n\r\nserial=" + Serial);
+            lock (program.api)  // the request waits for the API until its client has gone
+            {
+                var tcp = new TcpClient("127.0.0.1", Constants.http_port);
+                tcp.GetStream().Write(request, 0, request.Length);
+                Thread.Sleep(300);
+                tcp.Client.LingerState = new LingerOption(true, 0);
+                tcp.Close();
+            }
+            Thread.Sleep(300);
+            Assert.Equal("gate", Data(Post("device.info.get", "serial", Serial), "name"));
         }
     }
 }
