@@ -57,73 +57,73 @@ namespace ValtaVex
 
         public void UpdateData(string serial)
         {
-            mqttClient.PublishAsync(MqttMessage.updateData(serial));
+            mqttClient.PublishAsync(MqttMessage.updateData(serial)).GetAwaiter().GetResult();
         }
 
         public void UpdatePeriod(string serial)
         {
-            mqttClient.PublishAsync(MqttMessage.updatePeriod(serial));
+            mqttClient.PublishAsync(MqttMessage.updatePeriod(serial)).GetAwaiter().GetResult();
         }
 
         public void CheckPurview(string serial)
         {
-            mqttClient.PublishAsync(MqttMessage.checkPurview(serial));
+            mqttClient.PublishAsync(MqttMessage.checkPurview(serial)).GetAwaiter().GetResult();
         }
 
         public void CheckPurviewContinue(string serial)
         {
-            mqttClient.PublishAsync(MqttMessage.checkPurviewContinue(serial));
+            mqttClient.PublishAsync(MqttMessage.checkPurviewContinue(serial)).GetAwaiter().GetResult();
         }
 
         public void ClearData(string serial)
         {
-            mqttClient.PublishAsync(MqttMessage.clearData(serial), MqttMessage.clearUserMessage(serial));
+            mqttClient.PublishAsync(MqttMessage.clearData(serial), MqttMessage.clearUserMessage(serial)).GetAwaiter().GetResult();
         }
 
         public void UploadRecord(string serial)
         {
-            mqttClient.PublishAsync(MqttMessage.uploadRecord(serial));
+            mqttClient.PublishAsync(MqttMessage.uploadRecord(serial)).GetAwaiter().GetResult();
         }
 
         public void UploadMember(string serial)
         {
-            mqttClient.PublishAsync(MqttMessage.uploadMember(serial));
+            mqttClient.PublishAsync(MqttMessage.uploadMember(serial)).GetAwaiter().GetResult();
         }
 
         public void DownLicense(string serial, string devid)
         {
-            mqttClient.PublishAsync(MqttMessage.downLicense(serial, "license/" + devid + ".txt"));
+            mqttClient.PublishAsync(MqttMessage.downLicense(serial, "license/" + devid + ".txt")).GetAwaiter().GetResult();
         }
 
         public void DownHardware(string serial)
         {
-            mqttClient.PublishAsync(MqttMessage.downHardware(serial, "upgrade/" + serial + "/app.raw"));
+            mqttClient.PublishAsync(MqttMessage.downHardware(serial, "upgrade/" + serial + "/app.raw")).GetAwaiter().GetResult();
         }
 
         public void OpenDoor(string serial, string key = "12345678")
         {
-            mqttClient.PublishAsync(MqttMessage.openDoor(serial, key, "1"));
+            mqttClient.PublishAsync(MqttMessage.openDoor(serial, key, "1")).GetAwaiter().GetResult();
         }
 
         public void SyncTime(string serial)
         {
-            mqttClient.PublishAsync(MqttMessage.syncTime(serial));
+            mqttClient.PublishAsync(MqttMessage.syncTime(serial)).GetAwaiter().GetResult();
         }
 
         public void SyncTime(string serial, long timestamp)
         {
-            mqttClient.PublishAsync(MqttMessage.syncTime(serial, timestamp));
+            mqttClient.PublishAsync(MqttMessage.syncTime(serial, timestamp)).GetAwaiter().GetResult();
         }
 
         public void Reset(string serial)
         {
-            mqttClient.PublishAsync(MqttMessage.reset(serial));
+            mqttClient.PublishAsync(MqttMessage.reset(serial)).GetAwaiter().GetResult();
         }
 
         public void RegisterFace(string serial, long faceId, long cardId = 0)
         {
             this.faceId = faceId;
-            mqttClient.PublishAsync(MqttMessage.registerFace(serial, faceId, userId, cardId));
+            mqttClient.PublishAsync(MqttMessage.registerFace(serial, faceId, userId, cardId)).GetAwaiter().GetResult();
         }
 
         public string RegisterFaceFromFile(string serial, long faceId, string filePath)
@@ -135,7 +135,7 @@ namespace ValtaVex
             string ftpPath = Constants.ftp_root + "\\" + url.Replace('/', '\\');
             System.IO.File.Copy(filePath, ftpPath, true);
 
-            mqttClient.PublishAsync(MqttMessage.downFacePic(serial, faceId, url, userId));
+            mqttClient.PublishAsync(MqttMessage.downFacePic(serial, faceId, url, userId)).GetAwaiter().GetResult();
             return url;
         }
 
@@ -144,33 +144,33 @@ namespace ValtaVex
             this.faceId = faceId;
             string url = "device/" + serial + "/" + faceId.ToString("X8") + ".jpg";
 
-            mqttClient.PublishAsync(MqttMessage.downFacePic(serial, faceId, url, userId));
+            mqttClient.PublishAsync(MqttMessage.downFacePic(serial, faceId, url, userId)).GetAwaiter().GetResult();
             return url;
         }
 
         public void RegisterFaces(string serial, MembersDownInfo info)
         {
-            mqttClient.PublishAsync(MqttMessage.registerFaces(serial, info));
+            mqttClient.PublishAsync(MqttMessage.registerFaces(serial, info)).GetAwaiter().GetResult();
         }
 
         public void VerifyKeys(string serial, MembersDownInfo info)
         {
-            mqttClient.PublishAsync(MqttMessage.verifyKeys(serial, info));
+            mqttClient.PublishAsync(MqttMessage.verifyKeys(serial, info)).GetAwaiter().GetResult();
         }
 
         public void ConfirmRegister(string serial)
         {
-            mqttClient.PublishAsync(MqttMessage.confirmRegister(serial, faceId));
+            mqttClient.PublishAsync(MqttMessage.confirmRegister(serial, faceId)).GetAwaiter().GetResult();
         }
 
         public void UpFaceTemp(string serial, long faceId, int timestamp)
         {
-            mqttClient.PublishAsync(MqttMessage.upFaceTemp(serial, faceId, timestamp, userId));
+            mqttClient.PublishAsync(MqttMessage.upFaceTemp(serial, faceId, timestamp, userId)).GetAwaiter().GetResult();
         }
 
         public void DownFaceTemp(string serial, long faceId, int timestamp)
         {
-            mqttClient.PublishAsync(MqttMessage.downFaceTemp(serial, faceId, timestamp, userId));
+            mqttClient.PublishAsync(MqttMessage.downFaceTemp(serial, faceId, timestamp, userId)).GetAwaiter().GetResult();
         }
 
         public override void Start()
@@ -369,7 +369,7 @@ namespace ValtaVex
 
         public void Publish(params MqttApplicationMessage[] messages)
         {
-            mqttClient.PublishAsync(messages);
+            mqttClient.PublishAsync(messages).GetAwaiter().GetResult();
         }
 
         void MqttClient_Connected(object sender, EventArgs e)
