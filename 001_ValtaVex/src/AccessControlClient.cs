@@ -58,10 +58,11 @@ namespace ValtaVex
                 // Encoding.Default is the machine's ANSI code page, so the byte count of non-ASCII
                 // names depends on the PC running the tool.
                 byte[] buffer = Encoding.Default.GetBytes(name);
-                // Only names shorter than 32 bytes are copied, so at least one trailing byte stays
-                // as it was. A name of 32 or more bytes is dropped without notice.
+                // Only names shorter than 32 bytes are copied, into a cleared field, so at least one
+                // trailing zero ends the name. A name of 32 or more bytes is dropped without notice.
                 if (buffer.Length < mqttName.Length)
                 {
+                    Array.Clear(mqttName, 0, mqttName.Length);
                     Array.Copy(buffer, mqttName, buffer.Length);
                 }
             }
@@ -76,6 +77,7 @@ namespace ValtaVex
                 byte[] buffer = Encoding.Default.GetBytes(password);
                 if (buffer.Length < mqttPassword.Length)
                 {
+                    Array.Clear(mqttPassword, 0, mqttPassword.Length);
                     Array.Copy(buffer, mqttPassword, buffer.Length);
                 }
             }
@@ -623,6 +625,7 @@ namespace ValtaVex
                 // UTF-8 is used here, unlike the MQTT fields. Names longer than 16 bytes are cut
                 // at 16, which can split a multi-byte character.
                 byte[] buffer = UTF8Encoding.UTF8.GetBytes(name);
+                Array.Clear(bluetoothName, 0, bluetoothName.Length);
                 Array.Copy(buffer, bluetoothName, Math.Min(buffer.Length, bluetoothName.Length));
             }
         }
@@ -792,9 +795,9 @@ namespace ValtaVex
         }
 
         /// <summary>
-        /// Needs exactly four dot-separated parts. A non-numeric part makes int.Parse throw, and
-        /// the method then returns false. Parts already assigned before the failing one keep their
-        /// new values.
+        /// Needs exactly four dot-separated parts. A non-numeric part, or one outside 0..255, makes
+        /// byte.Parse throw, and the method then returns false. Parts already assigned before the
+        /// failing one keep their new values.
         /// </summary>
         public bool Parse(string ipaddress)
         {
@@ -804,10 +807,10 @@ namespace ValtaVex
             {
                 try
                 {
-                    ucData1 = (byte)int.Parse(values[0]);
-                    ucData2 = (byte)int.Parse(values[1]);
-                    ucData3 = (byte)int.Parse(values[2]);
-                    ucData4 = (byte)int.Parse(values[3]);
+                    ucData1 = byte.Parse(values[0]);
+                    ucData2 = byte.Parse(values[1]);
+                    ucData3 = byte.Parse(values[2]);
+                    ucData4 = byte.Parse(values[3]);
                     return true;
                 }
                 catch (Exception)
@@ -910,6 +913,7 @@ namespace ValtaVex
                 byte[] n = Encoding.Default.GetBytes(devId);
                 if (n.Length < this.devId.Length)
                 {
+                    Array.Clear(this.devId, 0, this.devId.Length);
                     Array.Copy(n, this.devId, n.Length);
                 }
             }
