@@ -49,8 +49,8 @@ namespace ValtaVex
 		public void StartCmd()
 		{
 			if (b_cmd) return;
-			b_cmd = true;
 			udp_cmd = new UdpClient(new IPEndPoint(IPAddress.Parse(Constants.sys_ip), UDP_CMD_PORT));
+			b_cmd = true;
 			new Thread(threadCmd).Start();
 		}
 
@@ -60,8 +60,8 @@ namespace ValtaVex
         public void StartPridalor()
         {
             if (b_pridalor) return;
-            b_pridalor = true;
             udp_pridalor = new UdpClient(new IPEndPoint(IPAddress.Parse(Constants.sys_ip), PRIDALOR_PORT));
+            b_pridalor = true;
             new Thread(threadPridalor).Start();
         }
 

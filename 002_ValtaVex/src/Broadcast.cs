@@ -27,11 +27,11 @@ namespace ValtaVex
         public void StartBroad()
         {
             if (b_broad) return;
-            b_broad = true;
 
             // Binding to a fixed local address picks the network adapter the broadcast leaves
             // from; this throws if another socket already holds the port.
             udp_broad = new UdpClient(new IPEndPoint(IPAddress.Parse(Constants.sys_ip), UDP_BROAD_PORT));
+            b_broad = true;
             udp_broad.EnableBroadcast = true;
 
             new Thread(new ThreadStart(threadBroad)).Start();
