@@ -143,5 +143,58 @@ namespace ValtaVex.Tests
             }
             finally { b.StopPridalor(); }
         }
+
+        [Fact]
+        public void StartAfterAFailedBindWorks()
+        {
+            Recorder r = new Recorder();
+            Broadcast b = new Broadcast(r);
+            using (new UdpClient(new IPEndPoint(IPAddress.Parse(Constants.sys_ip), Broadcast.UDP_CMD_PORT)))
+            using (new UdpClient(new IPEndPoint(IPAddress.Parse(Constants.sys_ip), Broadcast.PRIDALOR_PORT)))
+            {
+                Assert.Throws<SocketException>(() => b.StartCmd());
+                Assert.Throws<SocketException>(() => b.StartPridalor());
+            }
+            b.StartCmd();
+            b.StartPridalor();
+            try
+            {
+                using (UdpClient dev = Device(Broadcast.UDP_CMD_PORT))
+                using (UdpClient door = Device(Broadcast.PRIDALOR_PORT))
+                {
+                    b.GetSendCardParam(DEV);
+                    b.PridalorGetDoorNo(DEV);
+                    IPEndPoint host = new IPEndPoint(IPAddress.Any, 0);
+                    MsgSendCmd_t req = new MsgSendCmd_t();
+                    Assert.True(req.Parse(dev.Receive(ref host)));
+                    Assert.Equal(70, req.cmdId);
+                    Assert.Equal(new byte[] { 0x01, 0x64, 0x01, 0x01, 0x65 }, door.Receive(ref host));
+                }
+            }
+            finally { b.StopCmd(); b.StopPridalor(); }
+        }
+
+        [Fact]
+        public void ShorterNameClearsTheOldOne()
+        {
+            WriteMacAddr_T w = new WriteMacAddr_T();
+            w.setMqttName("longer-name");
+            w.setMqttName("ab");
+            w.setMqttPassword("longer-password");
+            w.setMqttPassword("cd");
+            OtherParam_T op = new OtherParam_T();
+            op.setBluetoothName("BT-LONG-NAME");
+            op.setBluetoothName("BT1");
+            Assert.Equal("ab", w.getMqttName());
+            Assert.Equal("cd", w.getMqttPassword());
+            Assert.Equal("BT1", op.getBluetoothName());
+        }
+
+        [Fact]
+        public void IpPartAbove255IsRefused()
+        {
+            IPAddrDef_T ip = new IPAddrDef_T();
+            Assert.False(ip.Parse("192.168.1.256"));
+        }
     }
 }
