@@ -149,8 +149,8 @@ namespace ValtaVex.Tests
         {
             Recorder r = new Recorder();
             Broadcast b = new Broadcast(r);
-            using (new UdpClient(new IPEndPoint(IPAddress.Parse(Constants.sys_ip), Broadcast.UDP_CMD_PORT)))
-            using (new UdpClient(new IPEndPoint(IPAddress.Parse(Constants.sys_ip), Broadcast.PRIDALOR_PORT)))
+            using (Hold(Broadcast.UDP_CMD_PORT))
+            using (Hold(Broadcast.PRIDALOR_PORT))
             {
                 Assert.Throws<SocketException>(() => b.StartCmd());
                 Assert.Throws<SocketException>(() => b.StartPridalor());
@@ -195,6 +195,15 @@ namespace ValtaVex.Tests
         {
             IPAddrDef_T ip = new IPAddrDef_T();
             Assert.False(ip.Parse("192.168.1.256"));
+        }
+
+        // Mono binds UDP with SO_REUSEADDR, so only a socket without it keeps the port from Start.
+        static UdpClient Hold(int port)
+        {
+            UdpClient u = new UdpClient(AddressFamily.InterNetwork);
+            u.ExclusiveAddressUse = true;
+            u.Client.Bind(new IPEndPoint(IPAddress.Parse(Constants.sys_ip), port));
+            return u;
         }
     }
 }
