@@ -950,6 +950,10 @@ namespace ValtaVex
             {
                 publish(serial, cmdDown);
             }
+            else
+            {
+                publish(serial, cmdUpdateDownProgress);
+            }
 
         }
 
