@@ -128,9 +128,8 @@ namespace ValtaVex
                     cmdDataLength = BytesToInt(header, 12);
                     cmdData_checksum = header[16];
 
-                    // A negative cmdDataLength also passes this check. The checksum then sees an
-                    // empty range and returns 0xFF.
-                    if (data.Length - offset >= HEADER_LENGTH + cmdDataLength)
+                    // A negative length is a bad packet like any other mismatch.
+                    if (cmdDataLength >= 0 && data.Length - offset - HEADER_LENGTH >= cmdDataLength)
                     {
                         if (cmdData_checksum == CheckSum(data, offset + HEADER_LENGTH, cmdDataLength))
                         {
@@ -150,9 +149,7 @@ namespace ValtaVex
             return HEADER_LENGTH+cmdData.Length;
         }
         /// <summary>
-        /// cmdDataLength is written as stored and is not recomputed from cmdData. Set it to
-        /// cmdData.Length before calling, or Parse on the far side will read a different payload
-        /// size.
+        /// cmdDataLength is set from cmdData.Length here, so callers need not assign it.
         /// </summary>
         public override byte[] ToBytes()
         {
@@ -160,7 +157,7 @@ namespace ValtaVex
             LongToBytes(sync_code, data, 0, true);
             IntToBytes(pathId, data, 4);
             IntToBytes(cmdId, data, 8);
-            IntToBytes(cmdDataLength, data, 12);
+            IntToBytes(cmdDataLength = cmdData.Length, data, 12);
             // The checksum always covers the whole of cmdData, which is why the header must be
             // written in full before the payload is copied in.
             data[16] = CheckSum(cmdData, 0, cmdData.Length);
@@ -332,31 +329,33 @@ namespace ValtaVex
             return ToString(mqttPassword);
         }
         /// <summary>
-        /// A name of 32 bytes or more is ignored and leaves the old contents. Shorter names are
-        /// copied without clearing, so a shorter replacement keeps trailing bytes from the previous
-        /// value.
+        /// A name of more than 32 bytes is ignored and leaves the old contents. Otherwise the field
+        /// is cleared first, so a shorter replacement keeps no trailing bytes from the previous
+        /// value; a 32-byte name fills it with no terminator, which ToString reads in full.
         /// </summary>
         public void setMqttName(string name)
         {
             if (!string.IsNullOrEmpty(name))
             {
                 byte[] n = Encoding.Default.GetBytes(name);
-                if (n.Length < mqttName.Length)
+                if (n.Length <= mqttName.Length)
                 {
+                    Array.Clear(mqttName, 0, mqttName.Length);
                     Array.Copy(n, mqttName, n.Length);
                 }
             }
         }
         /// <summary>
-        /// Same rule as the name: 32 bytes or more is dropped, and earlier bytes are not cleared.
+        /// Same rule as the name: more than 32 bytes is dropped, and earlier bytes are cleared.
         /// </summary>
         public void setMqttPassword(string password)
         {
             if (!string.IsNullOrEmpty(password))
             {
                 byte[] n = Encoding.Default.GetBytes(password);
-                if (n.Length < mqttPassword.Length)
+                if (n.Length <= mqttPassword.Length)
                 {
+                    Array.Clear(mqttPassword, 0, mqttPassword.Length);
                     Array.Copy(n, mqttPassword, n.Length);
                 }
             }
@@ -404,15 +403,17 @@ namespace ValtaVex
         }
 
         /// <summary>
-        /// Only ids under 12 bytes are taken, leaving room for a terminating zero.
+        /// Ids of up to 12 bytes are taken; the field is cleared first, so a shorter id is padded
+        /// with zeros and a 12-byte id fills it.
         /// </summary>
         public void seDevId(string devId)
         {
             if (!string.IsNullOrEmpty(devId))
             {
                 byte[] n = Encoding.Default.GetBytes(devId);
-                if (n.Length < this.devId.Length)
+                if (n.Length <= this.devId.Length)
                 {
+                    Array.Clear(this.devId, 0, this.devId.Length);
                     Array.Copy(n, this.devId, n.Length);
                 }
             }
