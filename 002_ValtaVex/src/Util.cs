@@ -210,7 +210,7 @@ namespace ValtaVex
         {
             try
             {
-                using (FileStream file = new FileStream(fileName, FileMode.Open))
+                using (FileStream file = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
                     MD5 md5 = new MD5CryptoServiceProvider();
                     byte[] retVal = md5.ComputeHash(file);
@@ -281,8 +281,8 @@ namespace ValtaVex
         /// <returns></returns>
         public static DateTime UtcSecondsToDateTime(long timestamp)
         {
-            var dateTimeStart = TimeZone.CurrentTimeZone.ToLocalTime(new DateTime(1970, 1, 1, 0, 0, 0));
-            dateTimeStart = dateTimeStart.AddSeconds(timestamp);
+            var dateTimeStart = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            dateTimeStart = dateTimeStart.AddSeconds(timestamp).ToLocalTime();
             return dateTimeStart;
         }
 

@@ -462,14 +462,15 @@ namespace ValtaVex
         {
             //数据长度为6
             byte[] bytes = new byte[6];
-            // DateTime.UtcNow is read separately for each field, so a send right at a boundary
-            // such as midnight can mix two moments. The time is sent in UTC.
-            bytes[0] = (Byte)(DateTime.UtcNow.Year - 2000);//年
-            bytes[1] = (Byte)(DateTime.UtcNow.Month);//月
-            bytes[2] = (Byte)(DateTime.UtcNow.Day);//日
-            bytes[3] = (Byte)(DateTime.UtcNow.Hour);//时
-            bytes[4] = (Byte)(DateTime.UtcNow.Minute);//分
-            bytes[5] = (Byte)(DateTime.UtcNow.Second);//秒
+            // DateTime.UtcNow is read once, so all fields come from the same moment. The time is
+            // sent in UTC.
+            DateTime now = DateTime.UtcNow;
+            bytes[0] = (Byte)(now.Year - 2000);//年
+            bytes[1] = (Byte)(now.Month);//月
+            bytes[2] = (Byte)(now.Day);//日
+            bytes[3] = (Byte)(now.Hour);//时
+            bytes[4] = (Byte)(now.Minute);//分
+            bytes[5] = (Byte)(now.Second);//秒
             return buildMessage(TOPIC_ROOT + serial, new MqttMessage() { t = sync_time, d = Convert.ToBase64String(bytes, Base64FormattingOptions.None) }.ToString());
         }
         /* 校时 */
