@@ -127,6 +127,49 @@ namespace ValtaVex.Tests
         }
 
         [Fact]
+        public async Task CheckPurviewAckWithNothingToSendReportsTheCheckDone()
+        {
+            AddKeys(0xA);
+            Constants.mqtt_port = 18836;
+            var mqtt = new MqttServer(null);
+            mqtt.Start();
+            try
+            {
+                for (int i = 0; i < 100 && !mqtt.IsOnline("server_client"); i++) Thread.Sleep(100);
+                using (var app = MqttDevice.Subscribe(Constants.mqtt_port, "app_t", MqttMessage.TOPIC_APP_ROOT + Serial))
+                {
+                    var client = new MqttFactory().CreateMqttClient();
+                    await client.ConnectAsync(new MqttClientOptionsBuilder().WithClientId("pub_t").WithTcpServer("127.0.0.1", Constants.mqtt_port).Build());
+                    // the device already holds key index 1 (0xA), the only one
+                    await client.PublishAsync(new MqttApplicationMessageBuilder().WithTopic("10/10/RD")
+                        .WithPayload(Encoding.UTF8.GetBytes(Message(MqttMessage.check_purview_ack, new IndexData { add = 1, del = 0 }.ToString()))).Build());
+                    await client.DisconnectAsync();
+
+                    string payload;
+                    Assert.Equal(MqttMessage.TOPIC_APP_ROOT + Serial, MqttDevice.ReadPublishTopic(app, out payload));
+                    Assert.Equal(Message(MqttMessage.check_process, "0"), payload);
+                }
+            }
+            finally
+            {
+                mqtt.Stop();
+            }
+        }
+
+        [Fact]
+        public void CommandFrameSetsItsLengthAndRefusesANegativeOne()
+        {
+            byte[] frame = new MsgSendCmd_t { cmdId = 5, cmdData = new byte[] { 1, 2, 3 } }.ToBytes();
+            var msg = new MsgSendCmd_t();
+            Assert.True(msg.Parse(frame));
+            Assert.Equal(new byte[] { 1, 2, 3 }, msg.cmdData);
+
+            frame = new MsgSendCmd_t { cmdId = 5 }.ToBytes();
+            Bytes.IntToBytes(-1, frame, 12);
+            Assert.False(msg.Parse(frame));
+        }
+
+        [Fact]
         public async Task CheckPurviewAckSendsTheMembersAfterTheDeviceIndex()
         {
             AddKeys(0xA, 0xB);
