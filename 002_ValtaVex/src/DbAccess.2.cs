@@ -514,6 +514,9 @@ namespace ValtaVex
         /// <returns>消费者列表</returns>
         public override List<Consumer> queryConsumers(string keyword, int pageIndex, int pageSize, bool selectOrder = false)
         {
+            // Rows left from this page on; the last page keeps only these.
+            int rest = queryConsumersCount(keyword, selectOrder) - (pageIndex - 1) * pageSize;
+            if (rest <= 0) return new List<Consumer>();
             string sql;
             if (!selectOrder)
             {
@@ -536,9 +539,9 @@ namespace ValtaVex
             // Keyset-free paging over Jet: the inner query takes the first pageIndex*pageSize rows
             // in id order, the middle keeps the last pageSize of those by id desc, the outer
             // restores ascending order. Example: pageIndex 3, pageSize 20 takes top 60, keeps ids
-            // 41st–60th. On the last page fewer than pageSize rows may remain, so the middle step
-            // can repeat rows from the previous page.
-            sql = "select * from (select top " + pageSize + " * from (" + sql + ") order by id desc) order by id";
+            // 41st–60th. On the last page the middle step keeps only the rows that remain, so no
+            // row of the previous page repeats.
+            sql = "select * from (select top " + Math.Min(pageSize, rest) + " * from (" + sql + ") order by id desc) order by id";
             return getRecords<Consumer>(sql, delegate (OleDbDataReader rs)
             {
                 return new Consumer

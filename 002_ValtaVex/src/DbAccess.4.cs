@@ -702,6 +702,8 @@ namespace ValtaVex
         public override List<mqtt_record> queryPicRecords(string serial, string keyword, int pageIndex, int pageSize)
         {
             // pageIndex starts at 1 here. A pageIndex of 0 gives "top 0", which yields no rows.
+            int rest = queryPicRecordCount(serial, keyword, pageSize) - (pageIndex - 1) * pageSize;
+            if (rest <= 0) return new List<mqtt_record>();
             string sql = "select top " + pageIndex * pageSize + " a.*,b.f_GroupName,c.id as recordId,c.serial,c.keyId,c.keyType,c.recordTime,c.picName ";
             sql += "from t_consumer as a,t_group as b,mqtt_pic_record as c,t_key as d ";
             sql += "where b.id=a.f_GroupID and c.keyId=d.keyId and c.keyType in(" + (int)Constants.key_type + ",3) and d.keyType in("
@@ -725,9 +727,8 @@ namespace ValtaVex
             // first, the middle query keeps the last pageSize of those, and the outer query
             // restores newest-first order. With pageIndex 3 and pageSize 20, the inner query keeps
             // 60 rows, the middle keeps rows 41 to 60, and they are returned newest first. On the
-            // last page the middle query still keeps pageSize rows, so it can repeat rows from the
-            // page before.
-            sql = "select * from (select top " + pageSize + " * from (" + sql + ") order by [datetime]) order by [datetime] desc";
+            // last page the middle query keeps only the rows that remain.
+            sql = "select * from (select top " + Math.Min(pageSize, rest) + " * from (" + sql + ") order by recordTime) order by recordTime desc";
             return getRecords<mqtt_record>(sql, rs =>
             {
                 return new mqtt_record

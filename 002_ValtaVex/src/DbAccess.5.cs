@@ -34,12 +34,15 @@ namespace ValtaVex
             // Page slicing: the inner query takes the newest pageIndex*pageSize rows, the middle
             // query keeps the oldest pageSize of those, and the outer query flips them back to
             // newest first. For example, pageIndex 3 with pageSize 20 takes the newest 60 rows and
-            // returns rows 41 to 60. pageIndex is 1-based, so 0 asks for top 0.
+            // returns rows 41 to 60. pageIndex is 1-based, so 0 asks for top 0. On the last page
+            // the middle query keeps only the rows that remain.
+            int rest = queryOtherRecordCount(serial, cardNo, pageSize) - (pageIndex - 1) * pageSize;
+            if (rest <= 0) return new List<mqtt_record>();
             String sql = "select top " + (pageIndex * pageSize) + " * from mqtt_record where doorno=1 ";
             if (!String.IsNullOrEmpty(serial)) sql = sql + " and strcomp(serial,'" + serial.Replace("'", "''") + "',0)=0";
             if (cardNo > 0) sql = sql + " and cardno='" + cardNo.ToString("X8") + "'";
             sql = sql + " order by [datetime] desc";
-            sql = "select * from (select top " + pageSize + " * from (" + sql + ") order by [datetime]) order by [datetime] desc";
+            sql = "select * from (select top " + Math.Min(pageSize, rest) + " * from (" + sql + ") order by [datetime]) order by [datetime] desc";
             return getRecords<mqtt_record>(sql,
                 (rs) => { return new mqtt_record
                 {
@@ -88,6 +91,9 @@ namespace ValtaVex
         }
         public override List<mqtt_record> queryRecords(String serial, String keyword, int pageIndex, int pageSize, bool normalRecord = true)
         {
+            // Rows left from this page on; the last page keeps only these.
+            int rest = queryRecordCount(serial, keyword, pageSize, normalRecord) - (pageIndex - 1) * pageSize;
+            if (rest <= 0) return new List<mqtt_record>();
             // c.cardNo is renamed keyId and c.doorno is renamed keyType so they do not clash with
             // the a.* columns. The mapping below reads them under those names.
             String sql = "select top " + (pageIndex * pageSize) + " a.*,b.f_GroupName,c.id as recordId,c.serial,c.cardNo as keyId,c.doorno as keyType,c.[dateTime],c.status ";
@@ -114,7 +120,7 @@ namespace ValtaVex
             sql = sql + " order by c.[datetime] desc";
             // Same three-level page slicing as queryOtherRecords. The outer levels sort on
             // [datetime], which is the name c.[dateTime] keeps inside the derived table.
-            sql = "select * from (select top " + pageSize + " * from (" + sql + ") order by [datetime]) order by [datetime] desc";
+            sql = "select * from (select top " + Math.Min(pageSize, rest) + " * from (" + sql + ") order by [datetime]) order by [datetime] desc";
             return getRecords<mqtt_record>(sql,
                 (rs) => {
                     return new mqtt_record
