@@ -194,10 +194,9 @@ namespace ValtaVex
 
                         cmd.ExecuteNonQuery();
                         cmd.Parameters.Clear();
-                        // The stored add3 is the inserted addIndex plus one. With add3 at 5, this
-                        // row gets addIndex 6 and add3 becomes 7. Each name insert therefore moves
-                        // the counter by two, unlike add1 in addDeviceKey, which moves by one.
-                        cmd.CommandText = "update mqtt_device set add3=" + (addIndex + 2) + " where strcomp(serial,'" + escapeSql(serial) + "',0)=0";
+                        // The stored add3 is the inserted addIndex. With add3 at 5, this row gets
+                        // addIndex 6 and add3 becomes 6, as add1 moves in addDeviceKey.
+                        cmd.CommandText = "update mqtt_device set add3=" + (addIndex + 1) + " where strcomp(serial,'" + escapeSql(serial) + "',0)=0";
                         cmd.ExecuteNonQuery();
                         return true;
                     }

@@ -386,7 +386,7 @@ namespace ValtaVex
 
         /// <summary>
         /// Adds a display name for the key using add3. The row gets add3 + 1, and the device's add3
-        /// is set to add3 + 2. For example, if add3 is 10, the row gets 11 and add3 becomes 12.
+        /// is set to the same value. For example, if add3 is 10, the row and add3 both get 11.
         /// Returns false when keyId is 0 or negative, or when the serial is unknown.
         /// </summary>
         public override bool addDeviceKeyName(string serial, long keyId, MessageType messageType, string keyName)
@@ -416,7 +416,7 @@ namespace ValtaVex
                             cmd.Parameters.Add("@addIndex", MySqlDbType.Int32).Value = addIndex + 1;
                             cmd.ExecuteNonQuery();
                             cmd.Parameters.Clear();
-                            cmd.CommandText = "update mqtt_device set add3=" + (addIndex + 2) + " where serial=BINARY @serial";
+                            cmd.CommandText = "update mqtt_device set add3=" + (addIndex + 1) + " where serial=BINARY @serial";
                             cmd.Parameters.AddWithValue("@serial", serial);
                             cmd.ExecuteNonQuery();
                             return true;
