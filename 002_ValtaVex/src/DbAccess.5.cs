@@ -535,8 +535,8 @@ where [id]=" + id;
         }
         /// <summary>
         /// deletedDeparts and deletedEmployees are the ids removed from this plan. Their staff are
-        /// reset to 0 after the new lists are applied, so an id found both in a new list and in a
-        /// removed list ends up cleared.
+        /// reset to 0 before the new lists are applied, so a person still listed, or still in a
+        /// listed department, keeps the plan.
         /// </summary>
         public override bool updateAttArrange(int id, AttArrange arrange, String deletedDeparts, String deletedEmployees)
         {
@@ -558,16 +558,6 @@ where [id]=" + id;
                     // The following statements use no placeholders, so the bound parameters are
                     // dropped before reuse.
                     cmd.Parameters.Clear();
-                    if (!String.IsNullOrEmpty(arrange.depart))
-                    {
-                        cmd.CommandText = "update t_consumer set order_id=" + arrange.order_id + ",arrange_id=" + id + " where f_GroupID in(" + sqlIdList(arrange.depart) + ")";
-                        cmd.ExecuteNonQuery();
-                    }
-                    if (!String.IsNullOrEmpty(arrange.employee))
-                    {
-                        cmd.CommandText = "update t_consumer set order_id=" + arrange.order_id + ",arrange_id=" + id + " where id in(" + sqlIdList(arrange.employee) + ")";
-                        cmd.ExecuteNonQuery();
-                    }
                     if (!Util.IsEmpty(deletedDeparts))
                     {
                         cmd.CommandText = "update t_consumer set order_id=0,arrange_id=0 where f_GroupID in(" + sqlIdList(deletedDeparts) + ")";
@@ -576,6 +566,16 @@ where [id]=" + id;
                     if (!Util.IsEmpty(deletedEmployees))
                     {
                         cmd.CommandText = "update t_consumer set order_id=0,arrange_id=0 where id in(" + sqlIdList(deletedEmployees) + ")";
+                        cmd.ExecuteNonQuery();
+                    }
+                    if (!String.IsNullOrEmpty(arrange.depart))
+                    {
+                        cmd.CommandText = "update t_consumer set order_id=" + arrange.order_id + ",arrange_id=" + id + " where f_GroupID in(" + sqlIdList(arrange.depart) + ")";
+                        cmd.ExecuteNonQuery();
+                    }
+                    if (!String.IsNullOrEmpty(arrange.employee))
+                    {
+                        cmd.CommandText = "update t_consumer set order_id=" + arrange.order_id + ",arrange_id=" + id + " where id in(" + sqlIdList(arrange.employee) + ")";
                         cmd.ExecuteNonQuery();
                     }
                     return true;

@@ -320,6 +320,19 @@ where `id`=" + id;
                 cmd.ExecuteNonQuery();
 
                 cmd.Parameters.Clear();
+                // Removed departments and staff are cleared before the current lists are applied,
+                // so a person still listed, or still in a listed department, keeps this
+                // arrangement.
+                if (!Util.IsEmpty(deletedDeparts))
+                {
+                    cmd.CommandText = "update t_consumer set order_id=0,arrange_id=0 where f_GroupID in(" + addInParams(cmd, deletedDeparts) + ")";
+                    cmd.ExecuteNonQuery();
+                }
+                if (!Util.IsEmpty(deletedEmployees))
+                {
+                    cmd.CommandText = "update t_consumer set order_id=0,arrange_id=0 where id in(" + addInParams(cmd, deletedEmployees) + ")";
+                    cmd.ExecuteNonQuery();
+                }
                 // Department assignment runs before the per-person one, so a person listed by id
                 // keeps this arrangement even when their department is assigned elsewhere in the
                 // same call.
@@ -331,19 +344,6 @@ where `id`=" + id;
                 if (!string.IsNullOrEmpty(arrange.employee))
                 {
                     cmd.CommandText = "update t_consumer set order_id=" + arrange.order_id + ",arrange_id=" + id + " where id in(" + addInParams(cmd, arrange.employee) + ")";
-                    cmd.ExecuteNonQuery();
-                }
-                // Removed departments and staff are cleared after the current lists are applied,
-                // so an id that is in both a current and a removed list ends up with order_id and
-                // arrange_id set to 0.
-                if (!Util.IsEmpty(deletedDeparts))
-                {
-                    cmd.CommandText = "update t_consumer set order_id=0,arrange_id=0 where f_GroupID in(" + addInParams(cmd, deletedDeparts) + ")";
-                    cmd.ExecuteNonQuery();
-                }
-                if (!Util.IsEmpty(deletedEmployees))
-                {
-                    cmd.CommandText = "update t_consumer set order_id=0,arrange_id=0 where id in(" + addInParams(cmd, deletedEmployees) + ")";
                     cmd.ExecuteNonQuery();
                 }
                 return true;
