@@ -315,7 +315,7 @@ namespace ValtaVex
             string idcardNo = Util.Ept4Database(idcard.idcardNo);
             using (OleDbCommand cmd = new OleDbCommand("select count(*) from t_idcard where idcardNo=@idcardNo", conn))
             {
-                cmd.Parameters.Add("@idcardNo", OleDbType.VarChar, 18).Value = idcardNo;
+                cmd.Parameters.Add("@idcardNo", OleDbType.VarChar, 50).Value = idcardNo;
                 // If a card with the same number is already stored, nothing is inserted and the
                 // method returns false.
                 if(int.Parse(cmd.ExecuteScalar().ToString())==0)
