@@ -53,7 +53,7 @@ namespace ValtaVex
             }
             else {
                 oleDbCommand.CommandText = "select [version] from t_version";
-                currVersion = float.Parse(oleDbCommand.ExecuteScalar().ToString());
+                currVersion = float.Parse(oleDbCommand.ExecuteScalar().ToString(), System.Globalization.CultureInfo.InvariantCulture);
             }
             if (currVersion < 2) {
                 if (!isTableExists("t_att_arrange")) {

@@ -70,7 +70,7 @@ namespace ValtaVex
             MySqlCommand cmd;
             float version = 0;
             cmd = new MySqlCommand("select `version` from t_version", conn);
-            version = float.Parse(cmd.ExecuteScalar().ToString());
+            version = float.Parse(cmd.ExecuteScalar().ToString(), System.Globalization.CultureInfo.InvariantCulture);
         }
 
         /// <summary>
