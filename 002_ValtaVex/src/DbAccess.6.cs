@@ -141,6 +141,12 @@ namespace ValtaVex
             int addIndex2 = getColumn<int>("select addIndex from t_period_del where periodNo=0");
             addIndex = addIndex + 1;
             addIndex2 = addIndex2 + 1;
+            int oldPeriodNo;
+            using (OleDbCommand cmd = new OleDbCommand("select periodNo from t_period where [id]=@id", conn))
+            {
+                cmd.Parameters.Add("@id", OleDbType.Integer).Value = id;
+                oldPeriodNo = getColumn<int>(cmd, cmd.CommandText);
+            }
 
             // Parameters are bound by position, in the order of the placeholders in this
             // statement. The id is appended as a number because it is an int.
@@ -183,12 +189,13 @@ namespace ValtaVex
                 cmd.Parameters.Clear();
                 // t_period_del keeps at most one row per periodNo. It is inserted the first time
                 // that number shows up and updated after that.
-                int link = getColumn<int>(cmd, "select count(*) from t_period_del where periodNo=" + period.periodNo);
+                cmd.Parameters.Add("@periodNo", OleDbType.Integer).Value = oldPeriodNo;
+                int link = getColumn<int>(cmd, "select count(*) from t_period_del where periodNo=@periodNo");
                 if (link == 0)
                 {
                     cmd.Parameters.Clear();
                     cmd.CommandText = "insert into t_period_del(periodNo,addIndex) values(@periodNo,@addIndex)";
-                    cmd.Parameters.Add("@periodNo", OleDbType.Integer).Value = period.periodNo;
+                    cmd.Parameters.Add("@periodNo", OleDbType.Integer).Value = oldPeriodNo;
                     cmd.Parameters.Add("@addIndex", OleDbType.Integer).Value = addIndex2;
                     cmd.ExecuteNonQuery();
                 }
@@ -197,9 +204,16 @@ namespace ValtaVex
                     cmd.Parameters.Clear();
                     cmd.CommandText = "update t_period_del set addIndex=@addIndex where periodNo=@periodNo";
                     cmd.Parameters.Add("@addIndex", OleDbType.Integer).Value = addIndex2;
-                    cmd.Parameters.Add("@periodNo", OleDbType.Integer).Value = period.periodNo;
+                    cmd.Parameters.Add("@periodNo", OleDbType.Integer).Value = oldPeriodNo;
                     cmd.ExecuteNonQuery();
                 }
+
+                // The old number is freed and the new one taken, as deletePeriod and addPeriod do.
+                cmd.Parameters.Clear();
+                cmd.Parameters.Add("@periodNo", OleDbType.Integer).Value = oldPeriodNo;
+                exec(cmd, "update t_period_nos set used=0 where periodNo=@periodNo");
+                cmd.Parameters[0].Value = period.periodNo;
+                exec(cmd, "update t_period_nos set used=1 where periodNo=@periodNo");
 
                 return true;
             }

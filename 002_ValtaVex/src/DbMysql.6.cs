@@ -525,22 +525,32 @@ where `id`=" + id;
         /// </summary>
         public override bool updatePeriod(int id, Period period)
         {
-            // Both counters move: t_period's stamps the changed row, t_period_del's stamps the period
-            // number, which gets one t_period_del row inserted the first time and updated after that.
+            // Both counters move: t_period's stamps the changed row, t_period_del's stamps the old
+            // period number, which gets one t_period_del row inserted the first time and updated
+            // after that. The old number is freed in t_period_nos and the new one taken.
             int addIndex = getColumn<int>("select addIndex from t_period where periodNo=0") + 1;
             int addIndex2 = getColumn<int>("select addIndex from t_period_del where periodNo=0") + 1;
+            int oldPeriodNo;
+            using (MySqlCommand cmd = new MySqlCommand("select periodNo from t_period where `id`=@id", conn))
+            {
+                cmd.Parameters.Add("@id", MySqlDbType.Int32).Value = id;
+                oldPeriodNo = getColumn<int>(cmd, cmd.CommandText);
+            }
             using (MySqlCommand cmd = new MySqlCommand("update t_period set periodName=@name,periodNo=@periodNo,nextPeriodNo=@nextPeriodNo,dateStart=@dateStart,dateEnd=@dateEnd,time1Start=@time1Start,time1End=@time1End,time2Start=@time2Start,time2End=@time2End,time3Start=@time3Start,time3End=@time3End,weekDays=@weekDays,monthTimes=@monthTimes,dayTimes=@dayTimes,time1Times=@time1Times,time2Times=@time2Times,time3Times=@time3Times,addIndex=@addIndex where `id`=@id", conn))
             {
                 addPeriodParams(cmd, period, addIndex);
                 cmd.Parameters.Add("@id", MySqlDbType.Int32).Value = id;
                 cmd.ExecuteNonQuery();
                 cmd.Parameters.Add("@addIndex2", MySqlDbType.Int32).Value = addIndex2;
+                cmd.Parameters.Add("@oldPeriodNo", MySqlDbType.Int32).Value = oldPeriodNo;
                 exec(cmd, "update t_period set addIndex=@addIndex where periodNo=0");
                 exec(cmd, "update t_period_del set addIndex=@addIndex2 where periodNo=0");
-                if (getColumn<int>(cmd, "select count(*) from t_period_del where periodNo=@periodNo") == 0)
-                    exec(cmd, "insert into t_period_del(periodNo,addIndex) values(@periodNo,@addIndex2)");
+                if (getColumn<int>(cmd, "select count(*) from t_period_del where periodNo=@oldPeriodNo") == 0)
+                    exec(cmd, "insert into t_period_del(periodNo,addIndex) values(@oldPeriodNo,@addIndex2)");
                 else
-                    exec(cmd, "update t_period_del set addIndex=@addIndex2 where periodNo=@periodNo");
+                    exec(cmd, "update t_period_del set addIndex=@addIndex2 where periodNo=@oldPeriodNo");
+                exec(cmd, "update t_period_nos set used=0 where periodNo=@oldPeriodNo");
+                exec(cmd, "update t_period_nos set used=1 where periodNo=@periodNo");
                 return true;
             }
         }
