@@ -186,10 +186,9 @@ namespace ValtaVex
                         // order must follow the placeholders in the SQL text.
                         cmd.CommandText = "update t_consumer set f_ConsumerName=@consumername,f_ConsumerNo=@consumerno,f_CardNo=@cardno,f_GroupID=@groupid,f_BeginYMD=@beginymd,f_EndYMD=@endymd,f_AddIndex=@addindex where f_ConsumerID = " + consumer.consumer_id;
                         // Parameters from the insert branch are never present here because each
-                        // branch runs alone; the sizes differ from the insert (50/20 against
-                        // 150/60).
-                        cmd.Parameters.Add("@consumername", OleDbType.VarChar, 50).Value = consumer.consumer_name;
-                        cmd.Parameters.Add("@consumerno", OleDbType.VarChar, 20).Value = consumer.consumer_no;
+                        // branch runs alone; the sizes are the insert's (150/60).
+                        cmd.Parameters.Add("@consumername", OleDbType.VarChar, 150).Value = consumer.consumer_name;
+                        cmd.Parameters.Add("@consumerno", OleDbType.VarChar, 60).Value = consumer.consumer_no;
                         cmd.Parameters.Add("@cardno", OleDbType.Double).Value = consumer.card_no;
                         cmd.Parameters.Add("@groupid", OleDbType.Integer).Value = groupIndex;
                         cmd.Parameters.Add("@beginymd", OleDbType.DBTimeStamp).Value = consumer.begin_date;
