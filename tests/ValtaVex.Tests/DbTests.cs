@@ -92,6 +92,93 @@ namespace ValtaVex.Tests
         }
 
         [Fact]
+        public void KeyNameCounterEndsAtTheNewestIndex()
+        {
+            using (IDb db = OpenDb())
+            {
+                db.addDevice("dbtest names", "TDB04", "1", 4, "", "", 0, "127.0.0.1");
+                try
+                {
+                    Assert.True(db.addDeviceKeyName("TDB04", 0x66, MessageType.Text, "dbtest"));
+                    Assert.True(db.addDeviceKeyName("TDB04", 0x67, MessageType.Text, "dbtest"));
+                    Assert.Equal(Scalar("select max(addIndex) from mqtt_device_user_message where serial='TDB04'").ToString(), Scalar("select add3 from mqtt_device where serial='TDB04'").ToString());
+                }
+                finally
+                {
+                    db.deleteDevice("TDB04");
+                }
+            }
+        }
+
+        [Fact]
+        public void UpdatingAPlanKeepsAListedPersonWhoseDepartmentLeftIt()
+        {
+            using (IDb db = OpenDb())
+            {
+                int groupId = db.addGroup(new GroupAdd { group_name = "dbtest plan group", group_no = "G8" });
+                int consumerId = db.addConsumer(new ConsumerAdd { consumer_no = "DBT-2", consumer_name = "dbtest planned", card_no = 87650010, group_id = groupId, begin_date = "2026-01-01", end_date = "2026-12-31" });
+                var plan = new AttArrange { name = "dbtest plan", order_id = 1, workingday = "1,2,3,4,5", holiday = "", depart = groupId.ToString(), employee = consumerId.ToString() };
+                try
+                {
+                    Assert.True(db.addAttArrange(plan));
+                    plan.depart = "";
+                    Assert.True(db.updateAttArrange(plan.id, plan, groupId.ToString(), ""));
+                    Assert.Equal(plan.id.ToString(), Scalar("select arrange_id from t_consumer where id=" + consumerId).ToString());
+                }
+                finally
+                {
+                    db.deleteAttArrange(plan.id);
+                    db.deleteConsumer(consumerId);
+                    db.deleteGroup(groupId);
+                }
+            }
+        }
+
+        [Fact]
+        public void RenumberingAPeriodFreesAndStampsTheOldNumber()
+        {
+            int oldNo = 0, newNo = 0;
+            using (IDb db = OpenDb())
+            {
+                try
+                {
+                    WithPeriod(db, (added, counter) =>
+                    {
+                        oldNo = added.periodNo;
+                        newNo = db.getUnUsedPeriodNos().First(n => n != oldNo);
+                        Assert.True(db.updatePeriod(added.id, NewPeriod(newNo, "dbtest renumbered")));
+                        Assert.Contains(oldNo, db.getUnUsedPeriodNos());
+                        Assert.DoesNotContain(newNo, db.getUnUsedPeriodNos());
+                        Assert.Equal(Scalar("select addIndex from t_period_del where periodNo=0"), Scalar("select addIndex from t_period_del where periodNo=" + oldNo));
+                    });
+                }
+                finally
+                {
+                    Scalar("update t_period_nos set used=0 where periodNo=" + oldNo);
+                    Scalar("delete from t_period_del where periodNo=" + newNo);
+                }
+            }
+        }
+
+        [Fact]
+        public void UpdateReadsTheVersionUnderADecimalCommaCulture()
+        {
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            using (IDb db = OpenDb())
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("fr-FR");
+                try
+                {
+                    db.update();
+                }
+                finally
+                {
+                    System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+                }
+            }
+        }
+
+        [Fact]
         public void PeriodsGroupsAndConsumersReturnWhatWasStored()
         {
             using (IDb db = OpenDb())
