@@ -40,9 +40,9 @@ namespace ValtaVex
                     cmd.Parameters.Add("@addindex", OleDbType.Integer).Value = 0;
                     if (1 == cmd.ExecuteNonQuery())
                     {
-                        // Reads max(id) on the same connection right after the insert to get the
+                        // Reads @@IDENTITY on the same connection right after the insert to get the
                         // new row's id.
-                        cmd.CommandText = "select max(id) from t_group";
+                        cmd.CommandText = "select @@IDENTITY";
                         return int.Parse(cmd.ExecuteScalar().ToString());
                     }
                 }
@@ -69,10 +69,11 @@ namespace ValtaVex
                     rs.Close();
                     if (group.group_name != name || group.group_no != no)
                     {
-                        cmd.CommandText = "update t_group set f_GroupName=@groupname,f_GroupNo=@groupno,f_AddIndex=@addindex where f_GroupId = " + group.group_id;
+                        cmd.CommandText = "update t_group set f_GroupName=@groupname,f_GroupNo=@groupno,f_AddIndex=@addindex where id=@id";
                         cmd.Parameters.Add("@groupname", OleDbType.VarChar, 50).Value = group.group_name;
                         cmd.Parameters.Add("@groupno", OleDbType.VarChar, 20).Value = group.group_no;
                         cmd.Parameters.Add("@addindex", OleDbType.Integer).Value = 0;
+                        cmd.Parameters.Add("@id", OleDbType.Integer).Value = group.id;
                         if (1 == cmd.ExecuteNonQuery())
                         {
                             return true;

@@ -337,15 +337,17 @@ namespace ValtaVex
             // own counters rather than the source's.
             using (OleDbCommand cmd = new OleDbCommand("select id,add1,add3 from mqtt_device where strcomp(serial,'" + escapeSql(serialTo) + "',0)=0", conn))
             {
-                OleDbDataReader rs = cmd.ExecuteReader();
-                // The Read result is not checked. If serialTo is not a device, reading the "id"
-                // field fails with an exception.
-                rs.Read();
+                int toId, add1V, add3V;
+                using (OleDbDataReader rs = cmd.ExecuteReader())
+                {
+                    // The Read result is not checked. If serialTo is not a device, reading the "id"
+                    // field fails with an exception.
+                    rs.Read();
 
-                int toId = int.Parse(rs["id"].ToString());
-                int add1V = int.Parse(rs["add1"].ToString());
-                int add3V = int.Parse(rs["add3"].ToString());
-                rs.Close();
+                    toId = int.Parse(rs["id"].ToString());
+                    add1V = int.Parse(rs["add1"].ToString());
+                    add3V = int.Parse(rs["add3"].ToString());
+                }
 
                 foreach (long keyId in keyIds)
                 {

@@ -342,7 +342,15 @@ namespace ValtaVex
                 {
                     cmd.CommandText = "update t_device set name='" + escape(name) + "',type=" + type + ",serial='" + escape(serial) + "',addIndex=0 where id=" + id;
                     cmd.ExecuteNonQuery();
-                    cmd.CommandText = "update mqtt_device set serial='" + escape(serial) + "',[password]='" + escape(password) + "',mac='" + escape(mac) + "',btkey='" + escape(btkey) + "',ipaddress='" + escape(ipaddress) + "',device_no=" + deviceNo + " where sourceid=" + id;
+                    cmd.CommandText = "update mqtt_device set serial=@serial,[password]=@password,mac=@mac,btkey=@btkey,btkey_type=@btkey_type,ipaddress=@ipaddress,device_no=@deviceNo where sourceid=@sourceid";
+                    cmd.Parameters.Add("@serial", OleDbType.VarChar).Value = serial;
+                    cmd.Parameters.Add("@password", OleDbType.VarChar).Value = password;
+                    cmd.Parameters.Add("@mac", OleDbType.VarChar).Value = mac;
+                    cmd.Parameters.Add("@btkey", OleDbType.VarChar).Value = btkey;
+                    cmd.Parameters.Add("@btkey_type", OleDbType.TinyInt).Value = btkey_type;
+                    cmd.Parameters.Add("@ipaddress", OleDbType.VarChar).Value = ipaddress;
+                    cmd.Parameters.Add("@deviceNo", OleDbType.Integer).Value = deviceNo;
+                    cmd.Parameters.Add("@sourceid", OleDbType.Integer).Value = id;
                     cmd.ExecuteNonQuery();
                 }
             }
@@ -378,6 +386,11 @@ namespace ValtaVex
                 cmd.ExecuteNonQuery();
                 cmd.CommandText = "delete from t_device where strcomp(serial,'" + escape(serial) + "',0)=0";
                 cmd.ExecuteNonQuery();
+                cmd.Parameters.Add("@serial", OleDbType.VarChar).Value = serial;
+                cmd.CommandText = "delete from mqtt_device_key_up where strcomp(serial,@serial,0)=0";
+                cmd.ExecuteNonQuery();
+                cmd.CommandText = "delete from mqtt_device_key_check where strcomp(serial,@serial,0)=0";
+                cmd.ExecuteNonQuery();
             }
         }
         public override void updateDevice(string serial, string name, string ipaddress)
@@ -404,15 +417,19 @@ namespace ValtaVex
         }
         public override bool isExistsUser(string username, string password)
         {
-            string sql = "select count(*) from mqtt_user where strcomp(username,'" + escape(username) + "',0)=0 and password='" + escape(password) + "'";
-            return 0 < getColumn<int>(sql);
+            using (OleDbCommand cmd = new OleDbCommand("select count(*) from mqtt_user where strcomp(username,@username,0)=0 and strcomp(password,@password,0)=0", conn))
+            {
+                cmd.Parameters.Add("@username", OleDbType.VarChar).Value = username;
+                cmd.Parameters.Add("@password", OleDbType.VarChar).Value = password;
+                return 0 < getColumn<int>(cmd, cmd.CommandText);
+            }
         }
         public override void addPicRecord(int deviceId, string serial, string keyId, RecordType keyType, long recordTime, long addTime, string picName)
         {
             using (OleDbCommand cmd = new OleDbCommand("insert into mqtt_pic_record(deviceId,serial,keyId,keyType,recordTime,addTime,picName) values(@deviceId,@serial,@keyId,@keyType,@recordTime,@addTime,@picName)", conn))
             {
                 cmd.Parameters.Add("@deviceId", OleDbType.Integer).Value = deviceId;
-                cmd.Parameters.Add("@serial", OleDbType.VarChar, 10).Value = serial;
+                cmd.Parameters.Add("@serial", OleDbType.VarChar, 20).Value = serial;
                 cmd.Parameters.Add("@keyId", OleDbType.VarChar, 10).Value = keyId;
                 cmd.Parameters.Add("@keyType", OleDbType.TinyInt).Value = (int)keyType;
                 cmd.Parameters.Add("@recordTime", OleDbType.Integer).Value = (int)recordTime;
@@ -436,7 +453,7 @@ namespace ValtaVex
             using (OleDbCommand cmd = new OleDbCommand("insert into mqtt_record(deviceId,serial,user_id,cardno,doorno,[datetime],status,is_deal) values(@deviceId,@serial,@user_id,@keyId,@keyType,@recordTime,@status,0)", conn))
             {
                 cmd.Parameters.Add("@deviceId", OleDbType.Integer).Value = deviceId;
-                cmd.Parameters.Add("@serial", OleDbType.VarChar, 10).Value = serial;
+                cmd.Parameters.Add("@serial", OleDbType.VarChar, 20).Value = serial;
                 cmd.Parameters.Add("@user_id", OleDbType.Integer).Value = (int)userId;
                 cmd.Parameters.Add("@keyId", OleDbType.VarChar, 10).Value = keyId;
                 cmd.Parameters.Add("@keyType", OleDbType.TinyInt).Value = (int)keyType;

@@ -135,8 +135,8 @@ namespace ValtaVex
                         cmdinsert.Parameters.Add("@addindex", MySqlDbType.Int32).Value = 0;
                         if (cmdinsert.ExecuteNonQuery() == 1)
                         {
-                            // The new row is taken to be the highest id in the table.
-                            cmdinsert.CommandText = "select max(id) from t_group";
+                            // LAST_INSERT_ID() on this connection is the id of the row just inserted.
+                            cmdinsert.CommandText = "select LAST_INSERT_ID()";
                             return int.Parse(cmdinsert.ExecuteScalar().ToString());
                         }
                     }
@@ -146,8 +146,8 @@ namespace ValtaVex
         }
 
         /// <summary>
-        /// Loads the group by row id but writes the update by f_GroupId. It returns true only when
-        /// the values differed and exactly one row changed. An unchanged group returns false.
+        /// Loads and updates the group by row id. It returns true only when the values differed and
+        /// exactly one row changed. An unchanged group returns false.
         /// </summary>
         public override bool updateGroup(GroupAdd group)
         {
@@ -161,10 +161,11 @@ namespace ValtaVex
                     rs.Close();
                     if (group.group_name != name || group.group_no != no)
                     {
-                        cmdcount.CommandText = "update t_group set f_GroupName=@groupname,f_GroupNo=@groupno,f_AddIndex=@addindex where f_GroupId = " + group.group_id;
+                        cmdcount.CommandText = "update t_group set f_GroupName=@groupname,f_GroupNo=@groupno,f_AddIndex=@addindex where id=@id";
                         cmdcount.Parameters.Add("@groupname", MySqlDbType.VarChar, 50).Value = group.group_name;
                         cmdcount.Parameters.Add("@groupno", MySqlDbType.VarChar, 20).Value = group.group_no;
                         cmdcount.Parameters.Add("@addindex", MySqlDbType.Int32).Value = 0;
+                        cmdcount.Parameters.Add("@id", MySqlDbType.Int64).Value = group.id;
                         if (cmdcount.ExecuteNonQuery() == 1)
                         {
                             return true;

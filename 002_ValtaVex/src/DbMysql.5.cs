@@ -34,15 +34,17 @@ namespace ValtaVex
             // differing only in letter case count as different devices.
             using(MySqlCommand cmd = new MySqlCommand("select id,add1,add3 from mqtt_device where serial=BINARY'" + sTo + "'", conn))
             {
-              MySqlDataReader drd = cmd.ExecuteReader();
-              drd.Read();
-              int nDeviceId = int.Parse(drd["id"].ToString());
-              // add1 and add3 are the target's running add counters for keys and messages. Each
-              // inserted row takes the next value, and the final values are written back at the
-              // end.
-              int nAddIndex = int.Parse(drd["add1"].ToString());
-              int nMsgAddIndex = int.Parse(drd["add3"].ToString());
-              drd.Close();
+              int nDeviceId, nAddIndex, nMsgAddIndex;
+              using (MySqlDataReader drd = cmd.ExecuteReader())
+              {
+                drd.Read();
+                nDeviceId = int.Parse(drd["id"].ToString());
+                // add1 and add3 are the target's running add counters for keys and messages. Each
+                // inserted row takes the next value, and the final values are written back at the
+                // end.
+                nAddIndex = int.Parse(drd["add1"].ToString());
+                nMsgAddIndex = int.Parse(drd["add3"].ToString());
+              }
               string sql;
               DataRow drow;
               DataTable dtKeys;

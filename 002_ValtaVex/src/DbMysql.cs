@@ -337,7 +337,15 @@ namespace ValtaVex
                 {
                     cmd.CommandText = "update t_device set name='" + escapeSqlValue(name) + "',type=" + type + ",serial='" + safeSerial + "' where id=" + id;
                     cmd.ExecuteNonQuery();
-                    cmd.CommandText = "update mqtt_device set serial='" + safeSerial + "',`password`='" + escapeSqlValue(password) + "',mac='" + escapeSqlValue(mac) + "',btkey='" + escapeSqlValue(btkey) + "',ipaddress='" + escapeSqlValue(ipaddress) + "',device_no=" + deviceNo + " where sourceid=" + id;
+                    cmd.CommandText = "update mqtt_device set serial=@serial,`password`=@password,mac=@mac,btkey=@btkey,btkey_type=@btkey_type,ipaddress=@ipaddress,device_no=@deviceNo where sourceid=@sourceid";
+                    cmd.Parameters.Add("@serial", MySqlDbType.VarChar).Value = serial;
+                    cmd.Parameters.Add("@password", MySqlDbType.VarChar).Value = password;
+                    cmd.Parameters.Add("@mac", MySqlDbType.VarChar).Value = mac;
+                    cmd.Parameters.Add("@btkey", MySqlDbType.VarChar).Value = btkey;
+                    cmd.Parameters.Add("@btkey_type", MySqlDbType.Byte).Value = btkey_type;
+                    cmd.Parameters.Add("@ipaddress", MySqlDbType.VarChar).Value = ipaddress;
+                    cmd.Parameters.Add("@deviceNo", MySqlDbType.Int32).Value = deviceNo;
+                    cmd.Parameters.Add("@sourceid", MySqlDbType.Int32).Value = id;
                     cmd.ExecuteNonQuery();
                 }
             }
@@ -379,6 +387,11 @@ namespace ValtaVex
                 cmd.ExecuteNonQuery();
                 cmd.CommandText = "delete from t_device where serial=BINARY'" + safeSerial + "'";
                 cmd.ExecuteNonQuery();
+                cmd.Parameters.Add("@serial", MySqlDbType.VarChar).Value = serial;
+                cmd.CommandText = "delete from mqtt_device_key_up where serial=BINARY @serial";
+                cmd.ExecuteNonQuery();
+                cmd.CommandText = "delete from mqtt_device_key_check where serial=BINARY @serial";
+                cmd.ExecuteNonQuery();
             }
         }
 
@@ -405,8 +418,12 @@ namespace ValtaVex
 
         public override bool isExistsUser(string username, string password)
         {
-            string sql = "select count(*) from mqtt_user where username=BINARY'" + escapeSqlValue(username) + "' and password='" + escapeSqlValue(password) + "'";
-            return 0 < this.getColumn<int>(sql);
+            using (MySqlCommand cmd = new MySqlCommand("select count(*) from mqtt_user where username=BINARY @username and password=BINARY @password", conn))
+            {
+                cmd.Parameters.Add("@username", MySqlDbType.VarChar).Value = username;
+                cmd.Parameters.Add("@password", MySqlDbType.VarChar).Value = password;
+                return 0 < this.getColumn<int>(cmd, cmd.CommandText);
+            }
         }
 
         /// <summary>
@@ -424,7 +441,7 @@ namespace ValtaVex
             using (MySqlCommand cmd = new MySqlCommand("insert into mqtt_pic_record(deviceId,serial,keyId,keyType,recordTime,addTime,picName) values(@deviceId,@serial,@keyId,@keyType,@recordTime,@addTime,@picName)", conn))
             {
                 cmd.Parameters.Add("@deviceId", MySqlDbType.Int32).Value = deviceId;
-                cmd.Parameters.Add("@serial", MySqlDbType.VarChar, 10).Value = serial;
+                cmd.Parameters.Add("@serial", MySqlDbType.VarChar, 20).Value = serial;
                 cmd.Parameters.Add("@keyId", MySqlDbType.VarChar, 10).Value = keyId;
                 cmd.Parameters.Add("@keyType", MySqlDbType.Byte).Value = (int)keyType;
                 cmd.Parameters.Add("@recordTime", MySqlDbType.Int32).Value = (int)recordTime;
@@ -458,7 +475,7 @@ namespace ValtaVex
             using (MySqlCommand cmd = new MySqlCommand("insert into mqtt_record(deviceId,serial,user_id,cardno,doorno,`datetime`,status,is_deal) values(@deviceId,@serial,@user_id,@keyId,@keyType,@recordTime,@status,0)", conn))
             {
                 cmd.Parameters.Add("@deviceId", MySqlDbType.Int32).Value = deviceId;
-                cmd.Parameters.Add("@serial", MySqlDbType.VarChar, 10).Value = serial;
+                cmd.Parameters.Add("@serial", MySqlDbType.VarChar, 20).Value = serial;
                 cmd.Parameters.Add("@user_id", MySqlDbType.Int32).Value = (int)status_long;
                 cmd.Parameters.Add("@keyId", MySqlDbType.VarChar, 10).Value = keyId;
                 cmd.Parameters.Add("@keyType", MySqlDbType.Byte).Value = (int)keyType;
