@@ -316,6 +316,10 @@ namespace ValtaVex
             {
                 result.data.value = db.deleteDeviceKey(serial, keyId,Constants.key_type, true);
             }
+            else
+            {
+                result.code = 1;
+            }
 
             return result;
         }
@@ -369,9 +373,12 @@ namespace ValtaVex
             ValueResult<bool> result = new ValueResult<bool>();
             if (dbOpen)
             {
-                // A closed database is reported only through value false, with code left at 0.
                 result.data.value = db.deleteDeviceKeyName(serial, keyId, messageType);
 
+            }
+            else
+            {
+                result.code = 1;
             }
             return result;
         }
