@@ -313,5 +313,81 @@ namespace ValtaVex.Tests
                 });
             }
         }
+
+        [Fact]
+        public void MqttUserPasswordMatchesWithItsCase()
+        {
+            Scalar("insert into mqtt_user(username,password) values('dbtest user','Secret1')");
+            try
+            {
+                using (IDb db = OpenDb())
+                {
+                    Assert.True(db.isExistsUser("dbtest user", "Secret1"));
+                    Assert.False(db.isExistsUser("dbtest user", "secret1"));
+                }
+            }
+            finally
+            {
+                Scalar("delete from mqtt_user where username='dbtest user'");
+            }
+        }
+
+        [Fact]
+        public void UpdateGroupRenamesOnlyTheGivenGroup()
+        {
+            using (IDb db = OpenDb())
+            {
+                int id1 = db.addGroup(new GroupAdd { group_name = "dbtest group 1", group_no = "G1" });
+                int id2 = db.addGroup(new GroupAdd { group_name = "dbtest group 2", group_no = "G2" });
+                try
+                {
+                    Assert.True(db.updateGroup(new GroupAdd { id = id1, group_name = "dbtest group 1b", group_no = "G1" }));
+                    Assert.Equal("dbtest group 1b", db.getGroupNames(id1.ToString()));
+                    Assert.Equal("dbtest group 2", db.getGroupNames(id2.ToString()));
+                }
+                finally
+                {
+                    db.deleteGroup(id1);
+                    db.deleteGroup(id2);
+                }
+            }
+        }
+
+        [Fact]
+        public void DeviceEditStoresTheKeyTypeAndDeleteClearsPermissions()
+        {
+            const string serial = "TDB04";
+            using (IDb db = OpenDb())
+            {
+                db.addDevice("dbtest device", serial, "1", 4, "", "k1", 0, "127.0.0.1");
+                try
+                {
+                    int sourceId = int.Parse(Scalar("select id from t_device where serial='" + serial + "'").ToString());
+                    db.updateDevice(sourceId, "dbtest device", 0, serial, "1", 4, "", "k2", 1, "127.0.0.1");
+                    Assert.Equal(1, db.getDevice(serial).btkey_type);
+                    db.addDeviceMember(serial, new UserMemberAdd { id = 0x55, expires = 0, type = 1 });
+                    db.addDeviceCheckMember(serial, new UserMemberAdd { id = 0x55, expires = 0, type = 1 });
+                    db.deleteDevice(serial);
+                    Assert.Equal(0L, Scalar("select count(*) from mqtt_device_key_up where serial='" + serial + "'"));
+                    Assert.Equal(0L, Scalar("select count(*) from mqtt_device_key_check where serial='" + serial + "'"));
+                }
+                finally
+                {
+                    db.deleteDevice(serial);
+                    Scalar("delete from mqtt_device_key_up where serial='" + serial + "'");
+                    Scalar("delete from mqtt_device_key_check where serial='" + serial + "'");
+                }
+            }
+        }
+
+        [Fact]
+        public void CopyDeviceKeysToAnUnknownSerialLeavesTheConnectionUsable()
+        {
+            using (IDb db = OpenDb())
+            {
+                Assert.ThrowsAny<Exception>(() => db.copyDeviceKeys("TDB02", "TDB05", new long[] { 0x55 }));
+                Assert.False(db.isExistsDevice("TDB05", true));
+            }
+        }
     }
 }
