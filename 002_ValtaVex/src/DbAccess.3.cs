@@ -778,7 +778,7 @@ namespace ValtaVex
                     rs.Close();
                     cmd.CommandText = "insert into mqtt_device_key(deviceId,serial,consumerId,keyId,keyType,keyDate,floorNo,periodNo,addTime,addIndex,blacklist,faceRegStatus) values(@deviceId,@serial,@consumerId,@keyId,@keyType,@keyDate,0,@periodNo,@addTime,@addIndex,@blacklist,0)";
                     cmd.Parameters.Add("@deviceId", OleDbType.Integer).Value = deviceId;
-                    cmd.Parameters.Add("@serial", OleDbType.VarChar, 10).Value = serial;
+                    cmd.Parameters.Add("@serial", OleDbType.VarChar, 20).Value = serial;
                     cmd.Parameters.Add("@consumerId", OleDbType.Integer).Value = consumerId;
                     cmd.Parameters.Add("@keyId", OleDbType.VarChar, 10).Value = key;
                     cmd.Parameters.Add("@keyType", OleDbType.TinyInt).Value = (int)keyType;

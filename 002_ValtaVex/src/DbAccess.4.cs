@@ -41,7 +41,7 @@ namespace ValtaVex
                             "values(@deviceId,@serial,@consumerId,@keyId,@keyType,@keyDate,0,@periodNo,@addTime,@addIndex,@blacklist,0)";
 
                         cmd.Parameters.Add("@deviceId", OleDbType.Integer).Value = deviceId;
-                        cmd.Parameters.Add("@serial", OleDbType.VarChar, 10).Value = serial;
+                        cmd.Parameters.Add("@serial", OleDbType.VarChar, 20).Value = serial;
                         cmd.Parameters.Add("@consumerId", OleDbType.Integer).Value = consumerId;
                         cmd.Parameters.Add("@keyId", OleDbType.VarChar, 10).Value = userNo;
                         cmd.Parameters.Add("@keyType", OleDbType.TinyInt).Value = (int)keyType;
@@ -185,7 +185,7 @@ namespace ValtaVex
                             + "values(@deviceId,@serial,@keyId,@keyType,@content,@addTime,@addIndex)";
 
                         cmd.Parameters.Add("@deviceId", OleDbType.Integer).Value = deviceId;
-                        cmd.Parameters.Add("@serial", OleDbType.VarChar, 10).Value = serial;
+                        cmd.Parameters.Add("@serial", OleDbType.VarChar, 20).Value = serial;
                         cmd.Parameters.Add("@keyId", OleDbType.VarChar, 10).Value = userNo;
                         cmd.Parameters.Add("@keyType", OleDbType.TinyInt).Value = (int)messageType;
                         cmd.Parameters.Add("@content", OleDbType.VarChar, 20).Value = keyName;

@@ -248,7 +248,7 @@ namespace ValtaVex
                         cmd.Parameters.Clear();
                         cmd.CommandText = "insert into mqtt_device_key(deviceId,serial,consumerId,keyId,keyType,keyDate,floorNo,periodNo,addTime,addIndex,blacklist,faceRegStatus) values(@deviceId,@serial,@consumerId,@keyId,@keyType,@keyDate,0,@periodNo,@addTime,@addIndex,@blacklist,0)";
                         cmd.Parameters.Add("@deviceId", MySqlDbType.Int32).Value = deviceId;
-                        cmd.Parameters.Add("@serial", MySqlDbType.VarChar, 10).Value = serial;
+                        cmd.Parameters.Add("@serial", MySqlDbType.VarChar, 20).Value = serial;
                         cmd.Parameters.Add("@consumerId", MySqlDbType.Int32).Value = consumerId;
                         cmd.Parameters.Add("@keyId", MySqlDbType.VarChar, 10).Value = keyIdHex;
                         cmd.Parameters.Add("@keyType", MySqlDbType.Byte).Value = (int)keyType;
@@ -293,7 +293,7 @@ namespace ValtaVex
                             cmd.Parameters.Clear();
                             cmd.CommandText = "insert into mqtt_device_key(deviceId,serial,consumerId,keyId,keyType,keyDate,floorNo,periodNo,addTime,addIndex,blacklist,faceRegStatus) values(@deviceId,@serial,@consumerId,@keyId,@keyType,@keyDate,0,@periodNo,@addTime,@addIndex,@blacklist,0)";
                             cmd.Parameters.Add("@deviceId", MySqlDbType.Int32).Value = deviceId;
-                            cmd.Parameters.Add("@serial", MySqlDbType.VarChar, 10).Value = serial;
+                            cmd.Parameters.Add("@serial", MySqlDbType.VarChar, 20).Value = serial;
                             cmd.Parameters.Add("@consumerId", MySqlDbType.Int32).Value = consumerId;
                             cmd.Parameters.Add("@keyId", MySqlDbType.VarChar, 10).Value = keyIdHex;
                             cmd.Parameters.Add("@keyType", MySqlDbType.Byte).Value = (int)keyType;
@@ -410,7 +410,7 @@ namespace ValtaVex
                             cmd.Parameters.Clear();
                             cmd.CommandText = "insert into mqtt_device_user_message(deviceId,serial,keyId,keyType,content,addTime,addIndex) values(@deviceId,@serial,@keyId,@keyType,@content,@addTime,@addIndex)";
                             cmd.Parameters.Add("@deviceId", MySqlDbType.Int32).Value = deviceId;
-                            cmd.Parameters.Add("@serial", MySqlDbType.VarChar, 10).Value = serial;
+                            cmd.Parameters.Add("@serial", MySqlDbType.VarChar, 20).Value = serial;
                             cmd.Parameters.Add("@keyId", MySqlDbType.VarChar, 10).Value = keyIdHex;
                             cmd.Parameters.Add("@keyType", MySqlDbType.Byte).Value = (int)messageType;
                             cmd.Parameters.Add("@content", MySqlDbType.VarChar, 20).Value = keyName;
