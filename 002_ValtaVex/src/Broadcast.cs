@@ -92,8 +92,7 @@ namespace ValtaVex
             MsgSendCmd_t msg = new MsgSendCmd_t();
             msg.cmdId = 0x6;
             msg.cmdData = obj.ToBytes();
-            // The length must be set before the checksum and ToBytes, which both read
-            // cmdDataLength.
+            // The length must be set before the checksum, which reads cmdDataLength.
             msg.cmdDataLength = msg.cmdData.Length;
             msg.cmdData_checksum = MsgSendCmd_t.CheckSum(msg.cmdData, 0, msg.cmdDataLength);
             byte[] data = msg.ToBytes();

@@ -241,9 +241,8 @@ namespace ValtaVex
                     cmd.Parameters.Add("@addindex", OleDbType.Integer).Value = 0;
                     if (1 == cmd.ExecuteNonQuery())
                     {
-                        // max(id) is taken as the new row's id; this holds only while no other
-                        // insert runs between the two commands on this connection.
-                        cmd.CommandText = "select max(id) from t_consumer";
+                        // @@IDENTITY on this connection is the id of the row just inserted.
+                        cmd.CommandText = "select @@IDENTITY";
                         return int.Parse(cmd.ExecuteScalar().ToString());
                     }
                     return -1;
@@ -272,7 +271,7 @@ namespace ValtaVex
                             // does not count it.
                             cmd.CommandText = "insert into t_group(f_GroupID,f_GroupNO,f_GroupName,f_AddIndex) values(0,0,'" + groupName.Replace("'", "''") + "',0)";
                             cmd.ExecuteNonQuery();
-                            cmd.CommandText = "select max(id) from t_group";
+                            cmd.CommandText = "select @@IDENTITY";
                             consumer.group_id = int.Parse(cmd.ExecuteScalar().ToString());
                         }
                     }
@@ -300,7 +299,7 @@ namespace ValtaVex
 
                     if (1 == cmd.ExecuteNonQuery())
                     {
-                        cmd.CommandText = "select max(id) from t_consumer";
+                        cmd.CommandText = "select @@IDENTITY";
                         return int.Parse(cmd.ExecuteScalar().ToString());
                     }
                     else

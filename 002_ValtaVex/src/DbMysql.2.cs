@@ -122,8 +122,8 @@ namespace ValtaVex
                     cmd.Parameters.Add("@addindex", MySqlDbType.Int32).Value = 0;
                     if (1 == cmd.ExecuteNonQuery())
                     {
-                        // The new id is taken as max(id) in the table, not from the insert itself.
-                        cmd.CommandText = "select max(id) from t_consumer";
+                        // LAST_INSERT_ID() on this connection is the id of the row just inserted.
+                        cmd.CommandText = "select LAST_INSERT_ID()";
                         return int.Parse(cmd.ExecuteScalar().ToString());
                     }
                     return -1;  //导入访客失败
@@ -156,8 +156,8 @@ namespace ValtaVex
                             // never counts it as imported.
                             cmd.CommandText = "insert into t_group(f_GroupID,f_GroupNO,f_GroupName,f_AddIndex) values(0,0,'" + groupName.Replace("\\", "\\\\").Replace("'", "''") + "',0)";
                             cmd.ExecuteNonQuery();
-                            // The new group id is taken as the highest id in t_group.
-                            cmd.CommandText = "select max(id) from t_group";
+                            // The new group id is the id of the row just inserted.
+                            cmd.CommandText = "select LAST_INSERT_ID()";
                             consumer.group_id = int.Parse(cmd.ExecuteScalar().ToString());
                         }
                     }
@@ -183,8 +183,8 @@ namespace ValtaVex
                     cmd.Parameters.Add("@periodNo", MySqlDbType.Int32).Value = consumer.periodNo;
                     if (1 == cmd.ExecuteNonQuery())
                     {
-                        // The new id is taken as max(id) in t_consumer.
-                        cmd.CommandText = "select max(id) from t_consumer";
+                        // The new id is the id of the row just inserted.
+                        cmd.CommandText = "select LAST_INSERT_ID()";
                         return int.Parse(cmd.ExecuteScalar().ToString());
                     }
                     return -1;  //导入访客失败
