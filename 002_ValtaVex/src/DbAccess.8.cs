@@ -195,8 +195,9 @@ namespace ValtaVex {
                 }
                 if (time1_end == "") {
                     // The widest fallback for the end punch searches from the late-completion
-                    // limit to the early limit. It takes the completion days.
-                    row = getRow(cmd, "select top 1 [datetime] from mqtt_record where user_id=" + userId + " and [datetime]>" + time_begin_completion + " and [datetime]<" + time_end_leave + " order by [datetime] desc");
+                    // limit to the early limit. It takes the completion days. Only unmarked records
+                    // are taken, so the record already taken as the start punch is not reused.
+                    row = getRow(cmd, "select top 1 [datetime] from mqtt_record where is_deal=0 and user_id=" + userId + " and [datetime]>" + time_begin_completion + " and [datetime]<" + time_end_leave + " order by [datetime] desc");
                     if (row != null) {
                         day_res = 8;
                         dt1_end = int.Parse(row[0].ToString());
@@ -240,14 +241,14 @@ namespace ValtaVex {
                 time2_start_leave_id = int.Parse(row["id"].ToString());
                 leave_end = int.Parse(row["time_end"].ToString());
                 // A leave already counted at the end of period one is not counted again at the
-                // start of period two.
+                // start of period two. Its minutes in period two are still added.
                 if (time2_start_leave_id != time1_end_leave_id) {
                     ask_leave_times++;
-                    if (leave_end <= time_end) {
-                        ask_leave_minutes += att_leave_minutes(order, order.time2_start, Util.UtcSecondsToDateTime(leave_end).ToString("HH:mm"));
-                    } else {
-                        ask_leave_minutes += att_leave_minutes(order, order.time2_start, order.time2_end);
-                    }
+                }
+                if (leave_end <= time_end) {
+                    ask_leave_minutes += att_leave_minutes(order, order.time2_start, Util.UtcSecondsToDateTime(leave_end).ToString("HH:mm"));
+                } else {
+                    ask_leave_minutes += att_leave_minutes(order, order.time2_start, order.time2_end);
                 }
             }
             if (have_record != "") {
@@ -390,13 +391,14 @@ namespace ValtaVex {
                 time3_start_leave_id = int.Parse(row["id"].ToString());
                 leave_end = int.Parse(row["time_end"].ToString());
                 // A leave that already covered the end of period two is not counted again here.
+                // Its minutes in period three are still added.
                 if (time3_start_leave_id != time2_end_leave_id) {
                     ask_leave_times++;
-                    if (leave_end <= time_end) {
-                        ask_leave_minutes += att_leave_minutes(order, order.time3_start, Util.UtcSecondsToDateTime(leave_end).ToString("HH:mm"));
-                    } else {
-                        ask_leave_minutes += att_leave_minutes(order, order.time3_start, order.time3_end);
-                    }
+                }
+                if (leave_end <= time_end) {
+                    ask_leave_minutes += att_leave_minutes(order, order.time3_start, Util.UtcSecondsToDateTime(leave_end).ToString("HH:mm"));
+                } else {
+                    ask_leave_minutes += att_leave_minutes(order, order.time3_start, order.time3_end);
                 }
             }
             if (have_record != "") {
@@ -446,9 +448,9 @@ namespace ValtaVex {
             time1_late_completion = Funs.TimeDel(order.time3_end, attConfig.leave_completion);
             time1_leave_completion = Funs.TimeAdd(order.time3_start, attConfig.late_completion);
             time_begin = Util.GetUTCSeconds(DateTime.Parse(date + " " + time1_on_late));
-            // The overtime threshold counts from the end of period two, not period three. It moves
-            // to the next day together with the end window when period three crosses midnight.
-            string time1_overtime = Funs.TimeAdd(order.time2_end, attConfig.overtime);
+            // The overtime threshold counts from the end of period three. It moves to the next
+            // day together with the end window when period three crosses midnight.
+            string time1_overtime = Funs.TimeAdd(order.time3_end, attConfig.overtime);
             long time_overtime = Util.GetUTCSeconds(DateTime.Parse(date + " " + time1_overtime));
             if (time_begin < time_begin_on) {
                 time_begin = Util.GetUTCSeconds(DateTime.Parse(date + " " + time1_on_late).AddDays(1));
@@ -525,11 +527,11 @@ namespace ValtaVex {
             if (attConfig.overtime > -1)            //需要计算加班
                 att_cal_overtime(userId, time_begin, time_overtime, ref time_overtime_start, ref time_overtime_end, ref overtime);
 
-            // With no accepted punch in any period, a short row is written with a fixed result,
-            // two times and completion 1. The per-period detail is left out.
-            if (time1_start == "" && time1_end == "" && time2_start == "" && time2_end == "" && time3_start == "" && time3_end == "") {//当天无打卡记录
+            // With no accepted punch and no leave in any period, a short row is written with a
+            // fixed result, six times and completion 1. The per-period detail is left out.
+            if (time1_start == "" && time1_end == "" && time2_start == "" && time2_end == "" && time3_start == "" && time3_end == "" && time1_start_leave_id == 0 && time1_end_leave_id == 0 && time2_start_leave_id == 0 && time2_end_leave_id == 0 && time3_start_leave_id == 0 && time3_end_leave_id == 0) {//当天无打卡记录
                 exec(cmd, "INSERT INTO t_att_result_day(user_id,[date],order_id,type,times,times_real,completion,overtime,overtime_start,overtime_end) " +
-                    "  VALUES(" + userId + ", '" + date + "', " + order.id + ", 8, 2, 0, 1, " + overtime + ", '" + time_overtime_start + "',  '" + time_overtime_end + "')");
+                    "  VALUES(" + userId + ", '" + date + "', " + order.id + ", 8, 6, 0, 1, " + overtime + ", '" + time_overtime_start + "',  '" + time_overtime_end + "')");
             } else {//不是当天无打卡记录
                 // The full row stores each period's punches, late and early minutes, completion
                 // days and leave ids. It also stores the day totals, including the sum of all six
@@ -538,13 +540,14 @@ namespace ValtaVex {
                     "time2_start,time2_end,time2_late,time2_leave,time2_start_completion,time2_end_completion,time2_start_approval_id,time2_end_approval_id," +
                     "time3_start,time3_end,time3_late,time3_leave,time3_start_completion,time3_end_completion,time3_start_approval_id,time3_end_approval_id,late,leave,completion,overtime,overtime_start,overtime_end," +
                     "makeup,ask_leave,ask_leave_times,leave_in_lieu) " +
-                    "VALUES(" + userId + ", '" + date + "', " + order.id + ", " + day_res + ", 2, " + real_times + ", '" + time1_start + "', '" + time1_end + "', " + late1 + ", " +
+                    "VALUES(" + userId + ", '" + date + "', " + order.id + ", " + day_res + ", 6, " + real_times + ", '" + time1_start + "', '" + time1_end + "', " + late1 + ", " +
                     leave1 + ", " + late_completion + ", " + leave_completion + ", " + time1_start_leave_id + ", " + time1_end_leave_id + "," +
                     "'" + time2_start + "', '" + time2_end + "', " + late2 + ", " + leave2 + ", " + late_completion2 + ", " + leave_completion2 + ", " + time2_start_leave_id + ", " + time2_end_leave_id + "," +
                     "'" + time3_start + "', '" + time3_end + "', " + late3 + ", " + leave3 + ", " + late_completion3 + ", " + leave_completion3 + ", " + time3_start_leave_id + ", " + time3_end_leave_id + "," +
                     late_times + ", " + leave_times + ", " + (late_completion + leave_completion + late_completion2 + leave_completion2 + late_completion3 + leave_completion3) + ", " + overtime + ", '" + time_overtime_start + "',  '" + time_overtime_end + "', 0, " + ask_leave_minutes + ", " + ask_leave_times + ", 0)");
 
             }
+            cmd.Dispose();
         }
         /// <summary>
         /// 计算请假时长（分钟）

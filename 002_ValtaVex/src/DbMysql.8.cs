@@ -90,7 +90,7 @@ namespace ValtaVex
                 type = 3;
                 // The first leave found for the day is always counted once. The later checks
                 // compare leave ids so that a single leave spanning several punches adds to
-                // times_absent and rest_times only once.
+                // times_absent only once, and each period's minutes to rest_times once.
                 ask_leave_id1 = int.Parse(row["id"].ToString());
                 var end1 = int.Parse(row["time_end"].ToString());
                 times_absent++;
@@ -220,9 +220,9 @@ namespace ValtaVex
                 if (time1_end == "")
                 {
                     // The fallback window is the same span that the clock-in used, from the late
-                    // excused limit to the early excused limit. So one reading inside it can be
-                    // graded as both the clock-in and the clock-out.
-                    row = getRow(cmd, "select `datetime` from mqtt_record where user_id=" + userId + " and `datetime`>" + utc1_late_completion + " and `datetime`<" + utc1_leave_completion + " order by `datetime` desc limit 1");
+                    // excused limit to the early excused limit. Only unmarked readings are taken, so
+                    // the reading already graded as the clock-in is not graded again.
+                    row = getRow(cmd, "select `datetime` from mqtt_record where is_deal=0 and user_id=" + userId + " and `datetime`>" + utc1_late_completion + " and `datetime`<" + utc1_leave_completion + " order by `datetime` desc limit 1");
                     if (row != null)
                     {
                         type = 8;
@@ -278,15 +278,14 @@ namespace ValtaVex
                 ask_leave_id3 = int.Parse(row["id"].ToString());
                 var end1 = int.Parse(row["time_end"].ToString());
                 // The start punch of period 2 is compared with the leave on the end punch of
-                // period 1, so a leave that spans the break is not counted twice.
+                // period 1, so a leave that spans the break is counted once in times_absent; its
+                // minutes in period 2 are still added.
                 if (ask_leave_id3 != ask_leave_id2)
-                {
                     times_absent++;
-                    if (end1 > utc1_end)
-                        rest_times += Funs.CalMinutes(order.time2_start, order.time2_end, order.rest_times, order.rest_time1_start, order.rest_time1_end, order.rest_time2_start, order.rest_time2_end, order.rest_time3_start, order.rest_time3_end);
-                    else
-                        rest_times += Funs.CalMinutes(order.time2_start, Util.UtcSecondsToDateTime(end1).ToString("HH:mm"), order.rest_times, order.rest_time1_start, order.rest_time1_end, order.rest_time2_start, order.rest_time2_end, order.rest_time3_start, order.rest_time3_end);
-                }
+                if (end1 > utc1_end)
+                    rest_times += Funs.CalMinutes(order.time2_start, order.time2_end, order.rest_times, order.rest_time1_start, order.rest_time1_end, order.rest_time2_start, order.rest_time2_end, order.rest_time3_start, order.rest_time3_end);
+                else
+                    rest_times += Funs.CalMinutes(order.time2_start, Util.UtcSecondsToDateTime(end1).ToString("HH:mm"), order.rest_times, order.rest_time1_start, order.rest_time1_end, order.rest_time2_start, order.rest_time2_end, order.rest_time3_start, order.rest_time3_end);
             }
             //迟到
             if (time_next_alarm != "")
@@ -449,13 +448,11 @@ namespace ValtaVex
                 ask_leave_id5 = int.Parse(row["id"].ToString());
                 var end1 = int.Parse(row["time_end"].ToString());
                 if (ask_leave_id5 != ask_leave_id4)
-                {
                     times_absent++;
-                    if (end1 > utc1_end)
-                        rest_times += Funs.CalMinutes(order.time3_start, order.time3_end, order.rest_times, order.rest_time1_start, order.rest_time1_end, order.rest_time2_start, order.rest_time2_end, order.rest_time3_start, order.rest_time3_end);
-                    else
-                        rest_times += Funs.CalMinutes(order.time3_start, Util.UtcSecondsToDateTime(end1).ToString("HH:mm"), order.rest_times, order.rest_time1_start, order.rest_time1_end, order.rest_time2_start, order.rest_time2_end, order.rest_time3_start, order.rest_time3_end);
-                }
+                if (end1 > utc1_end)
+                    rest_times += Funs.CalMinutes(order.time3_start, order.time3_end, order.rest_times, order.rest_time1_start, order.rest_time1_end, order.rest_time2_start, order.rest_time2_end, order.rest_time3_start, order.rest_time3_end);
+                else
+                    rest_times += Funs.CalMinutes(order.time3_start, Util.UtcSecondsToDateTime(end1).ToString("HH:mm"), order.rest_times, order.rest_time1_start, order.rest_time1_end, order.rest_time2_start, order.rest_time2_end, order.rest_time3_start, order.rest_time3_end);
             }
             //迟到
             if (time_next_alarm != "")
@@ -507,10 +504,9 @@ namespace ValtaVex
             //早退
             time_nomal_leave = Funs.TimeDel(order.time3_end, c.leave_normal);
             utc1_leave = Util.GetUTCSeconds(DateTime.Parse(date + " " + time_nomal_leave));//应下班
-            // The overtime start is taken from the end of period 2 plus c.overtime, not from
-            // period 3. It is shifted a day along with the on-time leave limit when that limit
-            // wraps past midnight.
-            string time_overtime = Funs.TimeAdd(order.time2_end, c.overtime);
+            // The overtime start is taken from the end of period 3 plus c.overtime. It is shifted
+            // a day along with the on-time leave limit when that limit wraps past midnight.
+            string time_overtime = Funs.TimeAdd(order.time3_end, c.overtime);
             var utc1_end_overtime = Util.GetUTCSeconds(DateTime.Parse(date + " " + time_overtime));//加班起时间
             if (utc1_leave < utc1_start)
             {
@@ -591,23 +587,24 @@ namespace ValtaVex
             string time_overtime_start = "", time_overtime_end = "";
             var overtime = 0;
             att_cal_overtime(userId, utc1_start, utc1_end_overtime, ref time_overtime_start, ref time_overtime_end, ref overtime);
-            // When no punch was found at all, a short row is stored with type 8 and completion 1.
-            // The per-period details, leave ids and rest minutes are left out.
-            if (time1_start == "" && time1_end == "" && time2_start == "" && time2_end == "" && time3_start == "" && time3_end == "")
+            // When no punch and no leave was found at all, a short row is stored with type 8 and
+            // completion 1. The per-period details and rest minutes are left out.
+            if (time1_start == "" && time1_end == "" && time2_start == "" && time2_end == "" && time3_start == "" && time3_end == "" && ask_leave_id1 == 0 && ask_leave_id2 == 0 && ask_leave_id3 == 0 && ask_leave_id4 == 0 && ask_leave_id5 == 0 && ask_leave_id6 == 0)
             {
                 exec(cmd, "INSERT INTO t_att_result_day(user_id,`date`,order_id,type,times,times_real,completion,overtime,overtime_start,overtime_end) "
-                    + "  VALUES(" + userId + ", '" + date + "', " + order.id + ", 8, 2, 0, 1, " + overtime + ", '" + time_overtime_start + "',  '" + time_overtime_end + "')");
+                    + "  VALUES(" + userId + ", '" + date + "', " + order.id + ", 8, 6, 0, 1, " + overtime + ", '" + time_overtime_start + "',  '" + time_overtime_end + "')");
             }
             else
             {
-                // The times column is always 2 here, even though six punches are graded. The
-                // completion column is the sum of all six completion-day penalties. For example,
-                // two penalized punches at 0.5 each give a completion of 1.0.
+                // The times column is 6, the number of punches graded. The completion column is
+                // the sum of all six completion-day penalties. For example, two penalized punches
+                // at 0.5 each give a completion of 1.0.
                 exec(cmd, "INSERT INTO t_att_result_day(user_id,`date`,order_id,type,times,times_real,time1_start,time1_end,time1_late,time1_leave,time1_start_completion,time1_end_completion,time1_start_approval_id,time1_end_approval_id,time2_start,time2_end,time2_late,time2_leave,time2_start_completion,time2_end_completion,time2_start_approval_id,time2_end_approval_id,time3_start,time3_end,time3_late,time3_leave,time3_start_completion,time3_end_completion,time3_start_approval_id,time3_end_approval_id,late,`leave`,completion,overtime,overtime_start,overtime_end,makeup,ask_leave,ask_leave_times,leave_in_lieu) "
-                    + "VALUES(" + userId + ", '" + date + "', " + order.id + ", " + type + ", 2, " + count_fact_card + ", '" + time1_start + "', '" + time1_end + "', " + late_minutes1 + ", " + leave_minutes1 + ", " + late_completion_days1 + ", " + leave_completion_days1 + ", " + ask_leave_id1 + ", " + ask_leave_id2 + ","
+                    + "VALUES(" + userId + ", '" + date + "', " + order.id + ", " + type + ", 6, " + count_fact_card + ", '" + time1_start + "', '" + time1_end + "', " + late_minutes1 + ", " + leave_minutes1 + ", " + late_completion_days1 + ", " + leave_completion_days1 + ", " + ask_leave_id1 + ", " + ask_leave_id2 + ","
                     + "'" + time2_start + "', '" + time2_end + "', " + late_minutes2 + ", " + leave_minutes2 + ", " + late_completion_days2 + ", " + leave_completion_days2 + ", " + ask_leave_id3 + ", " + ask_leave_id4 + ",'" + time3_start + "', '" + time3_end + "', " + late_minutes3 + ", " + leave_minutes3 + ", " + late_completion_days3 + ", " + leave_completion_days3 + ", " + ask_leave_id5 + ", " + ask_leave_id6 + ","
                     + count_makeup + ", " + count_absent + ", " + (late_completion_days1 + leave_completion_days1 + late_completion_days2 + leave_completion_days2 + late_completion_days3 + leave_completion_days3) + ", " + overtime + ", '" + time_overtime_start + "',  '" + time_overtime_end + "', 0, " + rest_times + ", " + times_absent + ", 0)");
             }
+            cmd.Dispose();
         }
         protected override int exec(string sql)
         {

@@ -33,6 +33,7 @@ namespace ValtaVex.Tests
         {
             Exec("delete from t_att_result_day where user_id=@id");
             Exec("delete from t_att_result_month where user_id=@id");
+            Exec("delete from t_att_ask_leave where user_id=@id");
             db.deleteRecords(Serial, int.MaxValue);
             if (arrangeId > 0) db.deleteAttArrange(arrangeId);
             if (orderId > 0) db.deleteAttOrder(orderId);
@@ -174,6 +175,40 @@ namespace ValtaVex.Tests
         public void SinglePointShiftLastsEightHours()
         {
             Assert.Equal(480, new AttOrder { times = 1 }.CalTimeLength());
+        }
+
+        [Fact]
+        public void ThreePeriodDayTakesAPunchOnceAndOvertimeAfterTheLastPeriod()
+        {
+            Arrange(new AttOrder { times = 6, time1_start = "08:00", time1_end = "12:00", time2_start = "13:00", time2_end = "15:00", time3_start = "16:00", time3_end = "18:00" });
+            // 10:00 is the one punch of period 1, late beyond the excused window.
+            Punch("2001-03-05", "10:00", "12:58", "15:01", "15:58", "18:01", "20:00");
+
+            db.att_deal_date(userId, "2001-03-05");
+
+            AttResultDay day = Day("2001-03-05");
+            Assert.Equal("10:00", day.time1_start);
+            Assert.Equal("", day.time1_end);
+            Assert.Equal(6, day.times);
+            Assert.Equal(5, day.times_real);
+            Assert.Equal(0.5f, day.completion);
+            Assert.Equal("18:30", day.overtime_start);
+            Assert.Equal(90, day.overtime);
+        }
+
+        [Fact]
+        public void ThreePeriodDayOnLeaveKeepsTheLeave()
+        {
+            Arrange(new AttOrder { times = 6, time1_start = "08:00", time1_end = "12:00", time2_start = "13:00", time2_end = "15:00", time3_start = "16:00", time3_end = "18:00" });
+            Assert.True(db.addAttAskLeave(new AttAskLeave { user_id = userId, time_start = DateTime.Parse("2001-03-05 07:00"), time_end = DateTime.Parse("2001-03-05 19:00"), remark = "" }));
+
+            db.att_deal_date(userId, "2001-03-05");
+
+            AttResultDay day = Day("2001-03-05");
+            Assert.Equal(3, day.type);
+            Assert.Equal(0f, day.completion);
+            Assert.Equal(1, day.ask_leave_times);
+            Assert.Equal(240 + 120 + 120, day.ask_leave);
         }
 
         [Fact]
