@@ -687,10 +687,10 @@ namespace ValtaVex
                         int leave_end = int.Parse(rs[2].ToString());
                         string start_ymd = Util.UtcSecondsToDateTime(leave_start).ToString("yyyy-MM-dd");
                         string end_ymd = Util.UtcSecondsToDateTime(leave_end).ToString("yyyy-MM-dd");
-                        // days is the number of whole 24-hour spans in the leave. For example,
-                        // 09:00 on the 1st to 17:00 on the 4th gives 3 days and 8 hours, so days
-                        // is 3.
-                        int days = (leave_end - leave_start) / 86400;
+                        // days is the number of calendar days from the leave's first day to its
+                        // last. For example, 09:00 on the 1st to 17:00 on the 4th gives 3, as does
+                        // 17:00 on the 1st to 09:00 on the 4th.
+                        int days = (DateTime.Parse(end_ymd) - DateTime.Parse(start_ymd)).Days;
                         // The yyyy-MM-dd texts compare in calendar order. 0 means the leave starts
                         // and ends on the same day.
                         int res = String.Compare(start_ymd, end_ymd);

@@ -947,7 +947,7 @@ where `id`=" + id;
                 int leave_end = int.Parse(rs[2].ToString());
                 string start_ymd = Util.UtcSecondsToDateTime(leave_start).ToString("yyyy-MM-dd");
                 string end_ymd = Util.UtcSecondsToDateTime(leave_end).ToString("yyyy-MM-dd");
-                int days = (leave_end - leave_start) / 86400;
+                int days = (DateTime.Parse(end_ymd) - DateTime.Parse(start_ymd)).Days;
                 int res = String.Compare(start_ymd, end_ymd);
                 if (res == 0)
                 {

@@ -212,6 +212,18 @@ namespace ValtaVex.Tests
         }
 
         [Fact]
+        public void LeaveOverSeveralDaysCountsEachCalendarDay()
+        {
+            Arrange(new AttOrder { times = 2, time1_start = "08:00", time1_end = "17:00" });
+            Assert.True(db.addAttAskLeave(new AttAskLeave { user_id = userId, time_start = DateTime.Parse("2001-03-05 14:00"), time_end = DateTime.Parse("2001-03-07 10:00"), remark = "" }));
+
+            db.att_cal_ask_leave(userId, orderId, (int)Util.GetUTCSeconds(DateTime.Parse("2001-03-01 08:00")), (int)Util.GetUTCSeconds(DateTime.Parse("2001-03-31 17:00")), out int times, out int minutes);
+
+            Assert.Equal(1, times);
+            Assert.Equal(180 + 540 + 120, minutes);
+        }
+
+        [Fact]
         public void MonthJobGathersTheDays()
         {
             Arrange(new AttOrder { times = 2, time1_start = "08:00", time1_end = "17:00" });
