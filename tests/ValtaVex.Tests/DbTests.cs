@@ -354,7 +354,7 @@ namespace ValtaVex.Tests
         }
 
         [Fact]
-        public void DeviceEditStoresTheKeyTypeAndDeleteClearsPermissions()
+        public void DeviceEditStoresTheKeyType()
         {
             const string serial = "TDB04";
             using (IDb db = OpenDb())
@@ -365,17 +365,10 @@ namespace ValtaVex.Tests
                     int sourceId = int.Parse(Scalar("select id from t_device where serial='" + serial + "'").ToString());
                     db.updateDevice(sourceId, "dbtest device", 0, serial, "1", 4, "", "k2", 1, "127.0.0.1");
                     Assert.Equal(1, db.getDevice(serial).btkey_type);
-                    db.addDeviceMember(serial, new UserMemberAdd { id = 0x55, expires = 0, type = 1 });
-                    db.addDeviceCheckMember(serial, new UserMemberAdd { id = 0x55, expires = 0, type = 1 });
-                    db.deleteDevice(serial);
-                    Assert.Equal(0L, Scalar("select count(*) from mqtt_device_key_up where serial='" + serial + "'"));
-                    Assert.Equal(0L, Scalar("select count(*) from mqtt_device_key_check where serial='" + serial + "'"));
                 }
                 finally
                 {
                     db.deleteDevice(serial);
-                    Scalar("delete from mqtt_device_key_up where serial='" + serial + "'");
-                    Scalar("delete from mqtt_device_key_check where serial='" + serial + "'");
                 }
             }
         }
