@@ -253,9 +253,9 @@ namespace ValtaVex
                 if (time1_out == "")
                 {
                     // The completion window for clock-out is the same range that clock-in uses for
-                    // completion. Because desc ordering picks the latest punch, a single punch in
-                    // this range can serve as both in and out.
-                    row = getRow(cmd, "select top 1 [datetime] from mqtt_record where user_id=" + userId + " and [datetime]>" + time1_start_completion + " and [datetime]<" + time1_end_completion + " order by [datetime] desc");
+                    // completion. Only unmarked punches are taken, so the punch already taken as
+                    // clock-in is not taken again as clock-out.
+                    row = getRow(cmd, "select top 1 [datetime] from mqtt_record where is_deal=0 and user_id=" + userId + " and [datetime]>" + time1_start_completion + " and [datetime]<" + time1_end_completion + " order by [datetime] desc");
                     if (row != null)
                     {
                         type_result = 8;
@@ -491,7 +491,7 @@ namespace ValtaVex
             if (time1_in == "" && time1_out == "" && time2_in == "" && time2_out == "" && time1_start_ask_leave_id == 0 && time1_end_ask_leave_id == 0 && time2_start_ask_leave_id == 0 && time2_end_ask_leave_id == 0)
             {
                 exec(cmd, "INSERT INTO t_att_result_day(user_id,[date],order_id,type,times,times_real,completion,overtime,overtime_start,overtime_end)   " +
-                    "VALUES(" + userId + ", '" + date + "', " + order.id + ", 8, 2, 0, 1, " + makeup + ", '" + d_overtime_start + "',  '" + d_overtime_end + "')");
+                    "VALUES(" + userId + ", '" + date + "', " + order.id + ", 8, 4, 0, 1, " + makeup + ", '" + d_overtime_start + "',  '" + d_overtime_end + "')");
             }
             else
             {
@@ -500,7 +500,7 @@ namespace ValtaVex
                 // counted by CalMinutes.
                 exec(cmd, "INSERT INTO t_att_result_day(user_id,[date],order_id,type,times,times_real,time1_start,time1_end,time1_late,time1_leave,time1_start_completion,time1_end_completion,time1_start_approval_id,time1_end_approval_id,"
                                     + "time2_start,time2_end,time2_late,time2_leave,time2_start_completion,time2_end_completion,time2_start_approval_id,time2_end_approval_id,late,leave,completion,overtime,overtime_start,overtime_end,makeup,ask_leave,ask_leave_times,leave_in_lieu) "
-                                    + "VALUES(" + userId + ", '" + date + "', " + order.id + ", " + type_result + ", 2, " + times_real + ", '" + time1_in + "', '" + time1_out + "', " + time1_late + ", " + time1_leave + ", " + time1_late_completion + ", " + time1_leave_completion + ", " + time1_start_ask_leave_id + ", " + time1_end_ask_leave_id + "," +
+                                    + "VALUES(" + userId + ", '" + date + "', " + order.id + ", " + type_result + ", 4, " + times_real + ", '" + time1_in + "', '" + time1_out + "', " + time1_late + ", " + time1_leave + ", " + time1_late_completion + ", " + time1_leave_completion + ", " + time1_start_ask_leave_id + ", " + time1_end_ask_leave_id + "," +
                                     "'" + time2_in + "', '" + time2_out + "', " + time2_late + ", " + time2_leave + ", " + time2_late_completion + ", " + time2_leave_completion + ", " + time2_start_ask_leave_id + ", " + time2_end_ask_leave_id + "," + late_times + ", " + leave_times + ", " +
                                     (time1_late_completion + time1_leave_completion + time2_late_completion + time2_leave_completion) + ", " + makeup + ", '" + d_overtime_start + "',  '" + d_overtime_end + "', 0, " + time1_ask_leave_second + ", " + time1_ask_leave_times + ", 0)");
             }

@@ -265,7 +265,9 @@ namespace ValtaVex
                 }
                 if (time2 == "")
                 {
-                    dataRow = getRow(cmd, "select `datetime` from mqtt_record where user_id=" + userId + " and `datetime`>" + punch_on_complete + " and `datetime`<" + punch_off_normal + " order by `datetime` desc limit 1");
+                    // The make-up band is the clock-in's own; only unmarked punches are taken, so
+                    // the punch already used as clock-in is not used again as clock-out.
+                    dataRow = getRow(cmd, "select `datetime` from mqtt_record where is_deal=0 and user_id=" + userId + " and `datetime`>" + punch_on_complete + " and `datetime`<" + punch_off_normal + " order by `datetime` desc limit 1");
                     if (dataRow != null)
                     {
                         type = 8;
@@ -456,8 +458,8 @@ namespace ValtaVex
 
             if (date_cal != "")
             {
-                // Only the last-clock-out queries filter on is_deal=0, so punches already claimed
-                // by the earlier slots of this day cannot be taken again as the final clock-out.
+                // The last-clock-out queries filter on is_deal=0, so punches already claimed by
+                // the earlier slots of this day cannot be taken again as the final clock-out.
                 dataRow = getRow(cmd, "select `datetime` from mqtt_record where is_deal=0 and user_id=" + userId + " and `datetime`>=" + pm_max + " and `datetime`<=" + session_end_latest + " order by `datetime` desc limit 1");
                 if (dataRow != null)
                 {
@@ -533,19 +535,19 @@ namespace ValtaVex
             if (time1 == "" && time2 == "" && time3 == "" && time4 == "" && id1 == 0 && id2 == 0 && id3 == 0 && id4 == 0)
             {
                 exec(cmd, "INSERT INTO t_att_result_day(user_id,`date`,order_id,type,times,times_real,completion,overtime,overtime_start,overtime_end)  "
-                     + " VALUES(" + userId + ", @date, " + order.id + ", 8, 2, 0, 1, " + minutes_ot + ", @real_start, @real_end)");
+                     + " VALUES(" + userId + ", @date, " + order.id + ", 8, 4, 0, 1, " + minutes_ot + ", @real_start, @real_end)");
             }
             else
             {
 
-                // times is fixed at 2 sessions. times_real is the number of the four checks that
+                // times is the 4 checks of the day. times_real is the number of the four checks that
                 // had a usable punch, so it ranges from 0 to 4. completion is the sum of the four
                 // make-up day values.
                 exec(cmd, "INSERT INTO t_att_result_day(user_id,`date`,order_id,type,times,times_real,"
                     + "time1_start,time1_end,time1_late,time1_leave,time1_start_completion,time1_end_completion,time1_start_approval_id,time1_end_approval_id,"
                     + "time2_start,time2_end,time2_late,time2_leave,time2_start_completion,time2_end_completion,time2_start_approval_id,time2_end_approval_id,"
                     + "late,`leave`,completion,overtime,overtime_start,overtime_end,makeup,ask_leave,ask_leave_times,leave_in_lieu)"
-                     + " VALUES(" + userId + ", @date, " + order.id + ", " + type + ", 2, " + times + ", "
+                     + " VALUES(" + userId + ", @date, " + order.id + ", " + type + ", 4, " + times + ", "
                      + "@time1, @time2, " + early_leave1 + ", " + early_leave2 + ", " + comp1_d + ", " + comp2_d + ", " + id1 + ", " + id2
                      + ", @time3, @time4, " + early_leave3 + ", " + early_leave4 + ", " + comp3_d + ", " + comp_full2 + ", " + id3 + ", " + id4 + ","
                      + comp1 + ", " + comp2 + ", " + (comp1_d + comp2_d + comp3_d + comp_full2) + ", " + minutes_ot + ", @real_start, @real_end, 0, "

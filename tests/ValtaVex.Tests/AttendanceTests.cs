@@ -128,6 +128,23 @@ namespace ValtaVex.Tests
         }
 
         [Fact]
+        public void DayJobTakesAFirstSessionPunchOnce()
+        {
+            Arrange(new AttOrder { times = 4, time1_start = "08:00", time1_end = "12:00", time2_start = "13:00", time2_end = "17:00" });
+            // 10:00 is the one punch of the first session, late beyond the excused window.
+            Punch("2001-03-05", "10:00", "12:58", "17:02");
+
+            db.att_deal_date(userId, "2001-03-05");
+
+            AttResultDay day = Day("2001-03-05");
+            Assert.Equal("10:00", day.time1_start);
+            Assert.Equal("", day.time1_end);
+            Assert.Equal(4, day.times);
+            Assert.Equal(3, day.times_real);
+            Assert.Equal(0.5f, day.completion);
+        }
+
+        [Fact]
         public void DayJobTakesANightFirstSessionAndTheSecondSessionNextDay()
         {
             Arrange(new AttOrder { times = 4, time1_start = "22:00", time1_end = "02:00", time2_start = "03:00", time2_end = "07:00" });
