@@ -24,8 +24,8 @@ namespace ValtaVex {
             order.time3_earliest = Funs.TimeDel(order.time3_start, attConfig.card_valid_time);
             order.time3_latest = Funs.TimeAdd(order.time3_end, attConfig.card_valid_time);
 
-            // Midnight of the day in UTC seconds. This is the lower bound when marking records
-            // after the first start punch.
+            // Midnight of the day in UTC seconds. This is the lowest bound when marking records,
+            // also where the earlier punch is missing.
             int day_begin = (int)Util.GetUTCSeconds(DateTime.Parse(date));         //当天零点
             int leave_start, leave_end;                                              //请假开始、结束时间
             // Each judgement step overwrites this value, so the value written last wins. A missing
@@ -215,8 +215,8 @@ namespace ValtaVex {
 
             if (dt1_end > 0) {
                 // Marks records between this period's start and end punches. If the start punch is
-                // missing, dt1_start is zero and the range starts from zero.
-                exec(cmd, "update mqtt_record set is_deal=1 where user_id=" + userId + " and [datetime]<=" + dt1_end + " and [datetime]>=" + dt1_start);
+                // missing, dt1_start is zero and the range starts at midnight of the day.
+                exec(cmd, "update mqtt_record set is_deal=1 where user_id=" + userId + " and [datetime]<=" + dt1_end + " and [datetime]>=" + Math.Max(dt1_start, day_begin));
             }
 
             //时间段二
@@ -291,7 +291,7 @@ namespace ValtaVex {
             if (dt2_start > 0) {
                 // Marks records from the end of period one up to this start punch, so punches
                 // already in between are not reused later.
-                exec(cmd, "update mqtt_record set is_deal=1 where user_id=" + userId + " and [datetime]<=" + dt2_start + " and [datetime]>=" + dt1_end);
+                exec(cmd, "update mqtt_record set is_deal=1 where user_id=" + userId + " and [datetime]<=" + dt2_start + " and [datetime]>=" + Math.Max(dt1_end, day_begin));
             }
 
             // For end boundaries these reused variables hold the early-leave limit, the
@@ -360,7 +360,7 @@ namespace ValtaVex {
                 }
             }
             if (dt2_end > 0) {
-                exec(cmd, "update mqtt_record set is_deal=1 where user_id=" + userId + " and [datetime]<=" + dt2_end + " and [datetime]>=" + dt2_start);
+                exec(cmd, "update mqtt_record set is_deal=1 where user_id=" + userId + " and [datetime]<=" + dt2_end + " and [datetime]>=" + Math.Max(dt2_start, day_begin));
             }
 
             //时间段三
@@ -441,7 +441,7 @@ namespace ValtaVex {
             }
             if (dt3_start > 0) {
                 // Marks records from period two's end punch up to this start punch.
-                exec(cmd, "update mqtt_record set is_deal=1 where user_id=" + userId + " and [datetime]<=" + dt3_start + " and [datetime]>=" + dt2_end);
+                exec(cmd, "update mqtt_record set is_deal=1 where user_id=" + userId + " and [datetime]<=" + dt3_start + " and [datetime]>=" + Math.Max(dt2_end, day_begin));
             }
 
             time1_on_late = Funs.TimeDel(order.time3_end, attConfig.leave_normal);
@@ -513,7 +513,7 @@ namespace ValtaVex {
             }
             if (dt3_end > 0) {
                 // Marks records between period three's start and end punches.
-                exec(cmd, "update mqtt_record set is_deal=1 where user_id=" + userId + " and [datetime]<=" + dt3_end + " and [datetime]>=" + dt3_start);
+                exec(cmd, "update mqtt_record set is_deal=1 where user_id=" + userId + " and [datetime]<=" + dt3_end + " and [datetime]>=" + Math.Max(dt3_start, day_begin));
             }
             // Upper bound for overtime: the earliest valid punch of period one on the next day, so
             // overtime never reaches into tomorrow's first period.

@@ -30,8 +30,8 @@ namespace ValtaVex
             order.time3_earliest = Funs.TimeDel(order.time3_start, c.card_valid_time);
             order.time3_latest = Funs.TimeAdd(order.time3_end, c.card_valid_time);
 
-            // Midnight of the processed day. The first reading marked as processed is counted from
-            // here, so readings before the day are left alone.
+            // Midnight of the processed day. Readings are marked as processed from here at the
+            // earliest, so readings before the day are left alone.
             var deal_utc = (int)Util.GetUTCSeconds(DateTime.Parse(date));
 
             var type = 0;
@@ -244,9 +244,9 @@ namespace ValtaVex
             if (card_utc2 > 0)
             {
                 // The readings between this period's clock-in and clock-out are marked. If no
-                // clock-in was found, card_utc1 is 0, and every reading up to the clock-out is
-                // marked.
-                exec(cmd, "update mqtt_record set is_deal=1 where user_id=" + userId + " and `datetime`<=" + card_utc2 + " and `datetime`>=" + card_utc1);
+                // clock-in was found, card_utc1 is 0, and the marking starts at midnight of the
+                // day.
+                exec(cmd, "update mqtt_record set is_deal=1 where user_id=" + userId + " and `datetime`<=" + card_utc2 + " and `datetime`>=" + Math.Max(card_utc1, deal_utc));
             }
             #endregion
 
@@ -332,7 +332,7 @@ namespace ValtaVex
             }
             if (card_utc3 > 0)
             {
-                exec(cmd, "update mqtt_record set is_deal=1 where user_id=" + userId + " and `datetime`<=" + card_utc3 + " and `datetime`>=" + card_utc2);
+                exec(cmd, "update mqtt_record set is_deal=1 where user_id=" + userId + " and `datetime`<=" + card_utc3 + " and `datetime`>=" + Math.Max(card_utc2, deal_utc));
             }
             //早退
             time_nomal_leave = Funs.TimeDel(order.time2_end, c.leave_normal);
@@ -406,7 +406,7 @@ namespace ValtaVex
             }
             if (card_utc4 > 0)
             {
-                exec(cmd, "update mqtt_record set is_deal=1 where user_id=" + userId + " and `datetime`<=" + card_utc4 + " and `datetime`>=" + card_utc3);
+                exec(cmd, "update mqtt_record set is_deal=1 where user_id=" + userId + " and `datetime`<=" + card_utc4 + " and `datetime`>=" + Math.Max(card_utc3, deal_utc));
             }
             #endregion
 
@@ -499,7 +499,7 @@ namespace ValtaVex
             }
             if (card_utc5 > 0)
             {
-                exec(cmd, "update mqtt_record set is_deal=1 where user_id=" + userId + " and `datetime`<=" + card_utc5 + " and `datetime`>=" + card_utc4);
+                exec(cmd, "update mqtt_record set is_deal=1 where user_id=" + userId + " and `datetime`<=" + card_utc5 + " and `datetime`>=" + Math.Max(card_utc4, deal_utc));
             }
             //早退
             time_nomal_leave = Funs.TimeDel(order.time3_end, c.leave_normal);
@@ -578,7 +578,7 @@ namespace ValtaVex
             }
             if (card_utc6 > 0)
             {
-                exec(cmd, "update mqtt_record set is_deal=1 where user_id=" + userId + " and `datetime`<=" + card_utc6 + " and `datetime`>=" + card_utc5);
+                exec(cmd, "update mqtt_record set is_deal=1 where user_id=" + userId + " and `datetime`<=" + card_utc6 + " and `datetime`>=" + Math.Max(card_utc5, deal_utc));
             }
             #endregion
 
