@@ -415,25 +415,24 @@ namespace ValtaVex
         public override int getMembersLostCount(string serial, long maxAdd, long maxDel)
         {
             int lostCount = 0;
-            using (OleDbCommand cmd = new OleDbCommand())
+            OleDbCommand cmd = new OleDbCommand();
+            cmd.Connection = conn;
+            if(maxAdd == 0 && maxDel == 0)
             {
-                cmd.Connection = conn;
-                if(maxAdd == 0 && maxDel == 0)
-                {
-                    cmd.CommandText = "select count(*) from mqtt_device_key_del where strcomp(serial,'" + sqlText(serial) + "',0)=0 and keyType>1";
-                    lostCount = int.Parse(cmd.ExecuteScalar().ToString());
-                    if (lostCount > 0) lostCount = 1;
-                }
-                else
-                {
-                    cmd.CommandText = "select count(*) from mqtt_device_key_del where strcomp(serial,'" + sqlText(serial) + "',0)=0 and keyType>1 and addIndex>" + maxDel;
-                    lostCount = int.Parse(cmd.ExecuteScalar().ToString());
-                }
-                // Additions are always counted row by row after maxAdd.
-                cmd.CommandText = "select count(*) from mqtt_device_key where strcomp(serial,'" + sqlText(serial) + "',0)=0 and keyType>1 and addIndex>" + maxAdd;
-                lostCount += int.Parse(cmd.ExecuteScalar().ToString());
-                return lostCount;
+                cmd.CommandText = "select count(*) from mqtt_device_key_del where strcomp(serial,'" + sqlText(serial) + "',0)=0 and keyType>1";
+                lostCount = int.Parse(cmd.ExecuteScalar().ToString());
+                if (lostCount > 0) lostCount = 1;
             }
+            else
+            {
+                cmd.CommandText = "select count(*) from mqtt_device_key_del where strcomp(serial,'" + sqlText(serial) + "',0)=0 and keyType>1 and addIndex>" + maxDel;
+                lostCount = int.Parse(cmd.ExecuteScalar().ToString());
+            }
+            // Additions are always counted row by row after maxAdd.
+            cmd.CommandText = "select count(*) from mqtt_device_key where strcomp(serial,'" + sqlText(serial) + "',0)=0 and keyType>1 and addIndex>" + maxAdd;
+            lostCount += int.Parse(cmd.ExecuteScalar().ToString());
+            cmd.Dispose();
+            return lostCount;
         }
 
         #endregion
@@ -542,24 +541,23 @@ namespace ValtaVex
         public override int getUserMessagesLostCount(string serial, long maxAdd, long maxDel)
         {
             int lostCount = 0;
-            using (OleDbCommand cmd = new OleDbCommand())
+            OleDbCommand cmd = new OleDbCommand();
+            cmd.Connection = conn;
+            if (maxAdd == 0 && maxDel == 0)
             {
-                cmd.Connection = conn;
-                if (maxAdd == 0 && maxDel == 0)
-                {
-                    cmd.CommandText = "select count(*) from mqtt_device_user_message_del where strcomp(serial,'" + sqlText(serial) + "',0)=0";
-                    lostCount = int.Parse(cmd.ExecuteScalar().ToString());
-                    if (lostCount > 0) lostCount = 1;
-                }
-                else
-                {
-                    cmd.CommandText = "select count(*) from mqtt_device_user_message_del where strcomp(serial,'" + sqlText(serial) + "',0)=0 and addIndex>" + maxDel;
-                    lostCount = int.Parse(cmd.ExecuteScalar().ToString());
-                }
-                cmd.CommandText = "select count(*) from mqtt_device_user_message where strcomp(serial,'" + sqlText(serial) + "',0)=0 and addIndex>" + maxAdd;
-                lostCount += int.Parse(cmd.ExecuteScalar().ToString());
-                return lostCount;
+                cmd.CommandText = "select count(*) from mqtt_device_user_message_del where strcomp(serial,'" + sqlText(serial) + "',0)=0";
+                lostCount = int.Parse(cmd.ExecuteScalar().ToString());
+                if (lostCount > 0) lostCount = 1;
             }
+            else
+            {
+                cmd.CommandText = "select count(*) from mqtt_device_user_message_del where strcomp(serial,'" + sqlText(serial) + "',0)=0 and addIndex>" + maxDel;
+                lostCount = int.Parse(cmd.ExecuteScalar().ToString());
+            }
+            cmd.CommandText = "select count(*) from mqtt_device_user_message where strcomp(serial,'" + sqlText(serial) + "',0)=0 and addIndex>" + maxAdd;
+            lostCount += int.Parse(cmd.ExecuteScalar().ToString());
+            cmd.Dispose();
+            return lostCount;
         }
 
         #endregion
@@ -648,24 +646,23 @@ namespace ValtaVex
         public override int getPeriodsLostCount(long maxAdd, long maxDel)
         {
             int lostCount = 0;
-            using (OleDbCommand cmd = new OleDbCommand())
+            OleDbCommand cmd = new OleDbCommand();
+            cmd.Connection = conn;
+            if (maxAdd == 0 && maxDel == 0)
             {
-                cmd.Connection = conn;
-                if (maxAdd == 0 && maxDel == 0)
-                {
-                    cmd.CommandText = "select count(*) from t_period_del where periodNo>0";
-                    lostCount = int.Parse(cmd.ExecuteScalar().ToString());
-                    if (lostCount > 0) lostCount = 1;
-                }
-                else
-                {
-                    cmd.CommandText = "select count(*) from t_period_del where periodNo>0 and addIndex>" + maxDel;
-                    lostCount = int.Parse(cmd.ExecuteScalar().ToString());
-                }
-                cmd.CommandText = "select count(*) from t_period where periodNo>0 and addIndex>" + maxAdd;
-                lostCount += int.Parse(cmd.ExecuteScalar().ToString());
-                return lostCount;
+                cmd.CommandText = "select count(*) from t_period_del where periodNo>0";
+                lostCount = int.Parse(cmd.ExecuteScalar().ToString());
+                if (lostCount > 0) lostCount = 1;
             }
+            else
+            {
+                cmd.CommandText = "select count(*) from t_period_del where periodNo>0 and addIndex>" + maxDel;
+                lostCount = int.Parse(cmd.ExecuteScalar().ToString());
+            }
+            cmd.CommandText = "select count(*) from t_period where periodNo>0 and addIndex>" + maxAdd;
+            lostCount += int.Parse(cmd.ExecuteScalar().ToString());
+            cmd.Dispose();
+            return lostCount;
         }
         #endregion
 

@@ -522,29 +522,28 @@ namespace ValtaVex
         public override int getMembersLostCount(string serial, long maxAdd, long maxDel)
         {
             int count = 0;
-            using (MySqlCommand cmd = new MySqlCommand())
+            MySqlCommand cmd = new MySqlCommand();
+            cmd.Connection = conn;
+            // When both indices are 0, the device has downloaded nothing yet. Any number of
+            // pending deletions then counts as one, matching the single placeholder entry
+            // getMembersDeleteMax returns instead of a deletion list. For example, 7 deletion rows
+            // and 3 new additions give 1 + 3 = 4.
+            if (maxAdd == 0 && maxDel == 0)
             {
-                cmd.Connection = conn;
-                // When both indices are 0, the device has downloaded nothing yet. Any number of
-                // pending deletions then counts as one, matching the single placeholder entry
-                // getMembersDeleteMax returns instead of a deletion list. For example, 7 deletion rows
-                // and 3 new additions give 1 + 3 = 4.
-                if (maxAdd == 0 && maxDel == 0)
-                {
-                    cmd.CommandText = "select count(*) from mqtt_device_key_del where serial=BINARY'" + escapeSql(serial) + "' and keyType>1";
-                    count = int.Parse(cmd.ExecuteScalar().ToString());
-                    if (count > 0)
-                        count = 1;
-                }
-                else
-                {
-                    cmd.CommandText = "select count(*) from mqtt_device_key_del where serial=BINARY'" + escapeSql(serial) + "' and keyType>1 and addIndex>" + maxDel;
-                    count = int.Parse(cmd.ExecuteScalar().ToString());
-                }
-                cmd.CommandText = "select count(*) from mqtt_device_key where serial=BINARY'" + escapeSql(serial) + "' and keyType>1 and addIndex>" + maxAdd;
-                count = count + int.Parse(cmd.ExecuteScalar().ToString());
-                return count;
+                cmd.CommandText = "select count(*) from mqtt_device_key_del where serial=BINARY'" + escapeSql(serial) + "' and keyType>1";
+                count = int.Parse(cmd.ExecuteScalar().ToString());
+                if (count > 0)
+                    count = 1;
             }
+            else
+            {
+                cmd.CommandText = "select count(*) from mqtt_device_key_del where serial=BINARY'" + escapeSql(serial) + "' and keyType>1 and addIndex>" + maxDel;
+                count = int.Parse(cmd.ExecuteScalar().ToString());
+            }
+            cmd.CommandText = "select count(*) from mqtt_device_key where serial=BINARY'" + escapeSql(serial) + "' and keyType>1 and addIndex>" + maxAdd;
+            count = count + int.Parse(cmd.ExecuteScalar().ToString());
+            cmd.Dispose();
+            return count;
         }
 
         /// <summary>
@@ -614,25 +613,24 @@ namespace ValtaVex
         public override int getUserMessagesLostCount(string serial, long maxAdd, long maxDel)
         {
             int count = 0;
-            using (MySqlCommand cmd = new MySqlCommand())
+            MySqlCommand cmd = new MySqlCommand();
+            cmd.Connection = conn;
+            if (maxAdd == 0 && maxDel == 0)
             {
-                cmd.Connection = conn;
-                if (maxAdd == 0 && maxDel == 0)
-                {
-                    cmd.CommandText = "select count(*) from mqtt_device_user_message_del where serial=BINARY'" + escapeSql(serial) + "'";
-                    count = int.Parse(cmd.ExecuteScalar().ToString());
-                    if (count > 0)
-                        count = 1;
-                }
-                else
-                {
-                    cmd.CommandText = "select count(*) from mqtt_device_user_message_del where serial=BINARY'" + escapeSql(serial) + "' and addIndex>" + maxDel;
-                    count = int.Parse(cmd.ExecuteScalar().ToString());
-                }
-                cmd.CommandText = "select count(*) from mqtt_device_user_message where serial=BINARY'" + escapeSql(serial) + "' and addIndex>" + maxAdd;
-                count = count + int.Parse(cmd.ExecuteScalar().ToString());
-                return count;
+                cmd.CommandText = "select count(*) from mqtt_device_user_message_del where serial=BINARY'" + escapeSql(serial) + "'";
+                count = int.Parse(cmd.ExecuteScalar().ToString());
+                if (count > 0)
+                    count = 1;
             }
+            else
+            {
+                cmd.CommandText = "select count(*) from mqtt_device_user_message_del where serial=BINARY'" + escapeSql(serial) + "' and addIndex>" + maxDel;
+                count = int.Parse(cmd.ExecuteScalar().ToString());
+            }
+            cmd.CommandText = "select count(*) from mqtt_device_user_message where serial=BINARY'" + escapeSql(serial) + "' and addIndex>" + maxAdd;
+            count = count + int.Parse(cmd.ExecuteScalar().ToString());
+            cmd.Dispose();
+            return count;
         }
     }
 }

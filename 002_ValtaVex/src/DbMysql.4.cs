@@ -99,27 +99,26 @@ namespace ValtaVex
         public override int getPeriodsLostCount(long maxAdd, long maxDel)
         {
             int iCount = 0;
-            using (MySqlCommand cmd = new MySqlCommand())
+            MySqlCommand cmd = new MySqlCommand();
+            cmd.Connection = conn;
+            if (maxAdd == 0 && maxDel == 0)
             {
-                cmd.Connection = conn;
-                if (maxAdd == 0 && maxDel == 0)
-                {
-                    cmd.CommandText = "select count(*) from t_period_del where periodNo>0";
-                    iCount = Int32.Parse(cmd.ExecuteScalar().ToString());
-                    // Collapsed to one because a device starting from zero receives the deletions as a
-                    // single entry and not one by one.
-                    if (iCount > 0) iCount = 1;
-                }
-                else
-                {
-                    cmd.CommandText = "select count(*) from t_period_del where periodNo>0 and addIndex>" + maxDel;
-                    iCount = Int32.Parse(cmd.ExecuteScalar().ToString());
-                }
-                // Adds are always counted against maxAdd, whichever branch ran above.
-                cmd.CommandText = "select count(*) from t_period where periodNo>0 and addIndex>" + maxAdd;
-                iCount += Int32.Parse(cmd.ExecuteScalar().ToString());
-                return iCount;
+                cmd.CommandText = "select count(*) from t_period_del where periodNo>0";
+                iCount = Int32.Parse(cmd.ExecuteScalar().ToString());
+                // Collapsed to one because a device starting from zero receives the deletions as a
+                // single entry and not one by one.
+                if (iCount > 0) iCount = 1;
             }
+            else
+            {
+                cmd.CommandText = "select count(*) from t_period_del where periodNo>0 and addIndex>" + maxDel;
+                iCount = Int32.Parse(cmd.ExecuteScalar().ToString());
+            }
+            // Adds are always counted against maxAdd, whichever branch ran above.
+            cmd.CommandText = "select count(*) from t_period where periodNo>0 and addIndex>" + maxAdd;
+            iCount += Int32.Parse(cmd.ExecuteScalar().ToString());
+            cmd.Dispose();
+            return iCount;
         }
 
         public override bool isExistsQrcode(string qrcode)
