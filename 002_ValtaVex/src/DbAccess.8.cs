@@ -58,7 +58,8 @@ namespace ValtaVex {
 
 
             // Every HH:mm boundary is turned into absolute UTC seconds on the given date, so it
-            // can be compared with mqtt_record.[datetime].
+            // can be compared with mqtt_record.[datetime]. The end side of a period that crosses
+            // midnight moves to the next day, and so do the periods after it.
             time_begin = Util.GetUTCSeconds(DateTime.Parse(date + " " + order.time1_earliest));
             time_begin_on = Util.GetUTCSeconds(DateTime.Parse(date + " " + order.time1_start));
             time_begin_late = Util.GetUTCSeconds(DateTime.Parse(date + " " + time1_on_late));
@@ -66,6 +67,13 @@ namespace ValtaVex {
             time_end = Util.GetUTCSeconds(DateTime.Parse(date + " " + order.time1_end));
             time_end_leave = Util.GetUTCSeconds(DateTime.Parse(date + " " + time1_leave_completion));
             time_end_completion = Util.GetUTCSeconds(DateTime.Parse(date + " " + order.time1_latest));
+            // Period one may end after midnight too: its end, leave limit and latest valid time
+            // then move to the next day, as for period three.
+            if (time_end < time_begin_on) {
+                time_end = Util.GetUTCSeconds(DateTime.Parse(date + " " + order.time1_end).AddDays(1));
+                time_end_leave = Util.GetUTCSeconds(DateTime.Parse(date + " " + time1_leave_completion).AddDays(1));
+                time_end_completion = Util.GetUTCSeconds(DateTime.Parse(date + " " + order.time1_latest).AddDays(1));
+            }
             //判断是否请假（上班期间）
             row = getRow(cmd, "select * from t_att_ask_leave where user_id=" + userId + " and time_start<=" + time_begin_on + " and time_end>" + time_begin_on);
             if(row == null) {
@@ -223,13 +231,22 @@ namespace ValtaVex {
             time1_on_late = Funs.TimeAdd(order.time2_start, attConfig.late_normal); ;
             time1_late_completion = Funs.TimeAdd(order.time2_start, attConfig.late_completion);
             time1_leave_completion = Funs.TimeDel(order.time2_end, attConfig.leave_completion);
-            time_begin = Util.GetUTCSeconds(DateTime.Parse(date + " " + order.time2_earliest));
-            time_begin_on = Util.GetUTCSeconds(DateTime.Parse(date + " " + order.time2_start));
-            time_begin_late = Util.GetUTCSeconds(DateTime.Parse(date + " " + time1_on_late));
-            time_begin_completion = Util.GetUTCSeconds(DateTime.Parse(date + " " + time1_late_completion));
-            time_end = Util.GetUTCSeconds(DateTime.Parse(date + " " + order.time2_end));
-            time_end_leave = Util.GetUTCSeconds(DateTime.Parse(date + " " + time1_leave_completion));
-            time_end_completion = Util.GetUTCSeconds(DateTime.Parse(date + " " + order.time2_latest));
+            // Period two lies on the next day when period one or the break before it crosses
+            // midnight.
+            string date2 = String.Compare(order.time1_start, order.time1_end) > 0 || String.Compare(order.time1_end, order.time2_start) > 0 ? DateTime.Parse(date).AddDays(1).ToString("yyyy-MM-dd") : date;
+            time_begin = Util.GetUTCSeconds(DateTime.Parse(date2 + " " + order.time2_earliest));
+            time_begin_on = Util.GetUTCSeconds(DateTime.Parse(date2 + " " + order.time2_start));
+            time_begin_late = Util.GetUTCSeconds(DateTime.Parse(date2 + " " + time1_on_late));
+            time_begin_completion = Util.GetUTCSeconds(DateTime.Parse(date2 + " " + time1_late_completion));
+            time_end = Util.GetUTCSeconds(DateTime.Parse(date2 + " " + order.time2_end));
+            time_end_leave = Util.GetUTCSeconds(DateTime.Parse(date2 + " " + time1_leave_completion));
+            time_end_completion = Util.GetUTCSeconds(DateTime.Parse(date2 + " " + order.time2_latest));
+            // Period two may end after midnight too, with its end side moved as for period one.
+            if (time_end < time_begin_on) {
+                time_end = Util.GetUTCSeconds(DateTime.Parse(date2 + " " + order.time2_end).AddDays(1));
+                time_end_leave = Util.GetUTCSeconds(DateTime.Parse(date2 + " " + time1_leave_completion).AddDays(1));
+                time_end_completion = Util.GetUTCSeconds(DateTime.Parse(date2 + " " + order.time2_latest).AddDays(1));
+            }
 
             //判断是否请假
             have_record = "";
@@ -299,9 +316,9 @@ namespace ValtaVex {
             time1_on_late = Funs.TimeDel(order.time2_end, attConfig.leave_normal); ;
             time1_late_completion = Funs.TimeDel(order.time2_end, attConfig.leave_completion);
             time1_leave_completion = Funs.TimeAdd(order.time2_start, attConfig.late_completion);
-            time_begin = Util.GetUTCSeconds(DateTime.Parse(date + " " + time1_on_late));
+            time_begin = Util.GetUTCSeconds(DateTime.Parse(date2 + " " + time1_on_late));
             if(time_begin < time_begin_on) {
-                time_begin = Util.GetUTCSeconds(DateTime.Parse(date + " " + time1_on_late).AddDays(1));
+                time_begin = Util.GetUTCSeconds(DateTime.Parse(date2 + " " + time1_on_late).AddDays(1));
             }
             have_record = "";
             row = getRow(cmd, "select * from t_att_ask_leave where user_id=" + userId + " and time_start<" + time_end + " and time_end>=" + time_end);
@@ -367,19 +384,21 @@ namespace ValtaVex {
             time1_on_late = Funs.TimeAdd(order.time3_start, attConfig.late_normal);
             time1_late_completion = Funs.TimeAdd(order.time3_start, attConfig.late_completion);
             time1_leave_completion = Funs.TimeDel(order.time3_end, attConfig.leave_completion);
-            time_begin = Util.GetUTCSeconds(DateTime.Parse(date + " " + order.time3_earliest));
-            time_begin_on = Util.GetUTCSeconds(DateTime.Parse(date + " " + order.time3_start));
-            time_begin_late = Util.GetUTCSeconds(DateTime.Parse(date + " " + time1_on_late));
-            time_begin_completion = Util.GetUTCSeconds(DateTime.Parse(date + " " + time1_late_completion));
-            time_end = Util.GetUTCSeconds(DateTime.Parse(date + " " + order.time3_end));
-            time_end_leave = Util.GetUTCSeconds(DateTime.Parse(date + " " + time1_leave_completion));
-            time_end_completion = Util.GetUTCSeconds(DateTime.Parse(date + " " + order.time3_latest));
+            // Period three lies on the next day when anything before it crosses midnight.
+            string date3 = date2 != date || String.Compare(order.time2_start, order.time2_end) > 0 || String.Compare(order.time2_end, order.time3_start) > 0 ? DateTime.Parse(date).AddDays(1).ToString("yyyy-MM-dd") : date;
+            time_begin = Util.GetUTCSeconds(DateTime.Parse(date3 + " " + order.time3_earliest));
+            time_begin_on = Util.GetUTCSeconds(DateTime.Parse(date3 + " " + order.time3_start));
+            time_begin_late = Util.GetUTCSeconds(DateTime.Parse(date3 + " " + time1_on_late));
+            time_begin_completion = Util.GetUTCSeconds(DateTime.Parse(date3 + " " + time1_late_completion));
+            time_end = Util.GetUTCSeconds(DateTime.Parse(date3 + " " + order.time3_end));
+            time_end_leave = Util.GetUTCSeconds(DateTime.Parse(date3 + " " + time1_leave_completion));
+            time_end_completion = Util.GetUTCSeconds(DateTime.Parse(date3 + " " + order.time3_latest));
             // Period three may end after midnight. If its end formats earlier than its start, the
             // end, the leave limit and the latest valid time all move to the next day.
             if (time_end < time_begin_on) {
-                time_end = Util.GetUTCSeconds(DateTime.Parse(date + " " + order.time3_end).AddDays(1));
-                time_end_leave = Util.GetUTCSeconds(DateTime.Parse(date + " " + time1_leave_completion).AddDays(1));
-                time_end_completion = Util.GetUTCSeconds(DateTime.Parse(date + " " + order.time3_latest).AddDays(1));
+                time_end = Util.GetUTCSeconds(DateTime.Parse(date3 + " " + order.time3_end).AddDays(1));
+                time_end_leave = Util.GetUTCSeconds(DateTime.Parse(date3 + " " + time1_leave_completion).AddDays(1));
+                time_end_completion = Util.GetUTCSeconds(DateTime.Parse(date3 + " " + order.time3_latest).AddDays(1));
             }
             //判断是否请假
             have_record = "";
@@ -447,14 +466,14 @@ namespace ValtaVex {
             time1_on_late = Funs.TimeDel(order.time3_end, attConfig.leave_normal);
             time1_late_completion = Funs.TimeDel(order.time3_end, attConfig.leave_completion);
             time1_leave_completion = Funs.TimeAdd(order.time3_start, attConfig.late_completion);
-            time_begin = Util.GetUTCSeconds(DateTime.Parse(date + " " + time1_on_late));
+            time_begin = Util.GetUTCSeconds(DateTime.Parse(date3 + " " + time1_on_late));
             // The overtime threshold counts from the end of period three. It moves to the next
             // day together with the end window when period three crosses midnight.
             string time1_overtime = Funs.TimeAdd(order.time3_end, attConfig.overtime);
-            long time_overtime = Util.GetUTCSeconds(DateTime.Parse(date + " " + time1_overtime));
+            long time_overtime = Util.GetUTCSeconds(DateTime.Parse(date3 + " " + time1_overtime));
             if (time_begin < time_begin_on) {
-                time_begin = Util.GetUTCSeconds(DateTime.Parse(date + " " + time1_on_late).AddDays(1));
-                time_overtime = Util.GetUTCSeconds(DateTime.Parse(date + " " + time1_overtime).AddDays(1));
+                time_begin = Util.GetUTCSeconds(DateTime.Parse(date3 + " " + time1_on_late).AddDays(1));
+                time_overtime = Util.GetUTCSeconds(DateTime.Parse(date3 + " " + time1_overtime).AddDays(1));
             }
             have_record = "";
             row = getRow(cmd, "select * from t_att_ask_leave where user_id=" + userId + " and time_start<" + time_end + " and time_end>=" + time_end);

@@ -68,7 +68,8 @@ namespace ValtaVex
             string time_completion_leave = Funs.TimeDel(order.time1_end, c.leave_completion);
 
             // All thresholds are turned into UTC seconds on the processed date, so that they can
-            // be compared directly with mqtt_record.`datetime`.
+            // be compared directly with mqtt_record.`datetime`. The end side of a period that
+            // crosses midnight moves to the next day, and so do the periods after it.
             var utc1_earliest = Util.GetUTCSeconds(DateTime.Parse(date + " " + order.time1_earliest));//最早时
             var utc1_start = Util.GetUTCSeconds(DateTime.Parse(date + " " + order.time1_start));//上班
             var utc1_late = Util.GetUTCSeconds(DateTime.Parse(date + " " + time_nomal));//应迟到
@@ -76,6 +77,14 @@ namespace ValtaVex
             var utc1_end = Util.GetUTCSeconds(DateTime.Parse(date + " " + order.time1_end));//下班
             var utc1_leave_completion = Util.GetUTCSeconds(DateTime.Parse(date + " " + time_completion_leave));//早退免罚
             var utc1_latest = Util.GetUTCSeconds(DateTime.Parse(date + " " + order.time1_latest));//最晚时
+            // Period 1 may cross midnight: its end, excused-early and latest bounds then move to
+            // the next day, as for period 3.
+            if (utc1_end < utc1_start)
+            {
+                utc1_end = Util.GetUTCSeconds(DateTime.Parse(date + " " + order.time1_end).AddDays(1));
+                utc1_leave_completion = Util.GetUTCSeconds(DateTime.Parse(date + " " + time_completion_leave).AddDays(1));
+                utc1_latest = Util.GetUTCSeconds(DateTime.Parse(date + " " + order.time1_latest).AddDays(1));
+            }
 
             //请假
             row = getRow(cmd, "select * from t_att_ask_leave where user_id=" + userId + " and time_start<=" + utc1_start + " and time_end>" + utc1_start);
@@ -257,13 +266,22 @@ namespace ValtaVex
             //早退时间
             time_completion_leave = Funs.TimeDel(order.time2_end, c.leave_completion);
 
-            utc1_earliest = Util.GetUTCSeconds(DateTime.Parse(date + " " + order.time2_earliest));//最早时
-            utc1_start = Util.GetUTCSeconds(DateTime.Parse(date + " " + order.time2_start));//上班
-            utc1_late = Util.GetUTCSeconds(DateTime.Parse(date + " " + time_nomal));//应迟到
-            utc1_late_completion = Util.GetUTCSeconds(DateTime.Parse(date + " " + time_completion));//迟到免罚
-            utc1_end = Util.GetUTCSeconds(DateTime.Parse(date + " " + order.time2_end));//下班
-            utc1_leave_completion = Util.GetUTCSeconds(DateTime.Parse(date + " " + time_completion_leave));//早退免罚
-            utc1_latest = Util.GetUTCSeconds(DateTime.Parse(date + " " + order.time2_latest));//最晚时
+            // Period 2 lies on the next day when period 1 or the break 1-2 crosses midnight.
+            string date2 = string.Compare(order.time1_start, order.time1_end) > 0 || string.Compare(order.time1_end, order.time2_start) > 0 ? DateTime.Parse(date).AddDays(1).ToString("yyyy-MM-dd") : date;
+            utc1_earliest = Util.GetUTCSeconds(DateTime.Parse(date2 + " " + order.time2_earliest));//最早时
+            utc1_start = Util.GetUTCSeconds(DateTime.Parse(date2 + " " + order.time2_start));//上班
+            utc1_late = Util.GetUTCSeconds(DateTime.Parse(date2 + " " + time_nomal));//应迟到
+            utc1_late_completion = Util.GetUTCSeconds(DateTime.Parse(date2 + " " + time_completion));//迟到免罚
+            utc1_end = Util.GetUTCSeconds(DateTime.Parse(date2 + " " + order.time2_end));//下班
+            utc1_leave_completion = Util.GetUTCSeconds(DateTime.Parse(date2 + " " + time_completion_leave));//早退免罚
+            utc1_latest = Util.GetUTCSeconds(DateTime.Parse(date2 + " " + order.time2_latest));//最晚时
+            // Period 2 may cross midnight too, with its end side moved as for period 1.
+            if (utc1_end < utc1_start)
+            {
+                utc1_end = Util.GetUTCSeconds(DateTime.Parse(date2 + " " + order.time2_end).AddDays(1));
+                utc1_leave_completion = Util.GetUTCSeconds(DateTime.Parse(date2 + " " + time_completion_leave).AddDays(1));
+                utc1_latest = Util.GetUTCSeconds(DateTime.Parse(date2 + " " + order.time2_latest).AddDays(1));
+            }
 
             time_next_alarm = "";
             //请假
@@ -336,9 +354,9 @@ namespace ValtaVex
             }
             //早退
             time_nomal_leave = Funs.TimeDel(order.time2_end, c.leave_normal);
-            utc1_leave = Util.GetUTCSeconds(DateTime.Parse(date + " " + time_nomal_leave));//应下班
+            utc1_leave = Util.GetUTCSeconds(DateTime.Parse(date2 + " " + time_nomal_leave));//应下班
             if (utc1_leave < utc1_start)
-                utc1_leave = Util.GetUTCSeconds(DateTime.Parse(date + " " + time_nomal_leave).AddDays(1));
+                utc1_leave = Util.GetUTCSeconds(DateTime.Parse(date2 + " " + time_nomal_leave).AddDays(1));
             time_next_alarm = "";
             //请假
             row = getRow(cmd, "select * from t_att_ask_leave where user_id=" + userId + " and time_start<" + utc1_end + " and time_end>=" + utc1_end);
@@ -417,22 +435,24 @@ namespace ValtaVex
             //早退时间
             time_completion_leave = Funs.TimeDel(order.time3_end, c.leave_completion);
 
-            utc1_earliest = Util.GetUTCSeconds(DateTime.Parse(date + " " + order.time3_earliest));//最早时
-            utc1_start = Util.GetUTCSeconds(DateTime.Parse(date + " " + order.time3_start));//上班
-            utc1_late = Util.GetUTCSeconds(DateTime.Parse(date + " " + time_nomal));//应迟到
-            utc1_late_completion = Util.GetUTCSeconds(DateTime.Parse(date + " " + time_completion));//迟到免罚
-            utc1_end = Util.GetUTCSeconds(DateTime.Parse(date + " " + order.time3_end));//下班
-            utc1_leave_completion = Util.GetUTCSeconds(DateTime.Parse(date + " " + time_completion_leave));//早退免罚
-            utc1_latest = Util.GetUTCSeconds(DateTime.Parse(date + " " + order.time3_latest));//最晚时
+            // Period 3 lies on the next day when anything before it crosses midnight.
+            string date3 = date2 != date || string.Compare(order.time2_start, order.time2_end) > 0 || string.Compare(order.time2_end, order.time3_start) > 0 ? DateTime.Parse(date).AddDays(1).ToString("yyyy-MM-dd") : date;
+            utc1_earliest = Util.GetUTCSeconds(DateTime.Parse(date3 + " " + order.time3_earliest));//最早时
+            utc1_start = Util.GetUTCSeconds(DateTime.Parse(date3 + " " + order.time3_start));//上班
+            utc1_late = Util.GetUTCSeconds(DateTime.Parse(date3 + " " + time_nomal));//应迟到
+            utc1_late_completion = Util.GetUTCSeconds(DateTime.Parse(date3 + " " + time_completion));//迟到免罚
+            utc1_end = Util.GetUTCSeconds(DateTime.Parse(date3 + " " + order.time3_end));//下班
+            utc1_leave_completion = Util.GetUTCSeconds(DateTime.Parse(date3 + " " + time_completion_leave));//早退免罚
+            utc1_latest = Util.GetUTCSeconds(DateTime.Parse(date3 + " " + order.time3_latest));//最晚时
 
             // Period 3 may cross midnight. When its end falls before its start, the end, the
             // excused-early limit and the latest-accepted time are moved to the next day. The late
-            // and earliest limits stay on the processed date.
+            // and earliest limits stay on the period's date.
             if (utc1_end < utc1_start)
             {
-                utc1_end = Util.GetUTCSeconds(DateTime.Parse(date + " " + order.time3_end).AddDays(1));
-                utc1_leave_completion = Util.GetUTCSeconds(DateTime.Parse(date + " " + time_completion_leave).AddDays(1));
-                utc1_latest = Util.GetUTCSeconds(DateTime.Parse(date + " " + order.time3_latest).AddDays(1));
+                utc1_end = Util.GetUTCSeconds(DateTime.Parse(date3 + " " + order.time3_end).AddDays(1));
+                utc1_leave_completion = Util.GetUTCSeconds(DateTime.Parse(date3 + " " + time_completion_leave).AddDays(1));
+                utc1_latest = Util.GetUTCSeconds(DateTime.Parse(date3 + " " + order.time3_latest).AddDays(1));
             }
 
             time_next_alarm = "";
@@ -503,15 +523,15 @@ namespace ValtaVex
             }
             //早退
             time_nomal_leave = Funs.TimeDel(order.time3_end, c.leave_normal);
-            utc1_leave = Util.GetUTCSeconds(DateTime.Parse(date + " " + time_nomal_leave));//应下班
+            utc1_leave = Util.GetUTCSeconds(DateTime.Parse(date3 + " " + time_nomal_leave));//应下班
             // The overtime start is taken from the end of period 3 plus c.overtime. It is shifted
             // a day along with the on-time leave limit when that limit wraps past midnight.
             string time_overtime = Funs.TimeAdd(order.time3_end, c.overtime);
-            var utc1_end_overtime = Util.GetUTCSeconds(DateTime.Parse(date + " " + time_overtime));//加班起时间
+            var utc1_end_overtime = Util.GetUTCSeconds(DateTime.Parse(date3 + " " + time_overtime));//加班起时间
             if (utc1_leave < utc1_start)
             {
-                utc1_leave = Util.GetUTCSeconds(DateTime.Parse(date + " " + time_nomal_leave).AddDays(1));//应下班
-                utc1_end_overtime = Util.GetUTCSeconds(DateTime.Parse(date + " " + time_overtime).AddDays(1));//加班起时间
+                utc1_leave = Util.GetUTCSeconds(DateTime.Parse(date3 + " " + time_nomal_leave).AddDays(1));//应下班
+                utc1_end_overtime = Util.GetUTCSeconds(DateTime.Parse(date3 + " " + time_overtime).AddDays(1));//加班起时间
             }
             time_next_alarm = "";
             //请假

@@ -229,6 +229,22 @@ namespace ValtaVex.Tests
         }
 
         [Fact]
+        public void ThreePeriodNightShiftTakesThePeriodsAfterMidnightNextDay()
+        {
+            Arrange(new AttOrder { times = 6, time1_start = "22:00", time1_end = "02:00", time2_start = "03:00", time2_end = "05:00", time3_start = "06:00", time3_end = "08:00" });
+            Punch("2001-03-05", "21:58");
+            Punch("2001-03-06", "02:02", "02:58", "05:02", "05:58", "08:02");
+
+            db.att_deal_date(userId, "2001-03-05");
+
+            AttResultDay day = Day("2001-03-05");
+            Assert.Equal("02:02", day.time1_end);
+            Assert.Equal("08:02", day.time3_end);
+            Assert.Equal(6, day.times_real);
+            Assert.Equal(0, day.type);
+        }
+
+        [Fact]
         public void LeaveOverSeveralDaysCountsEachCalendarDay()
         {
             Arrange(new AttOrder { times = 2, time1_start = "08:00", time1_end = "17:00" });
